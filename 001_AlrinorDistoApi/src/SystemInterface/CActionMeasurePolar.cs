@@ -1,0 +1,50 @@
+using System;
+using Alrinor.Disto.Api.AsyncSubsystem;
+using Alrinor.Disto.Api.Communication;
+using Alrinor.Disto.Api.SensorMath.ExtMath;
+
+namespace Alrinor.Disto.Api.SystemInterface
+{
+    /// <summary>
+    /// An Action to MeasurePolar
+    /// </summary>
+    internal class CActionMeasurePolar : Action
+	{
+		/// <summary>
+        /// Actions have an identifier, that is matched to their state.
+        /// There is one constant of this form per state class.
+		/// </summary>
+		public new const uint ActionID = (uint)TActionID.ID_ACTION_MEASUREPOLAR;
+
+		#region Constructor & Destructor
+		/// <summary>
+		/// Constructor
+		/// </summary>
+		/// <param name="context"></param>
+        public CActionMeasurePolar(StateMachineContext context)
+			: base(ActionID, context)
+		{
+		}
+
+		#endregion
+
+		#region Abstract methods implemetation
+
+		/// <summary>
+		/// Execute some action after the state has been entered.
+		/// </summary>
+		protected override SyncObject ExecuteAction()
+		{
+            // The cast requires the constructor's context to be a CSensorImplementation; any other
+            // type throws InvalidCastException.
+            CSensorImplementation sessionInstance = (CSensorImplementation)this._Context;
+
+            // The result, two Angle values and a double, is delivered through the returned
+            // SyncObject.
+            SyncObject<Tuple<Angle, Angle, double>> SyncObj = sessionInstance.CommandInterpreter.MeasurePolar();
+
+            return SyncObj;
+        }
+        #endregion
+    }
+}

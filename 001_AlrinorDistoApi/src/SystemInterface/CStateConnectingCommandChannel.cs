@@ -1,0 +1,77 @@
+using System;
+
+using Alrinor.Disto.Api;
+using Alrinor.Disto.Api.AsyncSubsystem;
+using Alrinor.Disto.Api.HardwareInterface;
+
+namespace Alrinor.Disto.Api.SystemInterface
+{
+  /// <summary>
+  /// First connect step; on success the same sensor IP is handed on to the event channel
+  /// connection.
+  /// </summary>
+  internal class CStateConnectingCommandChannel : CStateConfiguring
+  {
+    private static CStateConnectingCommandChannel _Instance;
+
+    public static CStateConnectingCommandChannel Instance
+    {
+      get
+      {
+        return _Instance;
+      }
+    }
+
+    public static void Create()
+    {
+      _Instance = new CStateConnectingCommandChannel();
+    }
+
+    public static void Delete()
+    {
+      _Instance = (CStateConnectingCommandChannel) null;
+    }
+
+    internal override void Do(StateMachineContext p_Context, object[] parameters)
+    {
+      CSensorImplementation sensorImplementation = (CSensorImplementation) p_Context;
+      CActionConnectCommandChannel action1 = (CActionConnectCommandChannel) p_Context.GetAction(18U);
+      try
+      {
+        int tcpTimeout1 = sensorImplementation.TcpTimeout;
+        sensorImplementation.Logger.Info((object) string.Format("... waiting for response for {0}ms", (object) tcpTimeout1));
+        // Waits at most TcpTimeout milliseconds for the command channel connection to be
+        // confirmed.
+        switch (p_Context.WaitOnActionDone((SyncObject) action1.GetServerSyncObj(), 67U, tcpTimeout1))
+        {
+          case EInterruptReason.ActionDone:
+            sensorImplementation.Logger.Info((object) "... succeeded");
+            action1.Done();
+            CActionConnectEventChannel action2 = (CActionConnectEventChannel) p_Context.GetAction(20U);
+            // The event channel must target the same device as the command channel.
+            action2.SensorIp = action1.SensorIp;
+            p_Context.ChangeState((State) CStateConnectingEventChannel.Instance, (Alrinor.Disto.Api.AsyncSubsystem.Action) action2);
+            break;
+          case EInterruptReason.Timeout:
+            sensorImplementation.Logger.Error((object) string.Format("... timed out after {0}ms", (object) tcpTimeout1));
+            // Caught by the handler below, which aborts the pending connect before rethrowing.
+            throw new ExceptionTimeout();
+        }
+      }
+      catch (Exception ex)
+      {
+        sensorImplementation.Logger.Info((object) "... failed", ex);
+        action1.Done();
+        // Only the command channel is aborted here, because the event channel has not been started
+        // yet.
+        sensorImplementation.Connector.AbortConnect(sensorImplementation.CommandChannel);
+        throw new ExceptionCleanupInitialize(ex);
+      }
+    }
+
+    public override SensorState GetExternalState()
+    {
+      return SensorState.Connecting;
+    }
+  }
+}

@@ -1,0 +1,75 @@
+using System;
+
+using Alrinor.Disto.Api;
+using Alrinor.Disto.Api.AsyncSubsystem;
+using Alrinor.Disto.Api.HardwareInterface;
+using Alrinor.Disto.Api.SystemInterface;
+
+namespace Alrinor.Disto.Api.SystemInterface
+{
+  /// <summary>
+  /// Second connect step; success publishes the sensor IP and starts channel monitoring.
+  /// </summary>
+  internal class CStateConnectingEventChannel : CStateConfiguring
+  {
+    private static CStateConnectingEventChannel _Instance;
+
+    public static CStateConnectingEventChannel Instance
+    {
+      get
+      {
+        return _Instance;
+      }
+    }
+
+    public static void Create()
+    {
+      _Instance = new CStateConnectingEventChannel();
+    }
+
+    public static void Delete()
+    {
+      _Instance = (CStateConnectingEventChannel) null;
+    }
+
+    internal override void Do(StateMachineContext p_Context, object[] parameters)
+    {
+      CSensorImplementation sensorImplementation = (CSensorImplementation) p_Context;
+      CActionConnectEventChannel action = (CActionConnectEventChannel) p_Context.GetAction(20U);
+      try
+      {
+        int tcpTimeout = sensorImplementation.TcpTimeout;
+        sensorImplementation.Logger.Info((object) string.Format("... waiting for response for {0}ms", (object) tcpTimeout));
+        switch (p_Context.WaitOnActionDone((SyncObject) action.GetServerSyncObj(), 67U, tcpTimeout))
+        {
+          case EInterruptReason.ActionDone:
+            sensorImplementation.Logger.Info((object) "... succeeded");
+            ((SensorInterface) sensorImplementation.GetInterface()).AccessibleSensorData.SensorIp = action.SensorIp;
+            action.Done();
+            // Monitoring starts before the state change so the pinging state already has both
+            // channels watched.
+            sensorImplementation.StartChannelMonitoring();
+            p_Context.ChangeState((State) CStatePingingEventChannel.Instance, p_Context.GetAction(34U));
+            break;
+          case EInterruptReason.Timeout:
+            sensorImplementation.Logger.Error((object) string.Format("... timed out after {0}ms", (object) tcpTimeout));
+            throw new ExceptionTimeout();
+        }
+      }
+      catch (Exception ex)
+      {
+        sensorImplementation.Logger.Info((object) "... failed", ex);
+        action.Done();
+        // Only the event channel is aborted; the command channel is left to the cleanup that
+        // ExceptionCleanupInitialize triggers.
+        sensorImplementation.Connector.AbortConnect(sensorImplementation.EventChannel);
+        throw new ExceptionCleanupInitialize(ex);
+      }
+    }
+
+    public override SensorState GetExternalState()
+    {
+      return SensorState.Connecting;
+    }
+  }
+}

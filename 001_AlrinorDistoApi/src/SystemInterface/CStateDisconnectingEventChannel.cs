@@ -1,0 +1,65 @@
+using System;
+
+using Alrinor.Disto.Api;
+using Alrinor.Disto.Api.AsyncSubsystem;
+using Alrinor.Disto.Api.HardwareInterface;
+
+namespace Alrinor.Disto.Api.SystemInterface
+{
+  /// <summary>
+  /// Final disconnect step; every outcome ends in Disconnected.
+  /// </summary>
+  internal class CStateDisconnectingEventChannel : CStateConfiguring
+  {
+    private static CStateDisconnectingEventChannel _Instance;
+
+    public static CStateDisconnectingEventChannel Instance
+    {
+      get
+      {
+        return _Instance;
+      }
+    }
+
+    public static void Create()
+    {
+      _Instance = new CStateDisconnectingEventChannel();
+    }
+
+    public static void Delete()
+    {
+      _Instance = (CStateDisconnectingEventChannel) null;
+    }
+
+    internal override void Do(StateMachineContext p_Context, object[] parameters)
+    {
+      CSensorImplementation sensorImplementation = (CSensorImplementation) p_Context;
+      CActionDisconnectEventChannel action = (CActionDisconnectEventChannel) p_Context.GetAction(21U);
+      try
+      {
+        int tcpTimeout = sensorImplementation.TcpTimeout;
+        switch (p_Context.WaitOnActionDone((SyncObject) action.GetServerSyncObj(), 67U, tcpTimeout))
+        {
+          case EInterruptReason.ActionDone:
+            sensorImplementation.Logger.Info((object) string.Format("disconnected {0}", (object) sensorImplementation.EventChannel));
+            action.Done();
+            p_Context.ChangeState((State) CStateDisconnected.Instance);
+            break;
+          case EInterruptReason.Timeout:
+            sensorImplementation.Logger.Error((object) string.Format("disconnect of {0} timed out after {1}ms", (object) sensorImplementation.EventChannel, (object) tcpTimeout));
+            throw new ExceptionTimeout();
+        }
+      }
+      catch (Exception ex)
+      {
+        sensorImplementation.Logger.Error((object) string.Format("disconnect of {0} failed!", (object) sensorImplementation.EventChannel), ex);
+        action.Done();
+        // Returns false when there was nothing to abort, which is logged as skipped.
+        bool flag = sensorImplementation.Connector.AbortDisconnect(sensorImplementation.EventChannel);
+        sensorImplementation.Logger.Warn((object) string.Format("abort disconnect of {0} {1}", (object) sensorImplementation.EventChannel, (object) (flag ? "succeeded" : "skipped")));
+        // A failure is not rethrown, so shutdown always reaches Disconnected.
+        p_Context.ChangeState((State) CStateDisconnected.Instance);
+      }
+    }
+  }
+}

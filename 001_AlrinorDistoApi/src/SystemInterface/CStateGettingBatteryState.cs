@@ -1,0 +1,88 @@
+using System;
+
+using Alrinor.Disto.Api;
+using Alrinor.Disto.Api.AsyncSubsystem;
+using Alrinor.Disto.Api.CommandInterface;
+using Alrinor.Disto.Api.Communication;
+using Alrinor.Disto.Api.EventInterface;
+using Alrinor.Disto.Api.HardwareInterface;
+
+namespace Alrinor.Disto.Api.SystemInterface
+{
+  /// <summary>
+  /// Processes a battery reply and returns to the state that was active before the query.
+  /// </summary>
+  internal class CStateGettingBatteryState : CStateProcessing
+  {
+    private static CStateGettingBatteryState _Instance;
+
+    public static CStateGettingBatteryState Instance
+    {
+      get
+      {
+        return _Instance;
+      }
+    }
+
+    public static void Create()
+    {
+      _Instance = new CStateGettingBatteryState();
+    }
+
+    public static void Delete()
+    {
+      _Instance = (CStateGettingBatteryState) null;
+    }
+
+    internal override void Do(StateMachineContext p_Context, object[] parameters)
+    {
+      // parameters is null for a plain query; otherwise element 0 is the battery event that
+      // triggered it.
+      SensorEventBatteryStateChanged stateChanged = parameters != null ? (SensorEventBatteryStateChanged) parameters[0] : (SensorEventBatteryStateChanged) null;
+      CSensorImplementation sensorImplementation = (CSensorImplementation) p_Context;
+      Alrinor.Disto.Api.AsyncSubsystem.Action action = p_Context.GetAction(33U);
+      SyncObject<Message> serverSyncObj = (SyncObject<Message>) action.GetServerSyncObj();
+      CCommandSensor commandContext = (CCommandSensor) p_Context.GetCurrentCommandContext();
+      try
+      {
+        switch (p_Context.WaitOnActionDone((SyncObject) serverSyncObj, 67U, sensorImplementation.TcpTimeout))
+        {
+          case EInterruptReason.ActionDone:
+            Response response = sensorImplementation.CommandInterpreter.Translate(serverSyncObj);
+            if (!response.IsError)
+            {
+              // Battery data is updated only from a successful reply; an error reply leaves the
+              // previous state.
+              sensorImplementation.UpdateBatteryState((SensorBatteryState) response.Result, stateChanged);
+            }
+            else
+            {
+              sensorImplementation.Logger.Warn((object) string.Format("get battery failed with error @E{0:0000}", (object) response.ErrorCode));
+            }
+            // The caller's command gets the result, error or not, before the history is restored.
+            commandContext.AssembleResult(response);
+            action.Done();
+            // Returns to the state saved when the query began, not a fixed state.
+            p_Context.RestoreHistory();
+            break;
+          case EInterruptReason.Timeout:
+            sensorImplementation.Logger.Error((object) string.Format("get battery timed out after {0}ms!", (object) sensorImplementation.TcpTimeout));
+            throw new ExceptionTimeout();
+        }
+      }
+      catch (ExceptionCommandInterface ex)
+      {
+        // Unlike the other paths, action.Done is not called here before the session stops.
+        throw new ExceptionCleanupStop((Exception) ex);
+      }
+      catch (Exception ex)
+      {
+        sensorImplementation.Logger.Error((object) "get battery failed", ex);
+        // Aborting the interpreter discards the outstanding command so the next session starts
+        // clean.
+        sensorImplementation.CommandInterpreter.Abort();
+        throw new ExceptionCleanupInitialize(ex);
+      }
+    }
+  }
+}

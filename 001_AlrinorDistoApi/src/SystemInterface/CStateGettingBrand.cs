@@ -1,0 +1,92 @@
+using System;
+
+using Alrinor.Disto.Api;
+using Alrinor.Disto.Api.AsyncSubsystem;
+using Alrinor.Disto.Api.CommandInterface;
+using Alrinor.Disto.Api.Communication;
+using Alrinor.Disto.Api.HardwareInterface;
+
+namespace Alrinor.Disto.Api.SystemInterface
+{
+  /// <summary>
+  /// Checks that the device brand matches SupportedBrand and then reuses the same action to query
+  /// the model.
+  /// </summary>
+  internal class CStateGettingBrand : CStateConfiguring
+  {
+    private static CStateGettingBrand _Instance;
+
+    public static CStateGettingBrand Instance
+    {
+      get
+      {
+        return _Instance;
+      }
+    }
+
+    public static void Create()
+    {
+      _Instance = new CStateGettingBrand();
+    }
+
+    public static void Delete()
+    {
+      _Instance = (CStateGettingBrand) null;
+    }
+
+    internal override void Do(StateMachineContext p_Context, object[] parameters)
+    {
+      CSensorImplementation sensorImplementation = (CSensorImplementation) p_Context;
+      CActionGetValue action = (CActionGetValue) p_Context.GetAction(25U);
+      SyncObject<Message> serverSyncObj = (SyncObject<Message>) action.GetServerSyncObj();
+      try
+      {
+        EInterruptReason interruptReason = p_Context.WaitOnActionDone((SyncObject) serverSyncObj, 67U, sensorImplementation.TcpTimeout);
+        // Read once so the compare and the exception report the same brand.
+        EBrand supportedBrand = sensorImplementation.SupportedBrand;
+        switch (interruptReason)
+        {
+          case EInterruptReason.ActionDone:
+            Response response = sensorImplementation.CommandInterpreter.Translate(serverSyncObj);
+            if (!response.IsError)
+            {
+              int result = (int) response.Result;
+              action.Done();
+              // The numeric reply is compared to the EBrand value, so the enum values must match
+              // the device codes.
+              if (result == (int) supportedBrand)
+              {
+                // The same get-value action is reused for the next query, which asks for SwName.
+                action.ID = EDataIdentifier.SwName;
+                p_Context.ChangeState((State) CStateGettingDeviceType.Instance, (Alrinor.Disto.Api.AsyncSubsystem.Action) action);
+                break;
+              }
+              sensorImplementation.Logger.Warn((object) string.Format("Connecting unsupported device brand {0}. Disconnect!", (object) result));
+              // ExceptionUnsupportedBrand is caught by the general catch below and becomes a
+              // cleanup-initialize.
+              throw new ExceptionUnsupportedBrand(supportedBrand);
+            }
+            sensorImplementation.Logger.Warn((object) string.Format("get value {0} failed with error @E{1:0000}", (object) action.ID, (object) response.ErrorCode));
+            action.Done();
+            // An error reply is treated the same as a wrong brand.
+            throw new ExceptionUnsupportedBrand(supportedBrand);
+          case EInterruptReason.Timeout:
+            sensorImplementation.Logger.Error((object) string.Format("Getting deviceType timed out after {0}ms", (object) sensorImplementation.TcpTimeout));
+            throw new ExceptionTimeout();
+        }
+      }
+      catch (ExceptionCommandInterface ex)
+      {
+        action.Done();
+        throw new ExceptionCleanupStop((Exception) ex);
+      }
+      catch (Exception ex)
+      {
+        sensorImplementation.Logger.Error((object) string.Format("get value {0} failed", (object) action.ID), ex);
+        action.Done();
+        sensorImplementation.CommandInterpreter.Abort();
+        throw new ExceptionCleanupInitialize(ex);
+      }
+    }
+  }
+}

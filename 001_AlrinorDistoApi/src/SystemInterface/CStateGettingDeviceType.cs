@@ -1,0 +1,99 @@
+using System;
+
+using Alrinor.Disto.Api;
+using Alrinor.Disto.Api.AsyncSubsystem;
+using Alrinor.Disto.Api.CommandInterface;
+using Alrinor.Disto.Api.Communication;
+using Alrinor.Disto.Api.HardwareInterface;
+
+namespace Alrinor.Disto.Api.SystemInterface
+{
+  /// <summary>
+  /// Chooses the start-up path from the device model: Disto3D needs PIN handling first;
+  /// DistoLd5Plus starts sensor init directly.
+  /// </summary>
+  internal class CStateGettingDeviceType : CStateConfiguring
+  {
+    private static CStateGettingDeviceType _instance;
+
+    public static CStateGettingDeviceType Instance
+    {
+      get
+      {
+        return _instance;
+      }
+    }
+
+    public static void Create()
+    {
+      _instance = new CStateGettingDeviceType();
+    }
+
+    public static void Delete()
+    {
+      _instance = (CStateGettingDeviceType) null;
+    }
+
+    internal override void Do(StateMachineContext machineContext, object[] parameters)
+    {
+      CSensorImplementation sensorImplementation = (CSensorImplementation) machineContext;
+      CActionGetValue action1 = (CActionGetValue) machineContext.GetAction(25U);
+      SyncObject<Message> serverSyncObj = (SyncObject<Message>) action1.GetServerSyncObj();
+      try
+      {
+        switch (machineContext.WaitOnActionDone((SyncObject) serverSyncObj, 67U, sensorImplementation.TcpTimeout))
+        {
+          case EInterruptReason.ActionDone:
+            Response response = sensorImplementation.CommandInterpreter.Translate(serverSyncObj);
+            if (!response.IsError)
+            {
+              // Parses the model string and stores it on the sensor before the branch.
+              EDeviceType edeviceType = sensorImplementation.UpdateDeviceType((string) response.Result);
+              action1.Done();
+              switch (edeviceType)
+              {
+                case EDeviceType.Disto3D:
+                  CActionPin action2 = (CActionPin) machineContext.GetAction(23U);
+                  // A pin of -1 with the Status action queries state rather than submitting a
+                  // code.
+                  action2.Pin = -1;
+                  action2.PinAction = EPinAction.Status;
+                  machineContext.ChangeState((State) CStateSecurityGettingPinStatus.Instance, (Alrinor.Disto.Api.AsyncSubsystem.Action) action2);
+                  break;
+                case EDeviceType.DistoLd5Plus:
+                  StartSensorInit(sensorImplementation);
+                  break;
+                default:
+                  sensorImplementation.Logger.Warn((object) string.Format("Connecting unsupported device type {0}. Disconnect!", (object) edeviceType));
+                  // Any other model ends the session through cleanup-initialize.
+                  throw new ExceptionUnsupportedDeviceType();
+              }
+            }
+            else
+            {
+              sensorImplementation.Logger.Warn((object) string.Format("get value {0} failed with error @E{1:0000}", (object) action1.ID, (object) response.ErrorCode));
+              action1.Done();
+              // An error reply is treated as an unsupported model.
+              throw new ExceptionUnsupportedDeviceType();
+            }
+            break;
+          case EInterruptReason.Timeout:
+            sensorImplementation.Logger.Error((object) string.Format("Getting deviceType timed out after {0} ms", (object) sensorImplementation.TcpTimeout));
+            throw new ExceptionTimeout();
+        }
+      }
+      catch (ExceptionCommandInterface ex)
+      {
+        action1.Done();
+        throw new ExceptionCleanupStop((Exception) ex);
+      }
+      catch (Exception ex)
+      {
+        sensorImplementation.Logger.Error((object) string.Format("get value {0} failed", (object) action1.ID), ex);
+        action1.Done();
+        sensorImplementation.CommandInterpreter.Abort();
+        throw new ExceptionCleanupInitialize(ex);
+      }
+    }
+  }
+}

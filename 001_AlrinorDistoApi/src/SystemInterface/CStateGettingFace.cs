@@ -1,0 +1,52 @@
+using Alrinor.Disto.Api;
+using Alrinor.Disto.Api.AsyncSubsystem;
+using Alrinor.Disto.Api.CommandInterface;
+using Alrinor.Disto.Api.Communication;
+
+namespace Alrinor.Disto.Api.SystemInterface
+{
+  /// <summary>
+  /// Returns the device face reading to the caller's command and goes back to Ready.
+  /// </summary>
+  internal class CStateGettingFace : CStateProcessing
+  {
+    private static CStateGettingFace _Instance;
+
+    public static CStateGettingFace Instance
+    {
+      get
+      {
+        return _Instance;
+      }
+    }
+
+    public static void Create()
+    {
+      _Instance = new CStateGettingFace();
+    }
+
+    public static void Delete()
+    {
+      _Instance = (CStateGettingFace) null;
+    }
+
+    internal override void Do(StateMachineContext p_Context, object[] parameters)
+    {
+      CSensorImplementation sensorImplementation = (CSensorImplementation) p_Context;
+      CActionGetFace action = (CActionGetFace) p_Context.GetAction(31U);
+      SyncObject<Message> serverSyncObj = (SyncObject<Message>) action.GetServerSyncObj();
+      CCommandSensor commandContext = (CCommandSensor) p_Context.GetCurrentCommandContext();
+      // Waits with no timeout and has no exception handling; any reason other than ActionDone
+      // leaves the state unchanged.
+      switch (p_Context.WaitOnActionDone((SyncObject) serverSyncObj))
+      {
+        case EInterruptReason.ActionDone:
+          Response response = sensorImplementation.CommandInterpreter.Translate(serverSyncObj);
+          commandContext.AssembleResult(response);
+          action.Done();
+          p_Context.ChangeState((State) CStateReady.Instance);
+          break;
+      }
+    }
+  }
+}

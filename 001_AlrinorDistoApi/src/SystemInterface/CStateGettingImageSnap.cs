@@ -1,0 +1,83 @@
+using System;
+
+using Alrinor.Disto.Api;
+using Alrinor.Disto.Api.AsyncSubsystem;
+using Alrinor.Disto.Api.CommandInterface;
+using Alrinor.Disto.Api.Communication;
+using Alrinor.Disto.Api.HardwareInterface;
+using Alrinor.Disto.Api.SystemInterface;
+
+namespace Alrinor.Disto.Api.SystemInterface
+{
+  /// <summary>
+  /// Takes an image snap, then measures an angle when the snap succeeds.
+  /// </summary>
+  internal class CStateGettingImageSnap : CStateProcessing
+  {
+    private static CStateGettingImageSnap _Instance;
+
+    public static CStateGettingImageSnap Instance
+    {
+      get
+      {
+        return _Instance;
+      }
+    }
+
+    public static void Create()
+    {
+      _Instance = new CStateGettingImageSnap();
+    }
+
+    public static void Delete()
+    {
+      _Instance = (CStateGettingImageSnap) null;
+    }
+
+    internal override void Do(StateMachineContext p_Context, object[] parameters)
+    {
+      CSensorImplementation sensorImplementation = (CSensorImplementation) p_Context;
+      CActionImageSnap action1 = (CActionImageSnap) p_Context.GetAction(9U);
+      SyncObject<Message> serverSyncObj = (SyncObject<Message>) action1.GetServerSyncObj();
+      CCommandSensor commandContext = (CCommandSensor) sensorImplementation.GetCurrentCommandContext();
+      try
+      {
+        // Higher resolutions take longer, so the timeout scales; e.g. 2000ms with factor 3 gives
+        // 6000ms.
+        int tcpTimeout = sensorImplementation.TcpTimeout * Alrinor.Disto.Api.HardwareInterface.Definitions.GetTimeoutFactor(action1.ImageResolution);
+        switch (p_Context.WaitOnActionDone((SyncObject) serverSyncObj, 67U, tcpTimeout))
+        {
+          case EInterruptReason.ActionDone:
+            Response response = sensorImplementation.CommandInterpreter.Translate(serverSyncObj);
+            // The result is passed to the caller whether or not the snap succeeded.
+            commandContext.AssembleResult(response);
+            action1.Done();
+            if (!response.IsError)
+            {
+              // An angle is measured only after a successful snap; an error returns to Ready.
+              p_Context.ChangeState((State) CStateMeasuringAngle.Instance, p_Context.GetAction(3U));
+              break;
+            }
+            sensorImplementation.Logger.Warn((object) string.Format("image snap {0} failed with error @E{1:0000}", (object) action1.ImageResolution, (object) response.ErrorCode));
+            p_Context.ChangeState((State) CStateReady.Instance);
+            break;
+          case EInterruptReason.Timeout:
+            sensorImplementation.Logger.Error((object) string.Format("image snap {0} timed out after {1}ms", (object) action1.ImageResolution, (object) tcpTimeout));
+            throw new ExceptionTimeout();
+        }
+      }
+      catch (ExceptionCommandInterface ex)
+      {
+        action1.Done();
+        throw new ExceptionCleanupStop((Exception) ex);
+      }
+      catch (Exception ex)
+      {
+        sensorImplementation.Logger.Error((object) string.Format("image snap {0} failed", (object) action1.ImageResolution));
+        action1.Done();
+        sensorImplementation.CommandInterpreter.Abort();
+        throw new ExceptionCleanupInitialize(ex);
+      }
+    }
+  }
+}

@@ -1,0 +1,23 @@
+using Alrinor.Disto.Api.AsyncSubsystem;
+
+namespace Alrinor.Disto.Api.SystemInterface
+{
+  /// <summary>
+  /// Asks the current sensor state for the battery state; always reports true whatever the state
+  /// does.
+  /// </summary>
+  internal class CommandGetBatteryState : CCommandSensor
+  {
+    public CommandGetBatteryState(StateMachineContext p_Context)
+      : base(p_Context)
+    {
+    }
+
+    public override bool Execute(SubsystemState p_CurrentState)
+    {
+      CStateSensor __LocalState = (CStateSensor)p_CurrentState;
+      __LocalState.GetBatteryState(_Context);
+      return true;
+    }
+  }
+}
