@@ -1,4 +1,5 @@
 using System;
+using Alrinor.Disto.Api.HardwareInterface;
 using System.Net;
 
 

@@ -157,7 +157,7 @@ namespace Alrinor.Disto.Api.GeoMath
       double v = Math.Atan2(Math.Sqrt(vec.V1*vec.V1 + vec.V2*vec.V2), vec.V3);
       double hz = Math.Atan2(vec.V1, vec.V2);
       // Only the inline angles are filled; Hz and V stay NaN.
-      return new SensorDirection(Double.NaN, Double.NaN, hz, v, (int) InclinationPlaneState.Valid);
+      return new SensorDirection(Double.NaN, Double.NaN, hz, v, (int) InclinationPlaneState.UpToDate);
     }
 
     private Vector DirectionVector(double p_Hz, double p_V)

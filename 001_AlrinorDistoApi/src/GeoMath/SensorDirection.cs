@@ -136,7 +136,7 @@ namespace Alrinor.Disto.Api.GeoMath
     /// CompensatorState is set to <c>NORMAL</c>.
     /// </summary>
     public SensorDirection()
-      : this(double.NaN, double.NaN, double.NaN, double.NaN, (int)InclinationPlaneState.Valid)
+      : this(double.NaN, double.NaN, double.NaN, double.NaN, (int)InclinationPlaneState.UpToDate)
     {
     }
 

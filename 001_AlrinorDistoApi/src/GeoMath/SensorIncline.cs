@@ -134,7 +134,7 @@ namespace Alrinor.Disto.Api.GeoMath
     /// </summary>
     /// <param name="p_RawValues">Sets the <see cref="Raw"/> state</param>
     public SensorIncline(bool p_RawValues)
-      : this(double.NaN, double.NaN, double.NaN, (int)InclinationPlaneState.Valid, p_RawValues)
+      : this(double.NaN, double.NaN, double.NaN, (int)InclinationPlaneState.UpToDate, p_RawValues)
     {
     }
 

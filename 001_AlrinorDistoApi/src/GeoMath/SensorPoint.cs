@@ -299,8 +299,7 @@ namespace Alrinor.Disto.Api.GeoMath
       strRetVal.Append(_V.ToString());
       strRetVal.Append(" Dist=");
       strRetVal.Append(_Dist.ToString());
-      // This label has no equals sign, unlike the others in the same text.
-      strRetVal.Append(" NiHz");
+      strRetVal.Append(" NiHz=");
       strRetVal.Append(_NiHz.ToString());
       strRetVal.Append(" NiV=");
       strRetVal.Append(_NiV.ToString());

@@ -361,6 +361,7 @@ namespace Alrinor.Disto.Api.HardwareInterface
     /// </summary>
     public enum ENetworkAccess
     {
+        NoAccess,
         Wlan,
         Usb
     }
