@@ -14,7 +14,7 @@ namespace Alrinor.Disto.Api.SystemInterface
         /// Actions have an identifier, that is matched to their state.
         /// There is one constant of this form per state class.
         /// </summary>
-        public new const uint ActionID = (uint)TActionID.ID_ACTION_CONNECTEVENTCHANNEL;
+        public new const uint ActionID = (uint)EActionIdentifiers.ConnectEventChannel;
 
         /// <summary>
         /// Must be assigned before execution. It is passed as the host to CreateConnection.

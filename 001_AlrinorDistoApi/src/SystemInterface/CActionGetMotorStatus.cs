@@ -12,7 +12,7 @@ namespace Alrinor.Disto.Api.SystemInterface
         /// Actions have an identifier, that is matched to their state.
         /// There is one constant of this form per state class.
 		/// </summary>
-		public new const uint ActionID = (uint)TActionID.ID_ACTION_GETMOTORSTATUS;
+		public new const uint ActionID = (uint)EActionIdentifiers.GetMotorStatus;
 
 		#region Constructor & Destructor
 		/// <summary>

@@ -13,7 +13,7 @@ namespace Alrinor.Disto.Api.SystemInterface
         /// Actions have an identifier, that is matched to their state.
         /// There is one constant of this form per state class.
 		/// </summary>
-		public new const uint ActionID = (uint)TActionID.ID_ACTION_IMAGESNAP;
+		public new const uint ActionID = (uint)EActionIdentifiers.ImageSnap;
 
         /// <summary>
         /// Must be assigned before the action executes. If it is never set, the enum's default

@@ -14,7 +14,7 @@ namespace Alrinor.Disto.Api.SystemInterface
         /// Actions have an identifier, that is matched to their state.
         /// There is one constant of this form per state class.
 		/// </summary>
-		public new const uint ActionID = (uint)TActionID.ID_ACTION_MEASUREANGLE;
+		public new const uint ActionID = (uint)EActionIdentifiers.MeasureAngle;
 
 		#region Constructor & Destructor
 		/// <summary>
@@ -41,7 +41,7 @@ namespace Alrinor.Disto.Api.SystemInterface
             
             // The angle is delivered through the returned SyncObject, not returned directly by
             // this method.
-            SyncObject<Angle> SyncObj = sessionInstance.CommandInterpreter.MeasureAngle();
+            SyncObject<Message> SyncObj = sessionInstance.CommandInterpreter.MeasureAngle();
 
             return SyncObj;
         }

@@ -13,7 +13,7 @@ namespace Alrinor.Disto.Api.SystemInterface
         /// Actions have an identifier, that is matched to their state.
         /// There is one constant of this form per state class.
 		/// </summary>
-		public new const uint ActionID = (uint)TActionID.ID_ACTION_MEASUREINCLINE;
+		public new const uint ActionID = (uint)EActionIdentifiers.MeasureIncline;
 
 		#region Constructor & Destructor
 		/// <summary>
@@ -38,8 +38,8 @@ namespace Alrinor.Disto.Api.SystemInterface
             // type throws InvalidCastException.
             CSensorImplementation sessionInstance = (CSensorImplementation)_Context; 
             
-            // The inclination is delivered as an Angle through the returned SyncObject.
-            SyncObject<Angle> SyncObj = sessionInstance.CommandInterpreter.MeasureIncline();
+            // The inclination reply is delivered as a Message through the returned SyncObject.
+            SyncObject<Message> SyncObj = sessionInstance.CommandInterpreter.MeasureIncline();
 
             return SyncObj;
         }

@@ -14,7 +14,7 @@ namespace Alrinor.Disto.Api.SystemInterface
         /// Actions have an identifier, that is matched to their state.
         /// There is one constant of this form per state class.
 		/// </summary>
-		public new const uint ActionID = (uint)TActionID.ID_ACTION_MEASUREPOLAR;
+		public new const uint ActionID = (uint)EActionIdentifiers.MeasurePolar;
 
 		#region Constructor & Destructor
 		/// <summary>
@@ -39,9 +39,9 @@ namespace Alrinor.Disto.Api.SystemInterface
             // type throws InvalidCastException.
             CSensorImplementation sessionInstance = (CSensorImplementation)this._Context;
 
-            // The result, two Angle values and a double, is delivered through the returned
+            // The reply is delivered as a Message through the returned
             // SyncObject.
-            SyncObject<Tuple<Angle, Angle, double>> SyncObj = sessionInstance.CommandInterpreter.MeasurePolar();
+            SyncObject<Message> SyncObj = sessionInstance.CommandInterpreter.MeasurePolar();
 
             return SyncObj;
         }

@@ -14,7 +14,7 @@ namespace Alrinor.Disto.Api.SystemInterface
         /// Actions have an identifier, that is matched to their state.
         /// There is one constant of this form per state class.
 		/// </summary>
-		public new const uint ActionID = (uint)TActionID.ID_ACTION_MEASUREPOLARSPEED;
+		public new const uint ActionID = (uint)EActionIdentifiers.MeasurePolarSpeed;
 
 		#region Constructor & Destructor
 		/// <summary>
@@ -39,9 +39,9 @@ namespace Alrinor.Disto.Api.SystemInterface
             // type throws InvalidCastException.
             CSensorImplementation sessionInstance = (CSensorImplementation)this._Context;
 
-            // Returns the same tuple shape as MeasurePolar, two Angle values and a double, through
+            // Returns the reply as a Message, the same shape as MeasurePolar, through
             // the SyncObject.
-            SyncObject<Tuple<Angle, Angle, double>> SyncObj = sessionInstance.CommandInterpreter.MeasurePolarSpeed();
+            SyncObject<Message> SyncObj = sessionInstance.CommandInterpreter.MeasurePolarSpeed();
 
             return SyncObj;
         }

@@ -16,7 +16,7 @@ namespace Alrinor.Disto.Api.SystemInterface
         /// Actions have an identifier, that is matched to their state.
         /// There is one constant of this form per state class.
 		/// </summary>
-		public new const uint ActionID = (uint)TActionID.ID_ACTION_POSITIONRELATIVE;
+		public new const uint ActionID = (uint)EActionIdentifiers.PositionRelative;
 
 		/// <summary>
 		/// Only the angle matching Axis is sent. Any other Axis value sends both angles in one

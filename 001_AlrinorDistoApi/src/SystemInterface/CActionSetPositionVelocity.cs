@@ -13,7 +13,7 @@ namespace Alrinor.Disto.Api.SystemInterface
         /// Actions have an identifier, that is matched to their state.
         /// There is one constant of this form per state class.
 		/// </summary>
-		public new const uint ActionID = (uint)TActionID.ID_ACTION_SETPOSITIONVELOCITY;
+		public new const uint ActionID = (uint)EActionIdentifiers.SetPositionVelocity;
 
         /// <summary>
         /// Sent as given for the selected Axis; no range check is made here.

@@ -34,16 +34,16 @@ namespace Alrinor.Disto.Api.SystemInterface
         internal override void Do(StateMachineContext p_Context, params object[] parameters)
         {
             CSensorImplementation instance = (CSensorImplementation)p_Context;
-            CActionMeasureAngle action = (CActionMeasureAngle)p_Context.GetAction((uint)EInternalHostAction.MeasureAngle);
+            CActionMeasureAngle action = (CActionMeasureAngle)p_Context.GetAction((uint)EActionIdentifiers.MeasureAngle);
             var syncObj = (SyncObject<Message>)action.GetServerSyncObj();
             CCommandSensor cmdCtx = (CCommandSensor)p_Context.GetCurrentCommandContext();
             try
             {
                 EInterruptReason interruptReason = p_Context.WaitOnActionDone(syncObj,
-                                                                              (uint)(EInternalHostEvent.CommandResponse),
+                                                                              WaitMask.ReplyOrException,
                                                                               instance.TcpTimeout);
 
-                if (EInterruptReason.SyncObjectSet == interruptReason)
+                if (EInterruptReason.ActionsDone == interruptReason)
                 {
                     Response response = instance.CommandInterpreter.Translate(syncObj);
                     // Angles are updated only from a successful reply, so an error keeps the last
@@ -106,16 +106,16 @@ namespace Alrinor.Disto.Api.SystemInterface
         internal override void Do(StateMachineContext p_Context, params object[] parameters)
         {
             CSensorImplementation instance = (CSensorImplementation)p_Context;
-            CActionMeasureIncline action = (CActionMeasureIncline)p_Context.GetAction((uint)EInternalHostAction.MeasureIncline);
+            CActionMeasureIncline action = (CActionMeasureIncline)p_Context.GetAction((uint)EActionIdentifiers.MeasureIncline);
             var syncObj = (SyncObject<Message>)action.GetServerSyncObj();
             CCommandSensor cmdCtx = (CCommandSensor)p_Context.GetCurrentCommandContext();
             try
             {
                 EInterruptReason interruptReason = p_Context.WaitOnActionDone(syncObj,
-                                                                              (uint)(EInternalHostEvent.CommandResponse),
+                                                                              WaitMask.ReplyOrException,
                                                                               instance.TcpTimeout);
 
-                if (EInterruptReason.SyncObjectSet == interruptReason)
+                if (EInterruptReason.ActionsDone == interruptReason)
                 {
                     Response response = instance.CommandInterpreter.Translate(syncObj);
                     cmdCtx.AssembleResult(response);
@@ -169,7 +169,7 @@ namespace Alrinor.Disto.Api.SystemInterface
         {
             CSensorImplementation instance = (CSensorImplementation)p_Context;
             SensorInterface sensorInterface = (SensorInterface)instance.GetInterface();
-            CActionMeasurePolar action = (CActionMeasurePolar)p_Context.GetAction((uint)EInternalHostAction.MeasurePolar);
+            CActionMeasurePolar action = (CActionMeasurePolar)p_Context.GetAction((uint)EActionIdentifiers.MeasurePolar);
             var syncObj = (SyncObject<Message>)action.GetServerSyncObj();
             CCommandSensor cmdCtx = (CCommandSensor)p_Context.GetCurrentCommandContext();
             // One device type gets its own, configurable polar timeout; all others use the general
@@ -178,10 +178,10 @@ namespace Alrinor.Disto.Api.SystemInterface
             try
             {
                 EInterruptReason interruptReason = p_Context.WaitOnActionDone(syncObj,
-                                                                              (uint)(EInternalHostEvent.CommandResponse),
+                                                                              WaitMask.ReplyOrException,
                                                                               measurePolarTimeout);
 
-                if (EInterruptReason.SyncObjectSet == interruptReason)
+                if (EInterruptReason.ActionsDone == interruptReason)
                 {
                     Response response = instance.CommandInterpreter.Translate(syncObj);
                     // Result may not be a point, for example on an error reply, so the serial
@@ -245,7 +245,7 @@ namespace Alrinor.Disto.Api.SystemInterface
         {
             CSensorImplementation instance = (CSensorImplementation)p_Context;
             SensorInterface sensorInterface = (SensorInterface)instance.GetInterface();
-            CActionMeasurePolarSpeed action = (CActionMeasurePolarSpeed)p_Context.GetAction((uint)EInternalHostAction.MeasurePolarSpeed);
+            CActionMeasurePolarSpeed action = (CActionMeasurePolarSpeed)p_Context.GetAction((uint)EActionIdentifiers.MeasurePolarSpeed);
             var syncObj = (SyncObject<Message>)action.GetServerSyncObj();
             CCommandSensor cmdCtx = (CCommandSensor)p_Context.GetCurrentCommandContext();
             // The timeout is read once so the wait and the log message report the same value.
@@ -253,10 +253,10 @@ namespace Alrinor.Disto.Api.SystemInterface
             try
             {
                 EInterruptReason interruptReason = p_Context.WaitOnActionDone(syncObj,
-                                                                              (uint)(EInternalHostEvent.CommandResponse),
+                                                                              WaitMask.ReplyOrException,
                                                                               measurePolarSpeedTimeout);
 
-                if (EInterruptReason.SyncObjectSet == interruptReason)
+                if (EInterruptReason.ActionsDone == interruptReason)
                 {
                     Response response = instance.CommandInterpreter.Translate(syncObj);
                     SensorPoint sensorPoint = response.Result as SensorPoint;

@@ -87,7 +87,7 @@ namespace Alrinor.Disto.Api.SystemInterface
                 retVal = true;
                 instance.SaveLastError(p_Event.ErrorCode);
                 cmdCtx.AssembleResult(new Response(ECommand.PositionStop, instance.GetLastError()));
-                p_Context.ChangeState(CStateMeasuringAngle.Instance, instance.GetAction((uint)EInternalHostAction.MeasureAngle));
+                p_Context.ChangeState(CStateMeasuringAngle.Instance, instance.GetAction((uint)EActionIdentifiers.MeasureAngle));
             }
             return retVal;
         }
@@ -121,15 +121,15 @@ namespace Alrinor.Disto.Api.SystemInterface
         internal override void Do(StateMachineContext p_Context, params object[] parameters)
         {
             CSensorImplementation instance = (CSensorImplementation)p_Context;
-            CActionPositionStop action = (CActionPositionStop)instance.GetAction((uint)EInternalHostAction.PositionStop);
+            CActionPositionStop action = (CActionPositionStop)instance.GetAction((uint)EActionIdentifiers.PositionStop);
             var syncObj = (SyncObject<Message>)action.GetServerSyncObj();
             CCommandSensor cmdCtx = (CCommandSensor)p_Context.GetCurrentCommandContext();
             try
             {
                 EInterruptReason interruptReason = p_Context.WaitOnActionDone(syncObj,
-                                                                              (uint)EInternalHostEvent.CommandResponse,
+                                                                              WaitMask.ReplyOrException,
                                                                               instance.TcpTimeout);
-                if (interruptReason == EInterruptReason.SyncObjectSet)
+                if (interruptReason == EInterruptReason.ActionsDone)
                 {
                     Response response = instance.CommandInterpreter.Translate(syncObj);
                     cmdCtx.AssembleResult(response);

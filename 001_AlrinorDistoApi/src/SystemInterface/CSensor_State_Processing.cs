@@ -41,13 +41,13 @@ namespace Alrinor.Disto.Api.SystemInterface
             if (instance.IsUdpClientRunning())
             {
                 instance.StopUdpClient();
-                CActionSetImageMode action = (CActionSetImageMode)p_Context.GetAction((uint)EInternalHostAction.SetImageMode);
+                CActionSetImageMode action = (CActionSetImageMode)p_Context.GetAction((uint)EActionIdentifiers.SetImageMode);
                 action.ImageMode = ImageMode.LiveImageDisabled;
                 p_Context.ChangeState(CStateTerminatingProcessing.Instance, action);
             }
             else
             {
-                p_Context.ChangeState(CStateDisconnectingCommandChannel.Instance, p_Context.GetAction((uint)EInternalHostAction.EndSession));
+                p_Context.ChangeState(CStateDisconnectingCommandChannel.Instance, p_Context.GetAction((uint)EActionIdentifiers.DisconnectCommandChannel));
             }
         }
         public override bool InclinationLevelChanged(StateMachineContext p_Context, SensorEventInclinationPlaneChanged p_Event)
@@ -115,15 +115,15 @@ namespace Alrinor.Disto.Api.SystemInterface
         internal override void Do(StateMachineContext p_Context, params object[] parameters)
         {
             CSensorImplementation instance = (CSensorImplementation)p_Context;
-            CActionPing action = (CActionPing)instance.GetAction((uint)EInternalHostAction.Ping);
+            CActionPing action = (CActionPing)instance.GetAction((uint)EActionIdentifiers.Ping);
             var syncObj = (SyncObject<Message>)action.GetServerSyncObj();
             CCommandSensor cmdCtx = (CCommandSensor)p_Context.GetCurrentCommandContext();
             try
             {
                 EInterruptReason interruptReason = p_Context.WaitOnActionDone(syncObj,
-                                                                              (uint)(EInternalHostEvent.CommandResponse),
+                                                                              WaitMask.ReplyOrException,
                                                                               instance.TcpTimeout);
-                if ((interruptReason == EInterruptReason.SyncObjectSet))
+                if ((interruptReason == EInterruptReason.ActionsDone))
                 {
                     Response response = instance.CommandInterpreter.Translate(syncObj);
                     cmdCtx.AssembleResult(response);
@@ -176,19 +176,19 @@ namespace Alrinor.Disto.Api.SystemInterface
         internal override void Do(StateMachineContext p_Context, params object[] parameters)
         {
             CSensorImplementation instance = (CSensorImplementation)p_Context;
-            CActionPingEventChannel action = (CActionPingEventChannel)instance.GetAction((uint)EInternalHostAction.PingEventChannel);
+            CActionPingEventChannel action = (CActionPingEventChannel)instance.GetAction((uint)EActionIdentifiers.PingEventChannel);
             var syncObj = (SyncObject<Message>)action.GetServerSyncObj();
             CCommandSensor cmdCtx = (CCommandSensor)p_Context.GetCurrentCommandContext();
             try
             {
                 EInterruptReason interruptReason = p_Context.WaitOnActionDone(syncObj,
-                                                                              (uint)(EInternalHostEvent.CommandResponse),
+                                                                              WaitMask.ReplyOrException,
                                                                               instance.TcpTimeout);
                 // The reply is not translated, so only its arrival counts here.
-                if ((interruptReason == EInterruptReason.SyncObjectSet))
+                if ((interruptReason == EInterruptReason.ActionsDone))
                 {
                     action.Done();
-                    CActionGetValue actionGet = (CActionGetValue)instance.GetAction((uint)EInternalHostAction.GetValue);
+                    CActionGetValue actionGet = (CActionGetValue)instance.GetAction((uint)EActionIdentifiers.GetValue);
                     actionGet.ID = EDataIdentifier.Device;
                     p_Context.ChangeState(CStateGettingBrand.Instance, actionGet);
                 }

@@ -42,7 +42,7 @@ namespace Alrinor.Disto.Api.SystemInterface
 			}
 
 			// An angle measurement always follows, whether calibration succeeded or failed.
-			p_Context.ChangeState(CStateMeasuringAngle.Instance, p_Context.GetAction((uint)ECommand.Angle));
+			p_Context.ChangeState(CStateMeasuringAngle.Instance, p_Context.GetAction((uint)EActionIdentifiers.MeasureAngle));
 			return Result;
 		}
 			

@@ -79,13 +79,13 @@ namespace Alrinor.Disto.Api.SystemInterface
 				// MotWhile to 0.
 				if (Sensor.DeviceType == EDeviceType.DistoLd5Plus)
 				{
-					CActionGetValue GetValue = (CActionGetValue)p_Context.GetAction((uint)ECommand.Read);
+					CActionGetValue GetValue = (CActionGetValue)p_Context.GetAction((uint)EActionIdentifiers.GetValue);
 					GetValue.ID = EDataIdentifier.SN;
 					p_Context.ChangeState(CStateInitGettingSerialNumber.Instance, GetValue);
 				}
 				else
 				{
-					CActionSetValue<int> SetMotorPoll = (CActionSetValue<int>)p_Context.GetAction((uint)ECommand.Set);
+					CActionSetValue<int> SetMotorPoll = (CActionSetValue<int>)p_Context.GetAction((uint)EActionIdentifiers.SetIntegerValue);
 					SetMotorPoll.DataID = EDataIdentifier.MotWhile;
 					SetMotorPoll.Value = 0;
 					p_Context.ChangeState(CStateInitSettingMotorPolling.Instance, SetMotorPoll);

@@ -42,9 +42,9 @@ namespace Alrinor.Disto.Api.SystemInterface
         sensorImplementation.Logger.Info((object) string.Format("... waiting for response for {0}ms", (object) tcpTimeout1));
         // Waits at most TcpTimeout milliseconds for the command channel connection to be
         // confirmed.
-        switch (p_Context.WaitOnActionDone((SyncObject) action1.GetServerSyncObj(), 67U, tcpTimeout1))
+        switch (p_Context.WaitOnActionDone((SyncObject) action1.GetServerSyncObj(), WaitMask.ReplyOrException, tcpTimeout1))
         {
-          case EInterruptReason.ActionDone:
+          case EInterruptReason.ActionsDone:
             sensorImplementation.Logger.Info((object) "... succeeded");
             action1.Done();
             CActionConnectEventChannel action2 = (CActionConnectEventChannel) p_Context.GetAction(20U);

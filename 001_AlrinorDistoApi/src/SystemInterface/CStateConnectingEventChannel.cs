@@ -40,9 +40,9 @@ namespace Alrinor.Disto.Api.SystemInterface
       {
         int tcpTimeout = sensorImplementation.TcpTimeout;
         sensorImplementation.Logger.Info((object) string.Format("... waiting for response for {0}ms", (object) tcpTimeout));
-        switch (p_Context.WaitOnActionDone((SyncObject) action.GetServerSyncObj(), 67U, tcpTimeout))
+        switch (p_Context.WaitOnActionDone((SyncObject) action.GetServerSyncObj(), WaitMask.ReplyOrException, tcpTimeout))
         {
-          case EInterruptReason.ActionDone:
+          case EInterruptReason.ActionsDone:
             sensorImplementation.Logger.Info((object) "... succeeded");
             ((SensorInterface) sensorImplementation.GetInterface()).AccessibleSensorData.SensorIp = action.SensorIp;
             action.Done();

@@ -38,9 +38,9 @@ namespace Alrinor.Disto.Api.SystemInterface
       try
       {
         int tcpTimeout = sensorImplementation.TcpTimeout;
-        switch (p_Context.WaitOnActionDone((SyncObject) action.GetServerSyncObj(), 67U, tcpTimeout))
+        switch (p_Context.WaitOnActionDone((SyncObject) action.GetServerSyncObj(), WaitMask.ReplyOrException, tcpTimeout))
         {
-          case EInterruptReason.ActionDone:
+          case EInterruptReason.ActionsDone:
             sensorImplementation.Logger.Info((object) string.Format("disconnected {0}", (object) sensorImplementation.EventChannel));
             action.Done();
             p_Context.ChangeState((State) CStateDisconnected.Instance);

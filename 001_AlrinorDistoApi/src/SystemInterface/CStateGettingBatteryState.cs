@@ -45,9 +45,9 @@ namespace Alrinor.Disto.Api.SystemInterface
       CCommandSensor commandContext = (CCommandSensor) p_Context.GetCurrentCommandContext();
       try
       {
-        switch (p_Context.WaitOnActionDone((SyncObject) serverSyncObj, 67U, sensorImplementation.TcpTimeout))
+        switch (p_Context.WaitOnActionDone((SyncObject) serverSyncObj, WaitMask.ReplyOrException, sensorImplementation.TcpTimeout))
         {
-          case EInterruptReason.ActionDone:
+          case EInterruptReason.ActionsDone:
             Response response = sensorImplementation.CommandInterpreter.Translate(serverSyncObj);
             if (!response.IsError)
             {

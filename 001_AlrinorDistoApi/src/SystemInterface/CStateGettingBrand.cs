@@ -41,12 +41,12 @@ namespace Alrinor.Disto.Api.SystemInterface
       SyncObject<Message> serverSyncObj = (SyncObject<Message>) action.GetServerSyncObj();
       try
       {
-        EInterruptReason interruptReason = p_Context.WaitOnActionDone((SyncObject) serverSyncObj, 67U, sensorImplementation.TcpTimeout);
+        EInterruptReason interruptReason = p_Context.WaitOnActionDone((SyncObject) serverSyncObj, WaitMask.ReplyOrException, sensorImplementation.TcpTimeout);
         // Read once so the compare and the exception report the same brand.
         EBrand supportedBrand = sensorImplementation.SupportedBrand;
         switch (interruptReason)
         {
-          case EInterruptReason.ActionDone:
+          case EInterruptReason.ActionsDone:
             Response response = sensorImplementation.CommandInterpreter.Translate(serverSyncObj);
             if (!response.IsError)
             {

@@ -41,9 +41,9 @@ namespace Alrinor.Disto.Api.SystemInterface
       SyncObject<Message> serverSyncObj = (SyncObject<Message>) action1.GetServerSyncObj();
       try
       {
-        switch (machineContext.WaitOnActionDone((SyncObject) serverSyncObj, 67U, sensorImplementation.TcpTimeout))
+        switch (machineContext.WaitOnActionDone((SyncObject) serverSyncObj, WaitMask.ReplyOrException, sensorImplementation.TcpTimeout))
         {
-          case EInterruptReason.ActionDone:
+          case EInterruptReason.ActionsDone:
             Response response = sensorImplementation.CommandInterpreter.Translate(serverSyncObj);
             if (!response.IsError)
             {

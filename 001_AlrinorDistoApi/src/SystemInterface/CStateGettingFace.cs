@@ -36,11 +36,11 @@ namespace Alrinor.Disto.Api.SystemInterface
       CActionGetFace action = (CActionGetFace) p_Context.GetAction(31U);
       SyncObject<Message> serverSyncObj = (SyncObject<Message>) action.GetServerSyncObj();
       CCommandSensor commandContext = (CCommandSensor) p_Context.GetCurrentCommandContext();
-      // Waits with no timeout and has no exception handling; any reason other than ActionDone
+      // Waits with no timeout and has no exception handling; any reason other than ActionsDone
       // leaves the state unchanged.
       switch (p_Context.WaitOnActionDone((SyncObject) serverSyncObj))
       {
-        case EInterruptReason.ActionDone:
+        case EInterruptReason.ActionsDone:
           Response response = sensorImplementation.CommandInterpreter.Translate(serverSyncObj);
           commandContext.AssembleResult(response);
           action.Done();

@@ -45,9 +45,9 @@ namespace Alrinor.Disto.Api.SystemInterface
         // Higher resolutions take longer, so the timeout scales; e.g. 2000ms with factor 3 gives
         // 6000ms.
         int tcpTimeout = sensorImplementation.TcpTimeout * Alrinor.Disto.Api.HardwareInterface.Definitions.GetTimeoutFactor(action1.ImageResolution);
-        switch (p_Context.WaitOnActionDone((SyncObject) serverSyncObj, 67U, tcpTimeout))
+        switch (p_Context.WaitOnActionDone((SyncObject) serverSyncObj, WaitMask.ReplyOrException, tcpTimeout))
         {
-          case EInterruptReason.ActionDone:
+          case EInterruptReason.ActionsDone:
             Response response = sensorImplementation.CommandInterpreter.Translate(serverSyncObj);
             // The result is passed to the caller whether or not the snap succeeded.
             commandContext.AssembleResult(response);

@@ -49,16 +49,16 @@ namespace Alrinor.Disto.Api.SystemInterface
         internal override void Do(AsyncSubsystem.StateMachineContext p_Context, object[] parameters)
         {
             CSensorImplementation impl = (CSensorImplementation) p_Context;
-            CActionGetValue action = (CActionGetValue) p_Context.GetAction(ActionIDs.GET_INITIAL_VALUES);
+            CActionGetValue action = (CActionGetValue) p_Context.GetAction((uint)EActionIdentifiers.GetValue);
             var serverSyncObj = (AsyncSubsystem.SyncObject<Message>) action.GetServerSyncObj();
 
             try
             {
                 AsyncSubsystem.EInterruptReason reason =
                     p_Context.WaitOnActionDone(serverSyncObj,
-                                               (uint) (EventIDs.GetReceived | EventIDs.Exception), impl.TcpTimeout);
+                                               AsyncSubsystem.WaitMask.ReplyOrException, impl.TcpTimeout);
                 // Wakes on a reply or exception event, or on the TCP timeout.
-                if (reason == AsyncSubsystem.EInterruptReason.Event)
+                if (reason == AsyncSubsystem.EInterruptReason.ActionsDone)
                 {
                     // successfully got response of sensor
                     Response response = impl.CommandInterpreter.Translate(serverSyncObj);

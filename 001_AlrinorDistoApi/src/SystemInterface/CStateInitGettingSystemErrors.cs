@@ -52,7 +52,7 @@ namespace Alrinor.Disto.Api.SystemInterface
             CSensorImplementation impl = (CSensorImplementation) p_Context;
             // The same GET_INITIAL_VALUES action is reused across the get-value states; its ID
             // names the value this step waits for.
-            CActionGetValue action = (CActionGetValue) p_Context.GetAction(ActionIDs.GET_INITIAL_VALUES);
+            CActionGetValue action = (CActionGetValue) p_Context.GetAction((uint)EActionIdentifiers.GetValue);
             var serverSyncObj = (AsyncSubsystem.SyncObject<Message>) action.GetServerSyncObj();
 
             try
@@ -61,8 +61,8 @@ namespace Alrinor.Disto.Api.SystemInterface
                 // other reason falls through with no state change.
                 AsyncSubsystem.EInterruptReason reason =
                     p_Context.WaitOnActionDone(serverSyncObj,
-                                               (uint) (EventIDs.GetReceived | EventIDs.Exception), impl.TcpTimeout);
-                if (reason == AsyncSubsystem.EInterruptReason.Event)
+                                               AsyncSubsystem.WaitMask.ReplyOrException, impl.TcpTimeout);
+                if (reason == AsyncSubsystem.EInterruptReason.ActionsDone)
                 {
                     // successfully got response of sensor
                     Response response = impl.CommandInterpreter.Translate(serverSyncObj);

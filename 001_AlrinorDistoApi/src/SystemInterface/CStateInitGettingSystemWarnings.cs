@@ -49,17 +49,17 @@ namespace Alrinor.Disto.Api.SystemInterface
         internal override void Do(AsyncSubsystem.StateMachineContext p_Context, object[] parameters)
         {
             CSensorImplementation impl = (CSensorImplementation) p_Context;
-            CActionGetValue action = (CActionGetValue) p_Context.GetAction(ActionIDs.GET_INITIAL_VALUES);
+            CActionGetValue action = (CActionGetValue) p_Context.GetAction((uint)EActionIdentifiers.GetValue);
             var serverSyncObj = (AsyncSubsystem.SyncObject<Message>) action.GetServerSyncObj();
 
             try
             {
                 AsyncSubsystem.EInterruptReason reason =
                     p_Context.WaitOnActionDone(serverSyncObj,
-                                               (uint) (EventIDs.GetReceived | EventIDs.Exception), impl.TcpTimeout);
+                                               AsyncSubsystem.WaitMask.ReplyOrException, impl.TcpTimeout);
                 // Only the received or exception event counts as a reply; a timeout throws, and
                 // other reasons leave the state unchanged.
-                if (reason == AsyncSubsystem.EInterruptReason.Event)
+                if (reason == AsyncSubsystem.EInterruptReason.ActionsDone)
                 {
                     // successfully got response of sensor
                     Response response = impl.CommandInterpreter.Translate(serverSyncObj);
@@ -86,7 +86,7 @@ namespace Alrinor.Disto.Api.SystemInterface
 
                     // Hands over a different action, GET_BATTERY_STATE, so the shared get-value
                     // action is not reused by the next step.
-                    p_Context.ChangeState(CStateInitGettingBatteryState.Instance, p_Context.GetAction(ActionIDs.GET_BATTERY_STATE));
+                    p_Context.ChangeState(CStateInitGettingBatteryState.Instance, p_Context.GetAction((uint)EActionIdentifiers.GetBatteryState));
                 }
                 else if (reason == AsyncSubsystem.EInterruptReason.Timeout)
                 {

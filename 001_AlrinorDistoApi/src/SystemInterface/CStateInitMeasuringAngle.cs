@@ -51,15 +51,15 @@ namespace Alrinor.Disto.Api.SystemInterface
         {
             CSensorImplementation impl = (CSensorImplementation) p_Context;
             var sensor = (SensorInterface) impl.GetInterface();
-            CActionMeasureAngle action = (CActionMeasureAngle) p_Context.GetAction(ActionIDs.MEASURE_ANGLE);
+            CActionMeasureAngle action = (CActionMeasureAngle) p_Context.GetAction((uint)EActionIdentifiers.MeasureAngle);
             var serverSyncObj = (AsyncSubsystem.SyncObject<Message>) action.GetServerSyncObj();
 
             try
             {
                 AsyncSubsystem.EInterruptReason reason =
                     p_Context.WaitOnActionDone(serverSyncObj,
-                                               (uint) (EventIDs.GetReceived | EventIDs.Exception), impl.TcpTimeout);
-                if (reason == AsyncSubsystem.EInterruptReason.Event)
+                                               AsyncSubsystem.WaitMask.ReplyOrException, impl.TcpTimeout);
+                if (reason == AsyncSubsystem.EInterruptReason.ActionsDone)
                 {
                     // successfully got response of sensor
                     Response response = impl.CommandInterpreter.Translate(serverSyncObj);
@@ -87,7 +87,7 @@ namespace Alrinor.Disto.Api.SystemInterface
                     }
                     else
                     {
-                        CActionSetLevelMode levelModeAction = (CActionSetLevelMode) p_Context.GetAction(ActionIDs.SET_LEVEL_MODE);
+                        CActionSetLevelMode levelModeAction = (CActionSetLevelMode) p_Context.GetAction((uint)EActionIdentifiers.SetLevelMode);
                         // Resume is set on the shared action before the change, so the unlocking
                         // step sends that mode.
                         levelModeAction.LevelMode = HardwareInterface.LevelMode.Resume;

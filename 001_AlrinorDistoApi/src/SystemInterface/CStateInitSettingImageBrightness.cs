@@ -52,16 +52,16 @@ namespace Alrinor.Disto.Api.SystemInterface
             CSensorImplementation impl = (CSensorImplementation) p_Context;
 
             CActionSetImageBrightness action =
-                (CActionSetImageBrightness) p_Context.GetAction(ActionIDs.SET_IMAGE_BRIGHTNESS);
+                (CActionSetImageBrightness) p_Context.GetAction((uint)EActionIdentifiers.SetImageBrightness);
             var serverSyncObj = (AsyncSubsystem.SyncObject<Message>) action.GetServerSyncObj();
 
             try
             {
                 AsyncSubsystem.EInterruptReason reason =
                     p_Context.WaitOnActionDone(serverSyncObj,
-                                               (uint) (EventIDs.GetReceived | EventIDs.Exception), impl.TcpTimeout);
+                                               AsyncSubsystem.WaitMask.ReplyOrException, impl.TcpTimeout);
                 // Only a reply or exception event proceeds; a timeout throws below.
-                if (reason == AsyncSubsystem.EInterruptReason.Event)
+                if (reason == AsyncSubsystem.EInterruptReason.ActionsDone)
                 {
                     // successfully got response of sensor
                     Response response = impl.CommandInterpreter.Translate(serverSyncObj);
@@ -82,7 +82,7 @@ namespace Alrinor.Disto.Api.SystemInterface
                     action.Done();
 
                     // change value to zoom wide
-                    CActionSetImageZoom actionSetImageZoom = (CActionSetImageZoom) p_Context.GetAction(ActionIDs.SET_IMAGE_ZOOM);
+                    CActionSetImageZoom actionSetImageZoom = (CActionSetImageZoom) p_Context.GetAction((uint)EActionIdentifiers.SetImageZoom);
                     actionSetImageZoom.ImageZoom = ImageZoom.Wide;
 
                     // value is registered

@@ -58,16 +58,16 @@ namespace Alrinor.Disto.Api.SystemInterface
         {
             CSensorImplementation impl = (CSensorImplementation) p_Context;
 
-            CActionSetImageMode action = (CActionSetImageMode) p_Context.GetAction(ActionIDs.SET_IMAGE_MODE);
+            CActionSetImageMode action = (CActionSetImageMode) p_Context.GetAction((uint)EActionIdentifiers.SetImageMode);
             var serverSyncObj = (AsyncSubsystem.SyncObject<Message>) action.GetServerSyncObj();
 
             try
             {
                 AsyncSubsystem.EInterruptReason reason =
                     p_Context.WaitOnActionDone(serverSyncObj,
-                                               (uint) (EventIDs.GetReceived | EventIDs.Exception), impl.TcpTimeout);
+                                               AsyncSubsystem.WaitMask.ReplyOrException, impl.TcpTimeout);
                 // Only a reply or exception event proceeds; a timeout throws below.
-                if (reason == AsyncSubsystem.EInterruptReason.Event)
+                if (reason == AsyncSubsystem.EInterruptReason.ActionsDone)
                 {
                     // successfully got response of sensor
                     Response response = impl.CommandInterpreter.Translate(serverSyncObj);
@@ -88,7 +88,7 @@ namespace Alrinor.Disto.Api.SystemInterface
 
                     // change value to normal brightness
                     CActionSetImageBrightness actionSetImageBrightness =
-                        (CActionSetImageBrightness) p_Context.GetAction(ActionIDs.SET_IMAGE_BRIGHTNESS);
+                        (CActionSetImageBrightness) p_Context.GetAction((uint)EActionIdentifiers.SetImageBrightness);
                     // Normal is set before the change so the brightness state sends that value.
                     actionSetImageBrightness.ImageBrightness = ImageBrightness.Normal;
 

@@ -51,16 +51,16 @@ namespace Alrinor.Disto.Api.SystemInterface
             CSensorImplementation impl = (CSensorImplementation) p_Context;
             var sensor = (SensorInterface) impl.GetInterface();
 
-            CActionSetImageZoom action = (CActionSetImageZoom) p_Context.GetAction(ActionIDs.SET_IMAGE_ZOOM);
+            CActionSetImageZoom action = (CActionSetImageZoom) p_Context.GetAction((uint)EActionIdentifiers.SetImageZoom);
             var serverSyncObj = (AsyncSubsystem.SyncObject<Message>) action.GetServerSyncObj();
 
             try
             {
                 AsyncSubsystem.EInterruptReason reason =
                     p_Context.WaitOnActionDone(serverSyncObj,
-                                               (uint) (EventIDs.GetReceived | EventIDs.Exception), impl.TcpTimeout);
+                                               AsyncSubsystem.WaitMask.ReplyOrException, impl.TcpTimeout);
                 // Only a reply or exception event proceeds; a timeout throws below.
-                if (reason == AsyncSubsystem.EInterruptReason.Event)
+                if (reason == AsyncSubsystem.EInterruptReason.ActionsDone)
                 {
                     // successfully got response of sensor
                     Response response = impl.CommandInterpreter.Translate(serverSyncObj);
@@ -92,7 +92,7 @@ namespace Alrinor.Disto.Api.SystemInterface
                     else
                     {
                         // value is registered
-                        p_Context.ChangeState(CStateInitMeasuringAngle.Instance, p_Context.GetAction(ActionIDs.MEASURE_ANGLE));
+                        p_Context.ChangeState(CStateInitMeasuringAngle.Instance, p_Context.GetAction((uint)EActionIdentifiers.MeasureAngle));
                     }
                 }
                 else if (reason == AsyncSubsystem.EInterruptReason.Timeout)

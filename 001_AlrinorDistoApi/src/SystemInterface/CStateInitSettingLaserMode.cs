@@ -50,16 +50,16 @@ namespace Alrinor.Disto.Api.SystemInterface
         {
             CSensorImplementation impl = (CSensorImplementation) p_Context;
 
-            CActionSetLaserMode action = (CActionSetLaserMode) p_Context.GetAction(ActionIDs.SET_LASER_MODE);
+            CActionSetLaserMode action = (CActionSetLaserMode) p_Context.GetAction((uint)EActionIdentifiers.SetLaserMode);
             var serverSyncObj = (AsyncSubsystem.SyncObject<Message>) action.GetServerSyncObj();
 
             try
             {
                 AsyncSubsystem.EInterruptReason reason =
                     p_Context.WaitOnActionDone(serverSyncObj,
-                                               (uint) (EventIDs.GetReceived | EventIDs.Exception), impl.TcpTimeout);
+                                               AsyncSubsystem.WaitMask.ReplyOrException, impl.TcpTimeout);
                 // Only a reply or exception event proceeds; a timeout throws below.
-                if (reason == AsyncSubsystem.EInterruptReason.Event)
+                if (reason == AsyncSubsystem.EInterruptReason.ActionsDone)
                 {
                     // successfully got response of sensor
                     Response response = impl.CommandInterpreter.Translate(serverSyncObj);
@@ -87,7 +87,7 @@ namespace Alrinor.Disto.Api.SystemInterface
                     }
 
                     // next action to send is set image mode
-                    CActionSetImageMode actionSetImageMode = (CActionSetImageMode) p_Context.GetAction(ActionIDs.SET_IMAGE_MODE);
+                    CActionSetImageMode actionSetImageMode = (CActionSetImageMode) p_Context.GetAction((uint)EActionIdentifiers.SetImageMode);
                     // LiveImageDisabled matches the stopped UDP client; the image-mode state sends
                     // the value set here.
                     actionSetImageMode.ImageMode = ImageMode.LiveImageDisabled;

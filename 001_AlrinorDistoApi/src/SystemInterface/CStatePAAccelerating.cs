@@ -45,15 +45,15 @@ namespace Alrinor.Disto.Api.SystemInterface
             params object[] parameters)
         {
             CSensorImplementation t_SensorImplementation = (CSensorImplementation)p_Context;
-            CActionPositionAbsolute t_Action = (CActionPositionAbsolute)t_SensorImplementation.GetAction((uint)EActionID.PositionAbsolute);
+            CActionPositionAbsolute t_Action = (CActionPositionAbsolute)t_SensorImplementation.GetAction((uint)EActionIdentifiers.PositionAbsolute);
             var t_SyncObj = (SyncObject<Alrinor.Disto.Api.Communication.Message>)t_Action.GetServerSyncObj();
             CCommandSensor t_Command = (CCommandSensor)p_Context.GetCurrentCommandContext();
             try
             {
                 // Waits with a timeout of TcpTimeout milliseconds. A Timeout result is turned into
                 // an exception below; other interrupt reasons fall through without any action.
-                EInterruptReason t_InterruptReason = p_Context.WaitOnActionDone(t_SyncObj, 67u, t_SensorImplementation.TcpTimeout);
-                if (t_InterruptReason == EInterruptReason.None)
+                EInterruptReason t_InterruptReason = p_Context.WaitOnActionDone(t_SyncObj, WaitMask.ReplyOrException, t_SensorImplementation.TcpTimeout);
+                if (t_InterruptReason == EInterruptReason.ActionsDone)
                 {
                     Response t_Response = t_SensorImplementation.CommandInterpreter.Translate(t_SyncObj);
                     // The result is assembled and the action is released before the branch, so

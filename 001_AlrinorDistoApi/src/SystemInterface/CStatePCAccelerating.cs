@@ -45,13 +45,13 @@ namespace Alrinor.Disto.Api.SystemInterface
             params object[] parameters)
         {
             CSensorImplementation t_SensorImplementation = (CSensorImplementation)p_Context;
-            CActionPositionGo t_Action = (CActionPositionGo)p_Context.GetAction((uint)EActionID.PositionGo);
+            CActionPositionGo t_Action = (CActionPositionGo)p_Context.GetAction((uint)EActionIdentifiers.PositionGo);
             var t_SyncObj = (SyncObject<Alrinor.Disto.Api.Communication.Message>)t_Action.GetServerSyncObj();
             CCommandSensor t_Command = (CCommandSensor)p_Context.GetCurrentCommandContext();
             // Waits without a timeout. On interrupt the action is left unreleased and the state
             // stays unchanged.
             EInterruptReason t_InterruptReason = p_Context.WaitOnActionDone(t_SyncObj);
-            if (t_InterruptReason == EInterruptReason.None)
+            if (t_InterruptReason == EInterruptReason.ActionsDone)
             {
                 Response t_Response = t_SensorImplementation.CommandInterpreter.Translate(t_SyncObj);
                 t_Command.AssembleResult(t_Response);

@@ -92,7 +92,7 @@ namespace Alrinor.Disto.Api.SystemInterface
                 // measurement follows.
                 t_WasCommanded = true; // do not change this in any case!
                 t_Command.AssembleResult(new Response(ECommand.PositionStop, p_Event.ErrorCode));
-                p_Context.ChangeState(CStateMeasuringAngle.Instance, t_SensorImplementation.GetAction((uint)EActionID.MeasureAngle));
+                p_Context.ChangeState(CStateMeasuringAngle.Instance, t_SensorImplementation.GetAction((uint)EActionIdentifiers.MeasureAngle));
             }
             // The return value tells the caller whether this stop completed a commanded request.
             return t_WasCommanded;
@@ -108,7 +108,7 @@ namespace Alrinor.Disto.Api.SystemInterface
             PositioningDirection p_Direction)
         {
             CSensorImplementation t_SensorImplementation = (CSensorImplementation)p_Context;
-            CActionSetPositionDirection t_Action = (CActionSetPositionDirection)p_Context.GetAction((uint)EActionID.PositionAim);
+            CActionSetPositionDirection t_Action = (CActionSetPositionDirection)p_Context.GetAction((uint)EActionIdentifiers.SetPositionDirection);
             t_Action.Axis = p_Axis;
             t_Action.Direction = p_Direction;
             // true marks start-up, so that direction, velocity and go are issued one after the
@@ -124,7 +124,7 @@ namespace Alrinor.Disto.Api.SystemInterface
             PositioningAxis p_Axis)
         {
             CSensorImplementation t_SensorImplementation = (CSensorImplementation)p_Context;
-            CActionPositionStop t_Action = (CActionPositionStop)p_Context.GetAction((uint)EActionID.PositionStop);
+            CActionPositionStop t_Action = (CActionPositionStop)p_Context.GetAction((uint)EActionIdentifiers.PositionStop);
             t_Action.Axis = p_Axis;
             p_Context.ChangeState(CStatePCStopping.Instance, t_Action);
             // Returns false because the stop has only been requested and has not completed yet.
@@ -140,7 +140,7 @@ namespace Alrinor.Disto.Api.SystemInterface
             Int32 p_Velocity)
         {
             CSensorImplementation t_SensorImplementation = (CSensorImplementation)p_Context;
-            CActionSetPositionVelocity t_Action = (CActionSetPositionVelocity)p_Context.GetAction((uint)EActionID.PositionSetup);
+            CActionSetPositionVelocity t_Action = (CActionSetPositionVelocity)p_Context.GetAction((uint)EActionIdentifiers.SetPositionVelocity);
             t_Action.Axis = p_Axis;
             t_Action.Velocity = p_Velocity;
             // false means only the velocity changes and no go is issued afterwards.
@@ -155,7 +155,7 @@ namespace Alrinor.Disto.Api.SystemInterface
             PositioningAxis p_Axis,
             PositioningDirection p_Direction)
         {
-            CActionSetPositionDirection t_Action = (CActionSetPositionDirection)p_Context.GetAction((uint)EActionID.PositionAim);
+            CActionSetPositionDirection t_Action = (CActionSetPositionDirection)p_Context.GetAction((uint)EActionIdentifiers.SetPositionDirection);
             t_Action.Axis = p_Axis;
             t_Action.Direction = p_Direction;
             p_Context.ChangeState(CStatePCSettingDirection.Instance, t_Action, false);
@@ -169,7 +169,7 @@ namespace Alrinor.Disto.Api.SystemInterface
             PositioningAxis p_Axis)
         {
             CSensorImplementation t_SensorImplementation = (CSensorImplementation)p_Context;
-            CActionPositionGo t_Action = (CActionPositionGo)p_Context.GetAction((uint)EActionID.PositionGo);
+            CActionPositionGo t_Action = (CActionPositionGo)p_Context.GetAction((uint)EActionIdentifiers.PositionGo);
             t_Action.Axis = p_Axis;
             p_Context.ChangeState(CStatePCAccelerating.Instance, t_Action);
         }

@@ -48,12 +48,12 @@ namespace Alrinor.Disto.Api.SystemInterface
             // makes this line throw.
             bool t_IsStartUp = (bool)parameters[0];
             CSensorImplementation t_SensorImplementation = (CSensorImplementation)p_Context;
-            CActionSetPositionDirection t_Action = (CActionSetPositionDirection)t_SensorImplementation.GetAction((uint)EActionID.PositionAim);
+            CActionSetPositionDirection t_Action = (CActionSetPositionDirection)t_SensorImplementation.GetAction((uint)EActionIdentifiers.SetPositionDirection);
             var t_SyncObj = (SyncObject<Alrinor.Disto.Api.Communication.Message>)t_Action.GetServerSyncObj();
             CCommandSensor t_Command = (CCommandSensor)p_Context.GetCurrentCommandContext();
             // The wait has no timeout; an interrupt ends the method without releasing the action.
             EInterruptReason t_InterruptReason = p_Context.WaitOnActionDone(t_SyncObj);
-            if (t_InterruptReason == EInterruptReason.None)
+            if (t_InterruptReason == EInterruptReason.ActionsDone)
             {
                 Response t_Response = t_SensorImplementation.CommandInterpreter.Translate(t_SyncObj);
                 t_Command.AssembleResult(t_Response);
@@ -66,7 +66,7 @@ namespace Alrinor.Disto.Api.SystemInterface
                     // CommandPositionAccelerate or the cast throws.
                     if (t_IsStartUp)
                     {
-                        CActionSetPositionVelocity t_Action2 = (CActionSetPositionVelocity)t_SensorImplementation.GetAction((uint)EActionID.PositionSetup);
+                        CActionSetPositionVelocity t_Action2 = (CActionSetPositionVelocity)t_SensorImplementation.GetAction((uint)EActionIdentifiers.SetPositionVelocity);
                         CommandPositionAccelerate t_PositionAccelerateCommand =
                             (CommandPositionAccelerate)t_SensorImplementation.GetCurrentCommandContext();
                         t_Action2.Axis = t_PositionAccelerateCommand.Axis;

@@ -49,11 +49,11 @@ namespace Alrinor.Disto.Api.SystemInterface
             // parameters[0] has to be a bool and is required.
             bool t_IsStartUp = (bool)parameters[0];
             CSensorImplementation t_SensorImplementation = (CSensorImplementation)p_Context;
-            CActionSetPositionVelocity t_Action = (CActionSetPositionVelocity)t_SensorImplementation.GetAction((uint)EActionID.PositionSetup);
+            CActionSetPositionVelocity t_Action = (CActionSetPositionVelocity)t_SensorImplementation.GetAction((uint)EActionIdentifiers.SetPositionVelocity);
             var t_SyncObj = (SyncObject<Alrinor.Disto.Api.Communication.Message>)t_Action.GetServerSyncObj();
             CCommandSensor t_Command = (CCommandSensor)p_Context.GetCurrentCommandContext();
             EInterruptReason t_InterruptReason = p_Context.WaitOnActionDone(t_SyncObj);
-            if (t_InterruptReason == EInterruptReason.None)
+            if (t_InterruptReason == EInterruptReason.ActionsDone)
             {
                 SensorInterface t_Interface = (SensorInterface)t_SensorImplementation.GetInterface();
                 Response t_Response = t_SensorImplementation.CommandInterpreter.Translate(t_SyncObj);
@@ -69,7 +69,7 @@ namespace Alrinor.Disto.Api.SystemInterface
                         !t_SensorImplementation.IsAxisInState(t_Action.Axis, AxisState.Stopping))
                     {
                         t_Action.Done();
-                        CActionPositionGo t_Action2 = (CActionPositionGo)t_SensorImplementation.GetAction((uint)EActionID.PositionGo);
+                        CActionPositionGo t_Action2 = (CActionPositionGo)t_SensorImplementation.GetAction((uint)EActionIdentifiers.PositionGo);
                         // The go is sent for the same axis the velocity was set on.
                         t_Action2.Axis = t_Action.Axis;
                         p_Context.ChangeState(CStatePCAccelerating.Instance, t_Action2);

@@ -36,13 +36,13 @@ namespace Alrinor.Disto.Api.SystemInterface
         {
             CSensorImplementation context = (CSensorImplementation)p_Context;
 
-            CActionPowerOff action = (CActionPowerOff)p_Context.GetAction(EState.PoweringOff);
+            CActionPowerOff action = (CActionPowerOff)p_Context.GetAction((uint)EActionIdentifiers.PowerOff);
 
             SyncObject<Message> syncObj = (SyncObject<Message>)action.GetServerSyncObj();
 
             // Any result other than Default leaves the state unchanged and the action not marked
             // done.
-            if (p_Context.WaitOnActionDone(syncObj) == EInterruptReason.Default)
+            if (p_Context.WaitOnActionDone(syncObj) == EInterruptReason.ActionsDone)
             {
                 Response response = context.CommandInterpreter.Translate(syncObj);
 
@@ -57,7 +57,7 @@ namespace Alrinor.Disto.Api.SystemInterface
                 action.Done();
 
                 p_Context.ChangeState(CStateDisconnectingCommandChannel.Instance,
-                                      p_Context.GetAction(EState.DisconnectingCommandChannel));
+                                      p_Context.GetAction((uint)EActionIdentifiers.DisconnectCommandChannel));
             }
         }
     }

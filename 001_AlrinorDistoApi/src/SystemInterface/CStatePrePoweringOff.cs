@@ -37,11 +37,11 @@ namespace Alrinor.Disto.Api.SystemInterface
         {
             CSensorImplementation context = (CSensorImplementation)p_Context;
 
-            CActionSetImageMode action = (CActionSetImageMode)p_Context.GetAction(EState.SettingImageMode);
+            CActionSetImageMode action = (CActionSetImageMode)p_Context.GetAction((uint)EActionIdentifiers.SetImageMode);
 
             SyncObject<Message> syncObj = (SyncObject<Message>)action.GetServerSyncObj();
 
-            if (p_Context.WaitOnActionDone(syncObj) == EInterruptReason.Default)
+            if (p_Context.WaitOnActionDone(syncObj) == EInterruptReason.ActionsDone)
             {
                 Response response = context.CommandInterpreter.Translate(syncObj);
 
@@ -61,7 +61,7 @@ namespace Alrinor.Disto.Api.SystemInterface
                 action.Done();
 
                 p_Context.ChangeState(CStatePoweringOff.Instance,
-                                      p_Context.GetAction(EState.PoweringOff));
+                                      p_Context.GetAction((uint)EActionIdentifiers.PowerOff));
             }
         }
     }

@@ -37,12 +37,12 @@ namespace Alrinor.Disto.Api.SystemInterface
 		
         public override void GetBatteryState(StateMachineContext p_Context)
 		{
-            p_Context.ChangeState(CStateGettingBatteryState.Instance, p_Context.GetAction((uint)ECommand.BatteryState));
+            p_Context.ChangeState(CStateGettingBatteryState.Instance, p_Context.GetAction((uint)EActionIdentifiers.GetBatteryState));
         }
 
         public override void GetValue(StateMachineContext p_Context, EDataIdentifier p_Id)
 		{
-			CActionGetValue GetValue = (CActionGetValue)p_Context.GetAction((uint)ECommand.Read);
+			CActionGetValue GetValue = (CActionGetValue)p_Context.GetAction((uint)EActionIdentifiers.GetValue);
 			GetValue.ID = p_Id;
 			p_Context.ChangeState(CStateGettingValue.Instance, GetValue);
 		}
@@ -53,7 +53,7 @@ namespace Alrinor.Disto.Api.SystemInterface
 			// The timer is stopped before the stop command is sent, so ProcessTimer cannot raise a
 			// cleanup while stopping.
 			Sensor.StopTimer();
-			CActionPositionStop StopAction = (CActionPositionStop)p_Context.GetAction((uint)ECommand.PositionStop);
+			CActionPositionStop StopAction = (CActionPositionStop)p_Context.GetAction((uint)EActionIdentifiers.PositionStop);
 			StopAction.Axis = p_Axis;
 			p_Context.ChangeState(CStateStopping.Instance, StopAction);
 			// Returns false in every case.
@@ -72,7 +72,7 @@ namespace Alrinor.Disto.Api.SystemInterface
 		
 		public override void BatteryStateChanged(StateMachineContext p_Context, SensorEventBatteryStateChanged p_Event)
 		{
-			p_Context.ChangeState(CStateGettingBatteryState.Instance, p_Context.GetAction((uint)ECommand.BatteryState), p_Event);
+			p_Context.ChangeState(CStateGettingBatteryState.Instance, p_Context.GetAction((uint)EActionIdentifiers.GetBatteryState), p_Event);
 		}
 		
         public override bool InclinationLevelChanged(StateMachineContext p_Context, SensorEventInclinationPlaneChanged p_Event)
@@ -154,13 +154,13 @@ namespace Alrinor.Disto.Api.SystemInterface
 			}
 			finally
 			{
-				p_Context.ChangeState(CStateDisconnectingCommandChannel.Instance, p_Context.GetAction((uint)ECommand.CommandReset));
+				p_Context.ChangeState(CStateDisconnectingCommandChannel.Instance, p_Context.GetAction((uint)EActionIdentifiers.DisconnectCommandChannel));
 			}
 		}
 
 		protected void _SetLaserMode(StateMachineContext p_Context, LaserMode p_LaserMode)
 		{
-			CActionSetLaserMode SetLaserModeAction = (CActionSetLaserMode)p_Context.GetAction((uint)ECommand.LaserMode);
+			CActionSetLaserMode SetLaserModeAction = (CActionSetLaserMode)p_Context.GetAction((uint)EActionIdentifiers.SetLaserMode);
 			SetLaserModeAction.LaserMode = p_LaserMode;
 			p_Context.ChangeState(CStateSettingLaserMode.Instance, SetLaserModeAction);
 		}
@@ -182,7 +182,7 @@ namespace Alrinor.Disto.Api.SystemInterface
 			}
 			else
 			{
-				CActionSetLevelMode SetLevelModeAction = (CActionSetLevelMode)p_Context.GetAction((uint)ECommand.LevelMode);
+				CActionSetLevelMode SetLevelModeAction = (CActionSetLevelMode)p_Context.GetAction((uint)EActionIdentifiers.SetLevelMode);
 				// Only Suspend and Resume count as level-mode commands when the mode really
 				// changes.
 				IsLmCommand = (p_LevelMode == LevelMode.Suspend) || (p_LevelMode == LevelMode.Resume);
@@ -195,7 +195,7 @@ namespace Alrinor.Disto.Api.SystemInterface
 		protected void _SetImageMode(StateMachineContext p_Context, ImageMode p_ImageMode)
 		{
 			CSensorImplementation Sensor = (CSensorImplementation)p_Context;
-			CActionSetImageMode SetImageModeAction = (CActionSetImageMode)p_Context.GetAction((uint)ECommand.ImageMode);
+			CActionSetImageMode SetImageModeAction = (CActionSetImageMode)p_Context.GetAction((uint)EActionIdentifiers.SetImageMode);
 			SetImageModeAction.ImageMode = p_ImageMode;
 			// The UDP client is stopped before the disable command is sent. Enabling does not
 			// start it here.
@@ -222,7 +222,7 @@ namespace Alrinor.Disto.Api.SystemInterface
 
 		protected void _SetImageZoom(StateMachineContext p_Context, ImageZoom p_ImageZoom)
 		{
-			CActionSetImageZoom SetImageZoomAction = (CActionSetImageZoom)p_Context.GetAction((uint)ECommand.ImageZoom);
+			CActionSetImageZoom SetImageZoomAction = (CActionSetImageZoom)p_Context.GetAction((uint)EActionIdentifiers.SetImageZoom);
 			SetImageZoomAction.ImageZoom = p_ImageZoom;
 			p_Context.ChangeState(CStateSettingImageZoom.Instance, SetImageZoomAction);
 		}

@@ -37,7 +37,7 @@ namespace Alrinor.Disto.Api.SystemInterface
         {
             CSensorImplementation context = (CSensorImplementation)p_Context;
 
-            CActionPin action = (CActionPin)p_Context.GetAction(EState.ProcessingPin);
+            CActionPin action = (CActionPin)p_Context.GetAction((uint)EActionIdentifiers.Pin);
 
             SyncObject<Message> syncObj = (SyncObject<Message>)action.GetServerSyncObj();
 
@@ -47,9 +47,9 @@ namespace Alrinor.Disto.Api.SystemInterface
             {
                 // The wait is bounded by TcpTimeout; a Timeout result is rethrown and reaches the
                 // generic catch below, which aborts the interpreter.
-                EInterruptReason interrupt = p_Context.WaitOnActionDone(syncObj, 67, context.TcpTimeout);
+                EInterruptReason interrupt = p_Context.WaitOnActionDone(syncObj, WaitMask.ReplyOrException, context.TcpTimeout);
 
-                if (interrupt == EInterruptReason.Default)
+                if (interrupt == EInterruptReason.ActionsDone)
                 {
                     Response response = context.CommandInterpreter.Translate(syncObj);
 

@@ -37,15 +37,15 @@ namespace Alrinor.Disto.Api.SystemInterface
         {
             CSensorImplementation context = (CSensorImplementation)p_Context;
 
-            CActionPin action = (CActionPin)p_Context.GetAction(EState.ProcessingPin);
+            CActionPin action = (CActionPin)p_Context.GetAction((uint)EActionIdentifiers.Pin);
 
             SyncObject<Message> syncObj = (SyncObject<Message>)action.GetServerSyncObj();
 
             try
             {
-                EInterruptReason interrupt = p_Context.WaitOnActionDone(syncObj, 67, context.TcpTimeout);
+                EInterruptReason interrupt = p_Context.WaitOnActionDone(syncObj, WaitMask.ReplyOrException, context.TcpTimeout);
 
-                if (interrupt == EInterruptReason.Default)
+                if (interrupt == EInterruptReason.ActionsDone)
                 {
                     Response response = context.CommandInterpreter.Translate(syncObj);
 

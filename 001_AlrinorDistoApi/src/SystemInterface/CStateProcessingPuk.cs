@@ -37,7 +37,7 @@ namespace Alrinor.Disto.Api.SystemInterface
         {
             CSensorImplementation context = (CSensorImplementation)p_Context;
 
-            CActionPuk action = (CActionPuk)p_Context.GetAction(EState.ProcessingPuk);            
+            CActionPuk action = (CActionPuk)p_Context.GetAction((uint)EActionIdentifiers.Puk);            
 
             SyncObject<Message> syncObj = (SyncObject<Message>)action.GetServerSyncObj();
 
@@ -45,9 +45,9 @@ namespace Alrinor.Disto.Api.SystemInterface
 
             try
             {
-                EInterruptReason interrupt = p_Context.WaitOnActionDone(syncObj, 67, context.TcpTimeout);
+                EInterruptReason interrupt = p_Context.WaitOnActionDone(syncObj, WaitMask.ReplyOrException, context.TcpTimeout);
 
-                if (interrupt == EInterruptReason.Default)
+                if (interrupt == EInterruptReason.ActionsDone)
                 {
                     Response response = context.CommandInterpreter.Translate(syncObj);
 
@@ -64,7 +64,7 @@ namespace Alrinor.Disto.Api.SystemInterface
 
                     // The pin action's fields are overwritten here, so any pin values left from an
                     // earlier request are lost.
-                    CActionPin pinStatus = (CActionPin)p_Context.GetAction(EState.ProcessingPin);
+                    CActionPin pinStatus = (CActionPin)p_Context.GetAction((uint)EActionIdentifiers.Pin);
                     pinStatus.Pin = -1;
                     pinStatus.PinAction = EPinAction.Status;
                     p_Context.ChangeState(CStateProcessingPinStatus.Instance, pinStatus);                    

@@ -50,20 +50,20 @@ namespace Alrinor.Disto.Api.SystemInterface
                 context.StopUdpClient();
 
                 // stop image streaming
-                CActionSetImageMode actionSetImageMode = (CActionSetImageMode)p_Context.GetAction(EState.SettingImageMode);
+                CActionSetImageMode actionSetImageMode = (CActionSetImageMode)p_Context.GetAction((uint)EActionIdentifiers.SetImageMode);
                 actionSetImageMode.ImageMode = ImageMode.LiveImageDisabled;
                 p_Context.ChangeState(CStateTerminatingProcessing.Instance, actionSetImageMode);
             }
             else
             {
                 p_Context.ChangeState(CStateDisconnectingCommandChannel.Instance,
-                                      p_Context.GetAction(EState.DisconnectingCommandChannel));
+                                      p_Context.GetAction((uint)EActionIdentifiers.DisconnectCommandChannel));
             }
         }
 
         public override void ImageSnap(StateMachineContext p_Context, ImageResolution p_Resolution)
         {
-            CActionImageSnap actionImageSnap = (CActionImageSnap)p_Context.GetAction(EState.GettingImageSnap);
+            CActionImageSnap actionImageSnap = (CActionImageSnap)p_Context.GetAction((uint)EActionIdentifiers.ImageSnap);
             actionImageSnap.ImageResolution = p_Resolution;
             p_Context.ChangeState(CStateGettingImageSnap.Instance, actionImageSnap);
         }
@@ -71,25 +71,25 @@ namespace Alrinor.Disto.Api.SystemInterface
         public override void MeasureIncline(StateMachineContext p_Context)
         {
             p_Context.ChangeState(CStateMeasuringIncline.Instance,
-                                  p_Context.GetAction(EState.MeasuringIncline));
+                                  p_Context.GetAction((uint)EActionIdentifiers.MeasureIncline));
         }
 
         public override void MeasureAngle(StateMachineContext p_Context)
         {
             p_Context.ChangeState(CStateMeasuringAngle.Instance,
-                                  p_Context.GetAction(EState.MeasuringAngle));
+                                  p_Context.GetAction((uint)EActionIdentifiers.MeasureAngle));
         }
 
         public override void MeasurePolar(StateMachineContext p_Context)
         {
             p_Context.ChangeState(CStateMeasuringPolar.Instance,
-                                  p_Context.GetAction(EState.MeasuringPolar));
+                                  p_Context.GetAction((uint)EActionIdentifiers.MeasurePolar));
         }
 
         public override void MeasurePolarSpeed(StateMachineContext p_Context)
         {
             p_Context.ChangeState(CStateMeasuringPolarSpeed.Instance,
-                                  p_Context.GetAction(EState.MeasuringPolarSpeed));
+                                  p_Context.GetAction((uint)EActionIdentifiers.MeasurePolarSpeed));
         }
 
         public override SensorState GetExternalState()
@@ -128,7 +128,7 @@ namespace Alrinor.Disto.Api.SystemInterface
         {
             CSensorImplementation context = (CSensorImplementation)p_Context;
 
-            CActionPositionAbsolute action = (CActionPositionAbsolute)p_Context.GetAction(EState.PositioningAbsolute);
+            CActionPositionAbsolute action = (CActionPositionAbsolute)p_Context.GetAction((uint)EActionIdentifiers.PositionAbsolute);
             action.Axis = p_Axis;
             action.AngleType = p_AngleType;
             
@@ -155,7 +155,7 @@ namespace Alrinor.Disto.Api.SystemInterface
                                               double p_HzAngle, double p_VAngle,
                                               PositioningAngle p_AngleType)
         {
-            CActionPositionAbsolute action = (CActionPositionAbsolute)p_Context.GetAction(EState.PositioningAbsolute);
+            CActionPositionAbsolute action = (CActionPositionAbsolute)p_Context.GetAction((uint)EActionIdentifiers.PositionAbsolute);
             action.Axis = PositioningAxis.Both;
             action.HzAngle = p_HzAngle;
             action.VAngle = p_VAngle;
@@ -166,7 +166,7 @@ namespace Alrinor.Disto.Api.SystemInterface
         public override void PositionGo(StateMachineContext p_Context,
                                         PositioningAxis p_Axis)
         {
-            CActionPositionGo action = (CActionPositionGo)p_Context.GetAction(EState.PositioningGo);
+            CActionPositionGo action = (CActionPositionGo)p_Context.GetAction((uint)EActionIdentifiers.PositionGo);
             action.Axis = p_Axis;
             p_Context.ChangeState(CStatePCAccelerating.Instance, action);
         }
@@ -175,7 +175,7 @@ namespace Alrinor.Disto.Api.SystemInterface
                                                 PositioningAxis p_Axis, int p_Velocity,
                                                 PositioningDirection p_Direction)
         {
-            CActionSetPositionDirection action = (CActionSetPositionDirection)p_Context.GetAction(EState.SettingPositionDirection);
+            CActionSetPositionDirection action = (CActionSetPositionDirection)p_Context.GetAction((uint)EActionIdentifiers.SetPositionDirection);
             action.Axis = p_Axis;
             action.Direction = p_Direction;
             // Acceleration first sets direction; p_Velocity is not stored in the action here. The
@@ -189,7 +189,7 @@ namespace Alrinor.Disto.Api.SystemInterface
         {
             CSensorImplementation context = (CSensorImplementation)p_Context;
 
-            CActionPositionRelative action = (CActionPositionRelative)p_Context.GetAction(EState.PositioningRelative);
+            CActionPositionRelative action = (CActionPositionRelative)p_Context.GetAction((uint)EActionIdentifiers.PositionRelative);
             action.Axis = p_Axis;
             action.AngleType = p_AngleType;
             
@@ -218,7 +218,7 @@ namespace Alrinor.Disto.Api.SystemInterface
                                               double p_HzAngle, double p_VAngle,
                                               PositioningAngle p_AngleType)
         {
-            CActionPositionRelative action = (CActionPositionRelative)p_Context.GetAction(EState.PositioningRelative);
+            CActionPositionRelative action = (CActionPositionRelative)p_Context.GetAction((uint)EActionIdentifiers.PositionRelative);
             action.Axis = PositioningAxis.Both;
             action.HzAngle = p_HzAngle;
             action.VAngle = p_VAngle;
@@ -229,7 +229,7 @@ namespace Alrinor.Disto.Api.SystemInterface
         public override void SetPositionDirection(StateMachineContext p_Context,
                                                   PositioningAxis p_Axis, PositioningDirection p_Direction)
         {
-            CActionSetPositionDirection action = (CActionSetPositionDirection)p_Context.GetAction(EState.SettingPositionDirection);
+            CActionSetPositionDirection action = (CActionSetPositionDirection)p_Context.GetAction((uint)EActionIdentifiers.SetPositionDirection);
             action.Axis = p_Axis;
             action.Direction = p_Direction;
             p_Context.ChangeState(CStateSettingPositionDirection.Instance, action);
@@ -239,7 +239,7 @@ namespace Alrinor.Disto.Api.SystemInterface
                                                  PositioningAxis p_Axis, int p_Velocity)
         {
             CSensorImplementation context = (CSensorImplementation)p_Context;
-            CActionSetPositionVelocity action = (CActionSetPositionVelocity)context.GetAction(EState.SettingPositionVelocity);
+            CActionSetPositionVelocity action = (CActionSetPositionVelocity)context.GetAction((uint)EActionIdentifiers.SetPositionVelocity);
             action.Axis = p_Axis;
             action.Velocity = p_Velocity;
             p_Context.ChangeState(CStateSettingPositionVelocity.Instance, action);
@@ -248,7 +248,7 @@ namespace Alrinor.Disto.Api.SystemInterface
         public override void SetImageBrightness(StateMachineContext p_Context,
                                                 ImageBrightness p_ImageBrightness)
         {
-            CActionSetImageBrightness action = (CActionSetImageBrightness)p_Context.GetAction(EState.SettingImageBrightness);
+            CActionSetImageBrightness action = (CActionSetImageBrightness)p_Context.GetAction((uint)EActionIdentifiers.SetImageBrightness);
             action.ImageBrightness = p_ImageBrightness;
             p_Context.ChangeState(CStateSettingImageBrightness.Instance, action);
         }
@@ -273,14 +273,14 @@ namespace Alrinor.Disto.Api.SystemInterface
                 // stop UDP image streaming before disconnecting command channel
                 context.StopUdpClient();
 
-                CActionSetImageMode actionSetImageMode = (CActionSetImageMode)p_Context.GetAction(EState.SettingImageMode);
+                CActionSetImageMode actionSetImageMode = (CActionSetImageMode)p_Context.GetAction((uint)EActionIdentifiers.SetImageMode);
                 actionSetImageMode.ImageMode = ImageMode.LiveImageDisabled;
                 p_Context.ChangeState(CStatePrePoweringOff.Instance, actionSetImageMode);
             }
             else
             {
                 p_Context.ChangeState(CStatePoweringOff.Instance,
-                                      p_Context.GetAction(EState.PoweringOff));
+                                      p_Context.GetAction((uint)EActionIdentifiers.PowerOff));
             }
         }
 
@@ -293,15 +293,15 @@ namespace Alrinor.Disto.Api.SystemInterface
             // the only types, and any other type throws before any state change.
             if (p_Value is int)
             {
-                action = (CActionSetValue<T>)p_Context.GetAction(EState.SettingValueInt);
+                action = (CActionSetValue<T>)p_Context.GetAction((uint)EActionIdentifiers.SetIntegerValue);
             }
             else if (p_Value is double)
             {
-                action = (CActionSetValue<T>)p_Context.GetAction(EState.SettingValueDouble);
+                action = (CActionSetValue<T>)p_Context.GetAction((uint)EActionIdentifiers.SetDoubleValue);
             }
             else if (p_Value is string)
             {
-                action = (CActionSetValue<T>)p_Context.GetAction(EState.SettingValueString);
+                action = (CActionSetValue<T>)p_Context.GetAction((uint)EActionIdentifiers.SetStringValue);
             }
             else
             {
@@ -317,12 +317,12 @@ namespace Alrinor.Disto.Api.SystemInterface
         public override void GetFace(StateMachineContext p_Context)
         {
             p_Context.ChangeState(CStateGettingFace.Instance,
-                p_Context.GetAction(EState.GettingFace));
+                p_Context.GetAction((uint)EActionIdentifiers.GetFace));
         }
 
         public override void GetMotorStatus(StateMachineContext p_Context, PositioningAxis p_Axis)
         {
-            CActionGetMotorStatus action = (CActionGetMotorStatus)p_Context.GetAction(EState.GettingMotorStatus);
+            CActionGetMotorStatus action = (CActionGetMotorStatus)p_Context.GetAction((uint)EActionIdentifiers.GetMotorStatus);
             action.Axis = p_Axis;
             p_Context.ChangeState(CStateGettingMotorStatus.Instance, action);
         }
@@ -330,7 +330,7 @@ namespace Alrinor.Disto.Api.SystemInterface
         public override void Ping(StateMachineContext p_Context)
         {
             p_Context.ChangeState(CStatePinging.Instance,
-                p_Context.GetAction(EState.Pinging));
+                p_Context.GetAction((uint)EActionIdentifiers.Ping));
         }
 
         /// <summary>
@@ -339,7 +339,7 @@ namespace Alrinor.Disto.Api.SystemInterface
         /// </summary>
         public override void Pin(StateMachineContext p_Context, EPinAction p_Action, int p_Pin)
         {
-            CActionPin cActionPin = (CActionPin)p_Context.GetAction(EState.ProcessingPin);
+            CActionPin cActionPin = (CActionPin)p_Context.GetAction((uint)EActionIdentifiers.Pin);
             cActionPin.PinAction = p_Action;
             cActionPin.Pin = p_Pin;
             p_Context.ChangeState(CStateProcessingPin.Instance, cActionPin);
@@ -347,7 +347,7 @@ namespace Alrinor.Disto.Api.SystemInterface
 
         public override void Puk(StateMachineContext p_Context, EPukAction p_Action, int p_Puk)
         {
-            CActionPuk cActionPuk = (CActionPuk)p_Context.GetAction(EState.ProcessingPuk);
+            CActionPuk cActionPuk = (CActionPuk)p_Context.GetAction((uint)EActionIdentifiers.Puk);
             cActionPuk.PukAction = p_Action;
             cActionPuk.Puk = p_Puk;
             p_Context.ChangeState(CStateProcessingPuk.Instance, cActionPuk);
@@ -356,7 +356,7 @@ namespace Alrinor.Disto.Api.SystemInterface
         public override void GetTemperatures(StateMachineContext p_Context)
         {
             p_Context.ChangeState(CStateGettingTemperatures.Instance,
-                p_Context.GetAction(EState.GettingTemperatures));
+                p_Context.GetAction((uint)EActionIdentifiers.GetTemperatures));
         }
     }
 }

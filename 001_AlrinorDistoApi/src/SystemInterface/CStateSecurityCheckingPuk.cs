@@ -45,11 +45,11 @@ namespace Alrinor.Disto.Api.SystemInterface
       SyncObject<Message> serverSyncObj = (SyncObject<Message>) action.GetServerSyncObj();
       try
       {
-        // Only ActionDone and Timeout are handled; any other interrupt reason leaves Do without a
+        // Only ActionsDone and Timeout are handled; any other interrupt reason leaves Do without a
         // state change.
-        switch (p_Context.WaitOnActionDone((SyncObject) serverSyncObj, 67U, sensorImplementation.TcpTimeout))
+        switch (p_Context.WaitOnActionDone((SyncObject) serverSyncObj, WaitMask.ReplyOrException, sensorImplementation.TcpTimeout))
         {
-          case EInterruptReason.ActionDone:
+          case EInterruptReason.ActionsDone:
             Response response = sensorImplementation.CommandInterpreter.Translate(serverSyncObj);
             action.Done();
             if (response.IsError)

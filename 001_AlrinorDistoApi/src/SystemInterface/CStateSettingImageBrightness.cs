@@ -37,7 +37,7 @@ namespace Alrinor.Disto.Api.SystemInterface
         {
             CSensorImplementation context = (CSensorImplementation)p_Context;
 
-            CActionSetImageBrightness action = (CActionSetImageBrightness)p_Context.GetAction(EState.SettingImageBrightness);
+            CActionSetImageBrightness action = (CActionSetImageBrightness)p_Context.GetAction((uint)EActionIdentifiers.SetImageBrightness);
 
             SyncObject<Message> syncObj = (SyncObject<Message>)action.GetServerSyncObj();
 
@@ -45,7 +45,7 @@ namespace Alrinor.Disto.Api.SystemInterface
 
             // On any interrupt other than Default the state does not change and the action stays
             // pending.
-            if (p_Context.WaitOnActionDone(syncObj) == EInterruptReason.Default)
+            if (p_Context.WaitOnActionDone(syncObj) == EInterruptReason.ActionsDone)
             {				
                 Response response = context.CommandInterpreter.Translate(syncObj);
                 // The caller gets the reply before the cache is touched, so it sees errors too.

@@ -40,7 +40,7 @@ namespace Alrinor.Disto.Api.SystemInterface
         internal override void Do(StateMachineContext p_Context, object[] parameters)
         {
             CSensorImplementation sensor = (CSensorImplementation)p_Context;
-            CActionSetImageMode action = (CActionSetImageMode)p_Context.GetAction(EActionType.ActionSetImageMode);
+            CActionSetImageMode action = (CActionSetImageMode)p_Context.GetAction((uint)EActionIdentifiers.SetImageMode);
             SyncObject<Message> actionSync = (SyncObject<Message>)action.GetServerSyncObj();
             CCommandSensor command = (CCommandSensor)p_Context.GetCurrentCommandContext();
 
@@ -48,9 +48,9 @@ namespace Alrinor.Disto.Api.SystemInterface
             {
                 // Blocks until the reply arrives, a stop action interrupts, or the TCP timeout
                 // expires; on a stop interrupt none of the branches below run.
-                EInterruptReason reason = p_Context.WaitOnActionDone(actionSync, EActionType.ActionStop, sensor.TcpTimeout);
+                EInterruptReason reason = p_Context.WaitOnActionDone(actionSync, WaitMask.ReplyOrException, sensor.TcpTimeout);
 
-                if (reason == EInterruptReason.None)
+                if (reason == EInterruptReason.ActionsDone)
                 {
                     Response response = sensor.CommandInterpreter.Translate(actionSync);
                     // The result is handed to the command even when the device reports an error,

@@ -40,7 +40,7 @@ namespace Alrinor.Disto.Api.SystemInterface
         internal override void Do(StateMachineContext p_Context, object[] parameters)
         {
             CSensorImplementation sensor = (CSensorImplementation)p_Context;
-            CActionSetImageZoom action = (CActionSetImageZoom)p_Context.GetAction(EActionType.ActionSetImageZoom);
+            CActionSetImageZoom action = (CActionSetImageZoom)p_Context.GetAction((uint)EActionIdentifiers.SetImageZoom);
             SyncObject<Message> actionSync = (SyncObject<Message>)action.GetServerSyncObj();
             CCommandSensor command = (CCommandSensor)p_Context.GetCurrentCommandContext();
 
@@ -48,9 +48,9 @@ namespace Alrinor.Disto.Api.SystemInterface
             {
                 // Returns None only when the reply arrived; a stop interrupt leaves the state
                 // without restoring history or releasing the action here.
-                EInterruptReason reason = p_Context.WaitOnActionDone(actionSync, EActionType.ActionStop, sensor.TcpTimeout);
+                EInterruptReason reason = p_Context.WaitOnActionDone(actionSync, WaitMask.ReplyOrException, sensor.TcpTimeout);
 
-                if (reason == EInterruptReason.None)
+                if (reason == EInterruptReason.ActionsDone)
                 {
                     Response response = sensor.CommandInterpreter.Translate(actionSync);
                     command.AssembleResult(response);

@@ -43,7 +43,7 @@ namespace Alrinor.Disto.Api.SystemInterface
             // The interface is fetched before the try block, so a failure here is not turned into
             // a cleanup exception.
             SensorInterface sensorInterface = (SensorInterface)sensor.GetInterface();
-            CActionSetLaserMode action = (CActionSetLaserMode)p_Context.GetAction(EActionType.ActionSetLaserMode);
+            CActionSetLaserMode action = (CActionSetLaserMode)p_Context.GetAction((uint)EActionIdentifiers.SetLaserMode);
             SyncObject<Message> actionSync = (SyncObject<Message>)action.GetServerSyncObj();
             CCommandSensor command = (CCommandSensor)p_Context.GetCurrentCommandContext();
 
@@ -51,9 +51,9 @@ namespace Alrinor.Disto.Api.SystemInterface
             {
                 // The wait ends on the reply, a stop action, or the TCP timeout, whichever comes
                 // first.
-                EInterruptReason reason = p_Context.WaitOnActionDone(actionSync, EActionType.ActionStop, sensor.TcpTimeout);
+                EInterruptReason reason = p_Context.WaitOnActionDone(actionSync, WaitMask.ReplyOrException, sensor.TcpTimeout);
 
-                if (reason == EInterruptReason.None)
+                if (reason == EInterruptReason.ActionsDone)
                 {
                     Response response = sensor.CommandInterpreter.Translate(actionSync);
                     command.AssembleResult(response);

@@ -42,15 +42,15 @@ namespace Alrinor.Disto.Api.SystemInterface
             SensorInterface sensorInterface = (SensorInterface)sensor.GetInterface();
             // The sensor interface is cast up front so later branches can use it without a second
             // lookup.
-            CActionSetLevelMode action = (CActionSetLevelMode)p_Context.GetAction(EActionType.ActionSetLevelMode);
+            CActionSetLevelMode action = (CActionSetLevelMode)p_Context.GetAction((uint)EActionIdentifiers.SetLevelMode);
             SyncObject<Message> actionSync = (SyncObject<Message>)action.GetServerSyncObj();
             CCommandSensor command = (CCommandSensor)sensor.GetCurrentCommandContext();
 
             try
             {
-                EInterruptReason reason = p_Context.WaitOnActionDone(actionSync, EActionType.ActionStop, sensor.TcpTimeout);
+                EInterruptReason reason = p_Context.WaitOnActionDone(actionSync, WaitMask.ReplyOrException, sensor.TcpTimeout);
 
-                if (reason == EInterruptReason.None)
+                if (reason == EInterruptReason.ActionsDone)
                 {
                     Response response = sensor.CommandInterpreter.Translate(actionSync);
                     // Done is called right after translation, before branching, because every

@@ -49,13 +49,13 @@ namespace Alrinor.Disto.Api.SystemInterface
             params object[] parameters)
         {
             CSensorImplementation t_SensorImplementation = (CSensorImplementation)p_Context;
-            CActionSetPositionDirection t_Action = (CActionSetPositionDirection)t_SensorImplementation.GetAction((uint)EActionID.PositionAim);
+            CActionSetPositionDirection t_Action = (CActionSetPositionDirection)t_SensorImplementation.GetAction((uint)EActionIdentifiers.SetPositionDirection);
             var t_SyncObj = (SyncObject<Alrinor.Disto.Api.Communication.Message>)t_Action.GetServerSyncObj();
             CCommandSensor t_Command = (CCommandSensor)p_Context.GetCurrentCommandContext();
             // Blocks until the device replies to the direction action. On interrupt the method
             // does nothing more, so there is no result, no Done call and no state change.
             EInterruptReason t_InterruptReason = p_Context.WaitOnActionDone(t_SyncObj);
-            if (t_InterruptReason == EInterruptReason.None)
+            if (t_InterruptReason == EInterruptReason.ActionsDone)
             {
                 Response t_Response = t_SensorImplementation.CommandInterpreter.Translate(t_SyncObj);
                 if (!t_Response.IsError)

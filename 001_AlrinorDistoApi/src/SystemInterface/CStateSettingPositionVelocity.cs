@@ -49,14 +49,14 @@ namespace Alrinor.Disto.Api.SystemInterface
             params object[] parameters)
         {
             CSensorImplementation t_SensorImplementation = (CSensorImplementation)p_Context;
-            CActionSetPositionVelocity t_Action = (CActionSetPositionVelocity)t_SensorImplementation.GetAction((uint)EActionID.PositionSetup);
+            CActionSetPositionVelocity t_Action = (CActionSetPositionVelocity)t_SensorImplementation.GetAction((uint)EActionIdentifiers.SetPositionVelocity);
             var t_SyncObj = (SyncObject<Alrinor.Disto.Api.Communication.Message>)t_Action.GetServerSyncObj();
             CCommandSensor t_Command = (CCommandSensor)p_Context.GetCurrentCommandContext();
             // Blocks until the device replies to the velocity action or the wait is interrupted.
             // On any interrupt nothing further happens here: no result is assembled, the action is
             // not marked done and the state is not changed.
             EInterruptReason t_InterruptReason = p_Context.WaitOnActionDone(t_SyncObj);
-            if (t_InterruptReason == EInterruptReason.None)
+            if (t_InterruptReason == EInterruptReason.ActionsDone)
             {
                 Response t_Response = t_SensorImplementation.CommandInterpreter.Translate(t_SyncObj);
                 if (!t_Response.IsError)

@@ -49,15 +49,15 @@ namespace Alrinor.Disto.Api.SystemInterface
 
             if (_ValueType == typeof(int))
             {
-                action = (CActionSetValue<T>)p_Context.GetAction(EActionType.ActionSetDataAsInt32);
+                action = (CActionSetValue<T>)p_Context.GetAction((uint)EActionIdentifiers.SetIntegerValue);
             }
             else if (_ValueType == typeof(double))
             {
-                action = (CActionSetValue<T>)p_Context.GetAction(EActionType.ActionSetDataAsDouble);
+                action = (CActionSetValue<T>)p_Context.GetAction((uint)EActionIdentifiers.SetDoubleValue);
             }
             else if (_ValueType == typeof(string))
             {
-                action = (CActionSetValue<T>)p_Context.GetAction(EActionType.ActionSetDataAsString);
+                action = (CActionSetValue<T>)p_Context.GetAction((uint)EActionIdentifiers.SetStringValue);
             }
             else
             {
@@ -73,7 +73,7 @@ namespace Alrinor.Disto.Api.SystemInterface
             EInterruptReason reason = p_Context.WaitOnActionDone(actionSync);
 
             // For any reason other than None the state stays unchanged and no action is released.
-            if (reason == EInterruptReason.None)
+            if (reason == EInterruptReason.ActionsDone)
             {
                 Response response = sensorImpl.CommandInterpreter.Translate(actionSync);
                 command.AssembleResult(response);

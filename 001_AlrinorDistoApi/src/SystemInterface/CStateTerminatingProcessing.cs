@@ -40,14 +40,14 @@ namespace Alrinor.Disto.Api.SystemInterface
         internal override void Do(StateMachineContext p_Context, object[] parameters)
         {
             CSensorImplementation sensor = (CSensorImplementation)p_Context;
-            CActionSetImageMode action = (CActionSetImageMode)p_Context.GetAction(EActionType.ActionSetImageMode);
+            CActionSetImageMode action = (CActionSetImageMode)p_Context.GetAction((uint)EActionIdentifiers.SetImageMode);
             SyncObject<Message> actionSync = (SyncObject<Message>)action.GetServerSyncObj();
 
             try
             {
-                EInterruptReason reason = p_Context.WaitOnActionDone(actionSync, EActionType.ActionStop, sensor.TcpTimeout);
+                EInterruptReason reason = p_Context.WaitOnActionDone(actionSync, WaitMask.ReplyOrException, sensor.TcpTimeout);
 
-                if (reason == EInterruptReason.None)
+                if (reason == EInterruptReason.ActionsDone)
                 {
                     // The result is not assembled into any command here, because termination has
                     // no caller waiting for it.
@@ -67,7 +67,7 @@ namespace Alrinor.Disto.Api.SystemInterface
                     action.Done();
                     // The close TCP action is passed along so the disconnect state can run it
                     // right away.
-                    p_Context.ChangeState(CStateDisconnectingCommandChannel.Instance, p_Context.GetAction(EActionType.ActionCloseTcpConnection));
+                    p_Context.ChangeState(CStateDisconnectingCommandChannel.Instance, p_Context.GetAction((uint)EActionIdentifiers.DisconnectCommandChannel));
                 }
                 else if (reason == EInterruptReason.Timeout)
                 {

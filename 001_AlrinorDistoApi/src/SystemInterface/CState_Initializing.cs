@@ -38,16 +38,16 @@ namespace Alrinor.Disto.Api.SystemInterface
             CSensorImplementation instance = (CSensorImplementation)p_Context;
             // The action object is shared per action id, so the sync object fetched here belongs
             // to the request sent before entering this state.
-            CActionSetValue<int> CActionSetValue_int = (CActionSetValue<int>)p_Context.GetAction((uint)EInternalHostAction.SetValue);
+            CActionSetValue<int> CActionSetValue_int = (CActionSetValue<int>)p_Context.GetAction((uint)EActionIdentifiers.SetIntegerValue);
             var syncObj = (SyncObject<Message>)CActionSetValue_int.GetServerSyncObj();
             try
             {
                 // Blocks until the response arrives or TcpTimeout milliseconds pass; any other
                 // interrupt reason leaves the state without a transition.
                 EInterruptReason interruptReason = p_Context.WaitOnActionDone(syncObj,
-                                                                              (uint)(EInternalHostEvent.CommandResponse),
+                                                                              WaitMask.ReplyOrException,
                                                                               instance.TcpTimeout);
-                if (interruptReason == EInterruptReason.SyncObjectSet)
+                if (interruptReason == EInterruptReason.ActionsDone)
                 {
                     Response response = instance.CommandInterpreter.Translate(syncObj);
                     // A device error is only logged; initialization still goes on to the channel
@@ -60,7 +60,7 @@ namespace Alrinor.Disto.Api.SystemInterface
                     // Done must run before the next action is reused, on every path including the
                     // catch blocks.
                     CActionSetValue_int.Done();
-                    CActionGetValue actionGet = (CActionGetValue)p_Context.GetAction((uint)EInternalHostAction.GetValue);
+                    CActionGetValue actionGet = (CActionGetValue)p_Context.GetAction((uint)EActionIdentifiers.GetValue);
                     actionGet.ID = EDataIdentifier.WlanChannel;
                     p_Context.ChangeState(CStateInitGettingWlanChannelNumber.Instance, actionGet);
                 }
@@ -108,14 +108,14 @@ namespace Alrinor.Disto.Api.SystemInterface
         internal override void Do(StateMachineContext p_Context, params object[] parameters)
         {
             CSensorImplementation instance = (CSensorImplementation)p_Context;
-            CActionSetLevelMode action = (CActionSetLevelMode)p_Context.GetAction((uint)EInternalHostAction.SetLevelMode);
+            CActionSetLevelMode action = (CActionSetLevelMode)p_Context.GetAction((uint)EActionIdentifiers.SetLevelMode);
             var syncObj = (SyncObject<Message>)action.GetServerSyncObj();
             try
             {
                 EInterruptReason interruptReason = p_Context.WaitOnActionDone(syncObj,
-                                                                              (uint)(EInternalHostEvent.CommandResponse),
+                                                                              WaitMask.ReplyOrException,
                                                                               instance.TcpTimeout);
-                if (EInterruptReason.SyncObjectSet == interruptReason)
+                if (EInterruptReason.ActionsDone == interruptReason)
                 {
                     Response response = instance.CommandInterpreter.Translate(syncObj);
                     // A refused level mode is logged as a warning only, because start-up still

@@ -227,10 +227,10 @@ namespace Alrinor.Disto.Api.SystemInterface
 			// aborts the interpreter and leads to CleanupInitialize.
 			try
 			{
-				// Any interrupt other than Regular or Timeout falls through with no state change
+				// Any interrupt other than ActionsDone or Timeout falls through with no state change
 				// and no exception.
-				EInterruptReason interrupt = p_Context.WaitOnActionDone(syncobj, 67u, context.TcpTimeout);
-				if (interrupt == EInterruptReason.Regular)
+				EInterruptReason interrupt = p_Context.WaitOnActionDone(syncobj, WaitMask.ReplyOrException, context.TcpTimeout);
+				if (interrupt == EInterruptReason.ActionsDone)
 				{
 					Response response = context.CommandInterpreter.Translate(syncobj);
 					command.AssembleResult(response);
@@ -299,8 +299,8 @@ namespace Alrinor.Disto.Api.SystemInterface
 
 			try
 			{
-				EInterruptReason interrupt = p_Context.WaitOnActionDone(syncobj, 67u, context.TcpTimeout);
-				if (interrupt == EInterruptReason.Regular)
+				EInterruptReason interrupt = p_Context.WaitOnActionDone(syncobj, WaitMask.ReplyOrException, context.TcpTimeout);
+				if (interrupt == EInterruptReason.ActionsDone)
 				{
 					Response response = context.CommandInterpreter.Translate(syncobj);
 					command.AssembleResult(response);
@@ -367,8 +367,8 @@ namespace Alrinor.Disto.Api.SystemInterface
 
 			try
 			{
-				EInterruptReason interrupt = p_Context.WaitOnActionDone(syncobj, 67u, context.TcpTimeout);
-				if (interrupt == EInterruptReason.Regular)
+				EInterruptReason interrupt = p_Context.WaitOnActionDone(syncobj, WaitMask.ReplyOrException, context.TcpTimeout);
+				if (interrupt == EInterruptReason.ActionsDone)
 				{
 					Response response = context.CommandInterpreter.Translate(syncobj);
 					command.AssembleResult(response);
@@ -531,8 +531,8 @@ namespace Alrinor.Disto.Api.SystemInterface
 
 			try
 			{
-				EInterruptReason interrupt = p_Context.WaitOnActionDone(syncobj, 67u, context.TcpTimeout);
-				if (interrupt == EInterruptReason.Regular)
+				EInterruptReason interrupt = p_Context.WaitOnActionDone(syncobj, WaitMask.ReplyOrException, context.TcpTimeout);
+				if (interrupt == EInterruptReason.ActionsDone)
 				{
 					Response response = context.CommandInterpreter.Translate(syncobj);
 
@@ -609,8 +609,8 @@ namespace Alrinor.Disto.Api.SystemInterface
 
 			try
 			{
-				EInterruptReason interrupt = p_Context.WaitOnActionDone(syncobj, 67u, context.TcpTimeout);
-				if (interrupt == EInterruptReason.Regular)
+				EInterruptReason interrupt = p_Context.WaitOnActionDone(syncobj, WaitMask.ReplyOrException, context.TcpTimeout);
+				if (interrupt == EInterruptReason.ActionsDone)
 				{
 					Response response = context.CommandInterpreter.Translate(syncobj);
 
@@ -692,8 +692,8 @@ namespace Alrinor.Disto.Api.SystemInterface
 
 			try
 			{
-				EInterruptReason interrupt = p_Context.WaitOnActionDone(syncobj, 67u, context.TcpTimeout);
-				if (interrupt == EInterruptReason.Regular)
+				EInterruptReason interrupt = p_Context.WaitOnActionDone(syncobj, WaitMask.ReplyOrException, context.TcpTimeout);
+				if (interrupt == EInterruptReason.ActionsDone)
 				{
 					Response response = context.CommandInterpreter.Translate(syncobj);
 					if (!response.IsError)
@@ -775,8 +775,8 @@ namespace Alrinor.Disto.Api.SystemInterface
 
 			try
 			{
-				EInterruptReason interrupt = p_Context.WaitOnActionDone(syncobj, 67u, context.TcpTimeout);
-				if (interrupt == EInterruptReason.Regular)
+				EInterruptReason interrupt = p_Context.WaitOnActionDone(syncobj, WaitMask.ReplyOrException, context.TcpTimeout);
+				if (interrupt == EInterruptReason.ActionsDone)
 				{
 					Response response = context.CommandInterpreter.Translate(syncobj);
 

@@ -9,6 +9,19 @@ using Alrinor.Disto.Api.HardwareInterface;
 namespace Alrinor.Disto.Api.SystemInterface
 {
 	/// <summary>
+	/// PIN status as the device reports it for "pin x" (id 602). None means no PIN is set.
+	/// </summary>
+	internal enum EPinStatus : int
+	{
+		None = 0,
+		PinRequired = 1,
+		PinAccepted = 2,
+		PukLocked = 3,
+		AnyLicenceOffline = 4
+	}
+
+
+	/// <summary>
 	/// Security states block the usual device traffic. System and inclination events are consumed
 	/// and ignored, and a disconnect resets the command channel.
 	/// </summary>
@@ -18,7 +31,7 @@ namespace Alrinor.Disto.Api.SystemInterface
 		{
 			CSensorImplementation Sensor = (CSensorImplementation)p_Context;
 			Sensor.StopChannelMonitoring();
-			p_Context.ChangeState(CStateDisconnectingCommandChannel.Instance, p_Context.GetAction((uint)ECommand.CommandReset));
+			p_Context.ChangeState(CStateDisconnectingCommandChannel.Instance, p_Context.GetAction((uint)EActionIdentifiers.DisconnectCommandChannel));
 		}
 		
 		
@@ -52,16 +65,16 @@ namespace Alrinor.Disto.Api.SystemInterface
 		internal override void Do(StateMachineContext p_Context, object[] parameters)
 		{
 			CSensorImplementation Sensor = (CSensorImplementation)p_Context;
-			CActionPin PinAction = (CActionPin)p_Context.GetAction((uint)ECommand.Pin);
+			CActionPin PinAction = (CActionPin)p_Context.GetAction((uint)EActionIdentifiers.Pin);
 			SyncObject<Message> ServerSyncObj = (SyncObject<Message>)PinAction.GetServerSyncObj();
 			CCommandSensor Command = (CCommandSensor)p_Context.GetCurrentCommandContext();
 
 			try
 			{
-				// Blocks until a PinResult message arrives or TcpTimeout passes. Any other
+				// Blocks until the reply or an exception arrives or TcpTimeout passes. Any other
 				// interrupt reason falls through without a state change.
-				EInterruptReason Result = p_Context.WaitOnActionDone(ServerSyncObj, (uint)EMessage.PinResult, Sensor.TcpTimeout);
-				if (Result == EInterruptReason.Done)
+				EInterruptReason Result = p_Context.WaitOnActionDone(ServerSyncObj, WaitMask.ReplyOrException, Sensor.TcpTimeout);
+				if (Result == EInterruptReason.ActionsDone)
 				{
 					Response r = Sensor.CommandInterpreter.Translate(ServerSyncObj);
 					Command.AssembleResult(r);
@@ -144,7 +157,7 @@ namespace Alrinor.Disto.Api.SystemInterface
 			// 10000 are both rejected.
 			if (p_Action == EPinAction.Check && p_Pin > 0 && p_Pin <= 9999)
 			{
-				CActionPin PinAction = (CActionPin)p_Context.GetAction((uint)ECommand.Pin);
+				CActionPin PinAction = (CActionPin)p_Context.GetAction((uint)EActionIdentifiers.Pin);
 				PinAction.PinAction = p_Action;
 				PinAction.Pin = p_Pin;
 				p_Context.ChangeState(CStateSecurityCheckingPin.Instance, PinAction);
@@ -183,7 +196,7 @@ namespace Alrinor.Disto.Api.SystemInterface
 			// bound has seven digits and the upper bound has eight.
 			if (p_Action == EPukAction.Check && p_Puk >= 1000000 && p_Puk <= 99999999)
 			{
-				CActionPuk PukAction = (CActionPuk)p_Context.GetAction((uint)ECommand.Puk);
+				CActionPuk PukAction = (CActionPuk)p_Context.GetAction((uint)EActionIdentifiers.Puk);
 				PukAction.PukAction = p_Action;
 				PukAction.Puk = p_Puk;
 				p_Context.ChangeState(CStateSecurityCheckingPuk.Instance, PukAction);
@@ -246,13 +259,13 @@ namespace Alrinor.Disto.Api.SystemInterface
 		internal override void Do(StateMachineContext p_Context, object[] parameters)
 		{
 			CSensorImplementation Sensor = (CSensorImplementation)p_Context;
-			CActionPin PinAction = (CActionPin)p_Context.GetAction((uint)ECommand.Pin);
+			CActionPin PinAction = (CActionPin)p_Context.GetAction((uint)EActionIdentifiers.Pin);
 			SyncObject<Message> ServerSyncObj = (SyncObject<Message>)PinAction.GetServerSyncObj();
 			
 			try
 			{
-				EInterruptReason Result = p_Context.WaitOnActionDone(ServerSyncObj, (uint)EMessage.PinResult, Sensor.TcpTimeout);
-				if (Result == EInterruptReason.Done)
+				EInterruptReason Result = p_Context.WaitOnActionDone(ServerSyncObj, WaitMask.ReplyOrException, Sensor.TcpTimeout);
+				if (Result == EInterruptReason.ActionsDone)
 				{
 					Response r = Sensor.CommandInterpreter.Translate(ServerSyncObj);
 					PinAction.Done();
