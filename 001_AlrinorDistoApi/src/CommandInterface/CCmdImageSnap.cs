@@ -19,7 +19,7 @@ namespace Alrinor.Disto.Api.CommandInterface
 
 		#region Constructors
 		/// <summary>
-		/// Accepts only ImageSnap with exactly one CHR token; any other identifier, count, kind or
+		/// Accepts only ImageSnap with exactly one cmd token; any other identifier, count, kind or
 		/// letter throws ExceptionCommandInterface with location 0.
 		/// </summary>
 		public CCmdImageSnap (string p_CommandStr, ECommand p_Command, List<CToken> p_Params)
@@ -40,7 +40,7 @@ namespace Alrinor.Disto.Api.CommandInterface
 
 			// check parameters - token kinds
 			CToken l_Param1 = p_Params [0];
-			if (l_Param1.Kind != ETokenKind.CHR)
+			if (l_Param1.Kind != ETokenKind.cmd)
 			{
 				throw new ExceptionCommandInterface (p_Params.ToString (), 0);
 			}

@@ -604,10 +604,10 @@ namespace Alrinor.Disto.Api.CommandInterface
                         // and a status pair. The pairs are separated by single spaces, and the
                         // last value has no trailing space.
                         StringBuilder strMi = new StringBuilder("mi: ");
-                        strMi.Append(((int)EDataIdentifier.HzInc).ToString());
+                        strMi.Append(((int)EDataIdentifier.NiHz).ToString());
                         strMi.Append(":");
                         strMi.Append("1.00073e-1 ");
-                        strMi.Append(((int)EDataIdentifier.VInc).ToString());
+                        strMi.Append(((int)EDataIdentifier.NiV).ToString());
                         strMi.Append(":");
                         strMi.Append("2.98701e-2 ");
                         // This key is a literal number, not an EDataIdentifier cast, so
@@ -615,7 +615,7 @@ namespace Alrinor.Disto.Api.CommandInterface
                         strMi.Append("72");
                         strMi.Append(":");
                         strMi.Append("2.00456e1 ");
-                        strMi.Append(((int)EDataIdentifier.Status).ToString());
+                        strMi.Append(((int)EDataIdentifier.IState).ToString());
                         strMi.Append(":");
                         // Every measurement reply here ends with the same status value 5.
                         strMi.Append("5");
@@ -633,19 +633,19 @@ namespace Alrinor.Disto.Api.CommandInterface
                         // The angle pairs are keyed by the enum's integer values, so the reply
                         // follows any renumbering of EDataIdentifier. The corrected angles repeat
                         // the raw values.
-                        strMea.Append(((int)EDataIdentifier.HzAngle).ToString());
+                        strMea.Append(((int)EDataIdentifier.NiHz).ToString());
                         strMea.Append(":");
                         strMea.Append("3.14073e-2 ");
-                        strMea.Append(((int)EDataIdentifier.VAngle).ToString());
+                        strMea.Append(((int)EDataIdentifier.NiV).ToString());
                         strMea.Append(":");
                         strMea.Append("0.98701e0 ");
-                        strMea.Append(((int)EDataIdentifier.HzAngleCorr).ToString());
+                        strMea.Append(((int)EDataIdentifier.Hz).ToString());
                         strMea.Append(":");
                         strMea.Append("3.14073e-2 ");
-                        strMea.Append(((int)EDataIdentifier.VAngleCorr).ToString());
+                        strMea.Append(((int)EDataIdentifier.V).ToString());
                         strMea.Append(":");
                         strMea.Append("0.98701e0 ");
-                        strMea.Append(((int)EDataIdentifier.Status).ToString());
+                        strMea.Append(((int)EDataIdentifier.IState).ToString());
                         strMea.Append(":");
                         strMea.Append("5");
                         response = new Message(strMea.ToString(), responseQueue);
@@ -654,26 +654,26 @@ namespace Alrinor.Disto.Api.CommandInterface
 
                 case ECommand.MeasurePolar:
                     {
-                        // Same 500 ms delay and angle pairs as MeasureAngle, plus a DistReal pair
+                        // Same 500 ms delay and angle pairs as MeasureAngle, plus a Dist pair
                         // before the status.
                         System.Threading.Thread.Sleep(500);
                         StringBuilder strMp = new StringBuilder("mp: ");
-                        strMp.Append(((int)EDataIdentifier.HzAngle).ToString());
+                        strMp.Append(((int)EDataIdentifier.NiHz).ToString());
                         strMp.Append(":");
                         strMp.Append("3.14073e-2 ");
-                        strMp.Append(((int)EDataIdentifier.VAngle).ToString());
+                        strMp.Append(((int)EDataIdentifier.NiV).ToString());
                         strMp.Append(":");
                         strMp.Append("0.98701e0 ");
-                        strMp.Append(((int)EDataIdentifier.HzAngleCorr).ToString());
+                        strMp.Append(((int)EDataIdentifier.Hz).ToString());
                         strMp.Append(":");
                         strMp.Append("3.14073e-2 ");
-                        strMp.Append(((int)EDataIdentifier.VAngleCorr).ToString());
+                        strMp.Append(((int)EDataIdentifier.V).ToString());
                         strMp.Append(":");
                         strMp.Append("0.98701e0 ");
-                        strMp.Append(((int)EDataIdentifier.DistReal).ToString());
+                        strMp.Append(((int)EDataIdentifier.Dist).ToString());
                         strMp.Append(":");
                         strMp.Append("2.00456e1 ");
-                        strMp.Append(((int)EDataIdentifier.Status).ToString());
+                        strMp.Append(((int)EDataIdentifier.IState).ToString());
                         strMp.Append(":");
                         strMp.Append("5");
                         response = new Message(strMp.ToString(), responseQueue);
@@ -686,22 +686,22 @@ namespace Alrinor.Disto.Api.CommandInterface
                         // differs.
                         System.Threading.Thread.Sleep(500);
                         StringBuilder strMps = new StringBuilder("mps: ");
-                        strMps.Append(((int)EDataIdentifier.HzAngle).ToString());
+                        strMps.Append(((int)EDataIdentifier.NiHz).ToString());
                         strMps.Append(":");
                         strMps.Append("3.14073e-2 ");
-                        strMps.Append(((int)EDataIdentifier.VAngle).ToString());
+                        strMps.Append(((int)EDataIdentifier.NiV).ToString());
                         strMps.Append(":");
                         strMps.Append("0.98701e0 ");
-                        strMps.Append(((int)EDataIdentifier.HzAngleCorr).ToString());
+                        strMps.Append(((int)EDataIdentifier.Hz).ToString());
                         strMps.Append(":");
                         strMps.Append("3.14073e-2 ");
-                        strMps.Append(((int)EDataIdentifier.VAngleCorr).ToString());
+                        strMps.Append(((int)EDataIdentifier.V).ToString());
                         strMps.Append(":");
                         strMps.Append("0.98701e0 ");
-                        strMps.Append(((int)EDataIdentifier.DistReal).ToString());
+                        strMps.Append(((int)EDataIdentifier.Dist).ToString());
                         strMps.Append(":");
                         strMps.Append("2.00456e1 ");
-                        strMps.Append(((int)EDataIdentifier.Status).ToString());
+                        strMps.Append(((int)EDataIdentifier.IState).ToString());
                         strMps.Append(":");
                         strMps.Append("5");
                         response = new Message(strMps.ToString(), responseQueue);
@@ -745,7 +745,7 @@ namespace Alrinor.Disto.Api.CommandInterface
                         string v = ValueParams[0].GetStringValue();
                         if (v == "H")
                         {
-                            strGms.Append(((int)EDataIdentifier.StMotH).ToString());
+                            strGms.Append(((int)EDataIdentifier.HzMotStat).ToString());
                             strGms.Append(":");
                             // Appending the byte writes its decimal form "0", the same as
                             // appending the string "0".
@@ -754,7 +754,7 @@ namespace Alrinor.Disto.Api.CommandInterface
                         }
                         else if (v == "V")
                         {
-                            strGms.Append(((int)EDataIdentifier.StMotV).ToString());
+                            strGms.Append(((int)EDataIdentifier.VMotStat).ToString());
                             strGms.Append(":");
                             strGms.Append((byte)0);
                             response = new Message(strGms.ToString(), responseQueue);
@@ -763,11 +763,11 @@ namespace Alrinor.Disto.Api.CommandInterface
                         {
                             // "B" reports both motors, horizontal first, as two space-separated
                             // id:value pairs.
-                            strGms.Append(((int)EDataIdentifier.StMotH).ToString());
+                            strGms.Append(((int)EDataIdentifier.HzMotStat).ToString());
                             strGms.Append(":");
                             strGms.Append((byte)0);
                             strGms.Append(" ");
-                            strGms.Append(((int)EDataIdentifier.StMotV).ToString());
+                            strGms.Append(((int)EDataIdentifier.VMotStat).ToString());
                             strGms.Append(":");
                             strGms.Append((byte)0);
                             response = new Message(strGms.ToString(), responseQueue);
@@ -803,13 +803,13 @@ namespace Alrinor.Disto.Api.CommandInterface
                         // Three fixed temperatures are returned under their data ids, separated by
                         // spaces, with no trailing space after the last one.
                         StringBuilder strGt = new StringBuilder("gt: ");
-                        strGt.Append(((int)EDataIdentifier.SensTemp).ToString());
+                        strGt.Append(((int)EDataIdentifier.HzTemp).ToString());
                         strGt.Append(":");
                         strGt.Append("1.9e1 ");
-                        strGt.Append(((int)EDataIdentifier.BatTemp).ToString());
+                        strGt.Append(((int)EDataIdentifier.VTemp).ToString());
                         strGt.Append(":");
                         strGt.Append("2.0e1 ");
-                        strGt.Append(((int)EDataIdentifier.CalTemp).ToString());
+                        strGt.Append(((int)EDataIdentifier.EdmTemp).ToString());
                         strGt.Append(":");
                         strGt.Append("2.1e1");
                         response = new Message(strGt.ToString(), responseQueue);
@@ -818,13 +818,13 @@ namespace Alrinor.Disto.Api.CommandInterface
 
                 case ECommand.GetBattery:
                     {
-                        // Fixed battery reply: the Income value and the BatPower value are both
+                        // Fixed battery reply: the BatV value and the BatS value are both
                         // constants.
                         StringBuilder strGb = new StringBuilder("gb: ");
-                        strGb.Append(((int)EDataIdentifier.Income).ToString());
+                        strGb.Append(((int)EDataIdentifier.BatV).ToString());
                         strGb.Append(":");
                         strGb.Append("1.8e1 ");
-                        strGb.Append(((int)EDataIdentifier.BatPower).ToString());
+                        strGb.Append(((int)EDataIdentifier.BatS).ToString());
                         strGb.Append(":");
                         strGb.Append("6");
                         response = new Message(strGb.ToString(), responseQueue);
@@ -861,8 +861,8 @@ namespace Alrinor.Disto.Api.CommandInterface
                 case EPinAction.Status:
                     {
                         // Appending the int writes the id as decimal digits, giving "pin:
-                        // <PinSta>:0".
-                        strPin.Append((int)EDataIdentifier.PinSta);
+                        // <PinState>:0".
+                        strPin.Append((int)EDataIdentifier.PinState);
                         strPin.Append(":");
                         strPin.Append((byte)0);
                         break;
@@ -870,7 +870,7 @@ namespace Alrinor.Disto.Api.CommandInterface
 
                 case EPinAction.Get:
                     {
-                        strPin.Append((int)EDataIdentifier.PinGet);
+                        strPin.Append((int)EDataIdentifier.Pin);
                         strPin.Append(":");
                         // A four-character string is used here, so the leading zeros stay in the
                         // reply. A numeric 0 would append just "0".
@@ -907,7 +907,7 @@ namespace Alrinor.Disto.Api.CommandInterface
 
                 case EPukAction.Get:
                     {
-                        strPuk.Append((int)EDataIdentifier.PukGet);
+                        strPuk.Append((int)EDataIdentifier.Puk);
                         strPuk.Append(":");
                         // The fixed PUK is sent as a string so that all eight characters appear
                         // exactly as written.

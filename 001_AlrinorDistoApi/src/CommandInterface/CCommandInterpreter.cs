@@ -440,9 +440,9 @@ namespace Alrinor.Disto.Api.CommandInterface
 				throw new ExceptionCommandInterface(l_Input,l_Input.Length);
 			}
 
-			// The "e" format uses the current culture, so the decimal separator follows the thread
-			// culture.
-			l_Cmd.Append (p_Angle.ToString ("e"));
+			// The "e" format uses the invariant culture, so the decimal separator is '.' whatever
+			// the thread culture.
+			l_Cmd.Append (p_Angle.ToString ("e", System.Globalization.CultureInfo.InvariantCulture));
 			return new Message (l_Cmd.ToString (), _ConnectionName);
 		}
 
@@ -457,7 +457,7 @@ namespace Alrinor.Disto.Api.CommandInterface
 				case PositioningAxis.Horizontal:
 					if (p_AngleType == PositioningAngle.NotCorrected)
 					{
-						p_StringBuilder.Append (((int)EDataIdentifier.HzInc).ToString ());
+						p_StringBuilder.Append (((int)EDataIdentifier.NiHz).ToString ());
 					}
 					else
 					{
@@ -467,7 +467,7 @@ namespace Alrinor.Disto.Api.CommandInterface
 				case PositioningAxis.Vertical:
 					if (p_AngleType == PositioningAngle.NotCorrected)
 					{
-						p_StringBuilder.Append (((int)EDataIdentifier.VInc).ToString ());
+						p_StringBuilder.Append (((int)EDataIdentifier.NiV).ToString ());
 					}
 					else
 					{
@@ -493,7 +493,7 @@ namespace Alrinor.Disto.Api.CommandInterface
 				var l_Input = oCmd.ToString ();
 				throw new ExceptionCommandInterface (l_Input, l_Input.Length);
 			}
-			oCmd.Append (p_HzAngle.ToString ("e"));
+			oCmd.Append (p_HzAngle.ToString ("e", System.Globalization.CultureInfo.InvariantCulture));
 			oCmd.Append (" ");
 			_AppendAngleId (PositioningAxis.Vertical, p_AngleType, oCmd);
 			oCmd.Append (":");
@@ -503,7 +503,7 @@ namespace Alrinor.Disto.Api.CommandInterface
 				var l_Input = oCmd.ToString ();
 				throw new ExceptionCommandInterface (l_Input, l_Input.Length);
 			}
-			oCmd.Append (p_VAngle.ToString ("e"));
+			oCmd.Append (p_VAngle.ToString ("e", System.Globalization.CultureInfo.InvariantCulture));
 
 
 			var l_Msg = new Message (oCmd.ToString (), _ConnectionName);
@@ -546,7 +546,7 @@ namespace Alrinor.Disto.Api.CommandInterface
 					throw new ExceptionCommandInterface (l_Input, l_Input.Length);
 				}
 
-				p_Builder.Append (d.ToString ("e"));
+				p_Builder.Append (d.ToString ("e", System.Globalization.CultureInfo.InvariantCulture));
 			}
 			else if (p_Data is string)
 			{

@@ -133,7 +133,8 @@ namespace Alrinor.Disto.Api.CommandInterface
             CToken token = _Lexer.CurrToken;
             if (token.Kind == ETokenKind.ok)
             {
-                result = new Response(p_Command, token.GetCharValue());
+                // Boxed, so the success constructor is chosen and not the one taking an error code.
+                result = new Response(p_Command, (object)token.GetCharValue());
             }
             else if (token.Kind == ETokenKind.error)
             {
@@ -663,6 +664,264 @@ namespace Alrinor.Disto.Api.CommandInterface
                 case EDataIdentifier.IState:
                     int state = p_Token.GetIntValue();
                     _Direction.CompensatorState = state;
+                    break;
+
+                default:
+                    throw new ExceptionCommandInterface(Enum.GetName(typeof(EDataIdentifier), p_Id), 0);
+            }
+        }
+
+        double GetValue(CToken p_Token)
+        {
+            double value;
+            if (p_Token.Kind == ETokenKind.real)
+            {
+                value = p_Token.GetDoubleValue();
+            }
+            else if (p_Token.Kind == ETokenKind.integer)
+            {
+                value = p_Token.GetIntValue();
+            }
+            else
+            {
+                throw new ExceptionCommandInterface(Enum.GetName(typeof(ETokenKind), p_Token.Kind), 0);
+            }
+            return value;
+        }
+        #endregion
+    }
+
+    /// <summary>
+    /// Takes the single pair of a get, pin, puk or gf reply and returns its value by the kind of
+    /// the token: an int, a double or a string. The LED bit masks LedSe and LedW are returned as
+    /// ushort and the operating hours HTime always as double, because their readers unbox exactly
+    /// these types.
+    /// </summary>
+    internal class CGenericBuilder : IResultBuilder
+    {
+        #region attributes
+        object _Value;
+        #endregion
+
+        #region IResultBuilder Members
+
+        public object GetResult()
+        {
+            object value = _Value;
+            _Value = null;
+            return value;
+        }
+
+        /// <summary>
+        /// Consolidation method for the builder. Any identifier is accepted; with several pairs
+        /// the last one wins.
+        /// </summary>
+        /// <param name="p_Id"></param>
+        /// <param name="p_Token"></param>
+        public void Consolidate(EDataIdentifier p_Id, CToken p_Token)
+        {
+            switch (p_Id)
+            {
+                case EDataIdentifier.LedSe:
+                case EDataIdentifier.LedW:
+                    _Value = p_Token.GetUInt16Value();
+                    break;
+
+                case EDataIdentifier.HTime:
+                    _Value = p_Token.GetDoubleValue();
+                    break;
+
+                default:
+                    _Value = GetValue(p_Token);
+                    break;
+            }
+        }
+
+        object GetValue(CToken p_Token)
+        {
+            object value;
+            if (p_Token.Kind == ETokenKind.real)
+            {
+                value = p_Token.GetDoubleValue();
+            }
+            else if (p_Token.Kind == ETokenKind.integer)
+            {
+                value = p_Token.GetIntValue();
+            }
+            else if (p_Token.Kind == ETokenKind.str)
+            {
+                value = p_Token.GetStringValue();
+            }
+            else
+            {
+                throw new ExceptionCommandInterface(Enum.GetName(typeof(ETokenKind), p_Token.Kind), 0);
+            }
+            return value;
+        }
+        #endregion
+    }
+
+    /// <summary>
+    /// Collects the motor status pairs of a gms reply, one per axis, keyed by the axis.
+    /// </summary>
+    internal class CMotorStatusBuilder : IResultBuilder
+    {
+        #region attributes
+        Dictionary<PositioningAxis, int> _MotorStatus;
+        #endregion
+
+        #region Constructors
+        public CMotorStatusBuilder()
+        {
+            _MotorStatus = new Dictionary<PositioningAxis, int>();
+        }
+        #endregion
+
+        #region IResultBuilder Members
+
+        public object GetResult()
+        {
+            Dictionary<PositioningAxis, int> motorStatus = _MotorStatus;
+            _MotorStatus = null;
+            return motorStatus;
+        }
+
+        /// <summary>
+        /// Consolidation method for the builder.
+        /// </summary>
+        /// <param name="p_Id"></param>
+        /// <param name="p_Token"></param>
+        public void Consolidate(EDataIdentifier p_Id, CToken p_Token)
+        {
+            switch (p_Id)
+            {
+                case EDataIdentifier.HzMotStat:
+                    _MotorStatus[PositioningAxis.Horizontal] = p_Token.GetIntValue();
+                    break;
+
+                case EDataIdentifier.VMotStat:
+                    _MotorStatus[PositioningAxis.Vertical] = p_Token.GetIntValue();
+                    break;
+
+                default:
+                    throw new ExceptionCommandInterface(Enum.GetName(typeof(EDataIdentifier), p_Id), 0);
+            }
+        }
+        #endregion
+    }
+
+    /// <summary>
+    /// Collects the three temperature pairs of a gt reply into one SensorTemperatures. A pair that
+    /// is missing leaves its temperature NaN.
+    /// </summary>
+    internal class CSensorTemperaturesBuilder : IResultBuilder
+    {
+        #region attributes
+        SensorTemperatures _Temperatures;
+        #endregion
+
+        #region Constructors
+        public CSensorTemperaturesBuilder()
+        {
+            _Temperatures = new SensorTemperatures();
+        }
+        #endregion
+
+        #region IResultBuilder Members
+
+        public object GetResult()
+        {
+            SensorTemperatures temperatures = _Temperatures;
+            _Temperatures = null;
+            return temperatures;
+        }
+
+        /// <summary>
+        /// Consolidation method for the builder.
+        /// </summary>
+        /// <param name="p_Id"></param>
+        /// <param name="p_Token"></param>
+        public void Consolidate(EDataIdentifier p_Id, CToken p_Token)
+        {
+            switch (p_Id)
+            {
+                case EDataIdentifier.HzTemp:
+                    _Temperatures.HzSensor = GetValue(p_Token);
+                    break;
+
+                case EDataIdentifier.VTemp:
+                    _Temperatures.VSensor = GetValue(p_Token);
+                    break;
+
+                case EDataIdentifier.EdmTemp:
+                    _Temperatures.EdmSensor = GetValue(p_Token);
+                    break;
+
+                default:
+                    throw new ExceptionCommandInterface(Enum.GetName(typeof(EDataIdentifier), p_Id), 0);
+            }
+        }
+
+        double GetValue(CToken p_Token)
+        {
+            double value;
+            if (p_Token.Kind == ETokenKind.real)
+            {
+                value = p_Token.GetDoubleValue();
+            }
+            else if (p_Token.Kind == ETokenKind.integer)
+            {
+                value = p_Token.GetIntValue();
+            }
+            else
+            {
+                throw new ExceptionCommandInterface(Enum.GetName(typeof(ETokenKind), p_Token.Kind), 0);
+            }
+            return value;
+        }
+        #endregion
+    }
+
+    /// <summary>
+    /// Collects the voltage and charging level pairs of a gb reply into one SensorBatteryState.
+    /// </summary>
+    internal class CBatteryStateBuilder : IResultBuilder
+    {
+        #region attributes
+        SensorBatteryState _BatteryState;
+        #endregion
+
+        #region Constructors
+        public CBatteryStateBuilder()
+        {
+            _BatteryState = new SensorBatteryState();
+        }
+        #endregion
+
+        #region IResultBuilder Members
+
+        public object GetResult()
+        {
+            SensorBatteryState batteryState = _BatteryState;
+            _BatteryState = null;
+            return batteryState;
+        }
+
+        /// <summary>
+        /// Consolidation method for the builder.
+        /// </summary>
+        /// <param name="p_Id"></param>
+        /// <param name="p_Token"></param>
+        public void Consolidate(EDataIdentifier p_Id, CToken p_Token)
+        {
+            switch (p_Id)
+            {
+                case EDataIdentifier.BatV:
+                    _BatteryState.Voltage = GetValue(p_Token);
+                    break;
+
+                case EDataIdentifier.BatS:
+                    _BatteryState.ChargingLevel = p_Token.GetIntValue();
                     break;
 
                 default:

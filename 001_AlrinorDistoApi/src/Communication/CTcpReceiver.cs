@@ -118,8 +118,8 @@ namespace Alrinor.Disto.Api.Communication
 
 
         /// <summary>
-        /// Collects frames until a read ends on a terminator. The first read starts new frames, and
-        /// each further read is appended to the last frame. A read of 0 bytes ends the loop with
+        /// Collects frames until a read ends on a terminator. A further read first completes the
+        /// unterminated last frame and then starts new frames. A read of 0 bytes ends the loop with
         /// the frames collected so far.
         /// </summary>
         public void Receive(Socket p_Socket, out List<Byte[]> p_DataFrames)
@@ -159,13 +159,13 @@ namespace Alrinor.Disto.Api.Communication
             {
                 int frameSize = GetFrameSize(_Buffer, bytesPacked, '\r');
 
-                // Because the buffer was cleared, a scan from the start that finds no '\r' runs to
-                // the end of the buffer. The whole read is then taken as an unterminated frame,
-                // and the caller reads again.
-                if (frameSize >= _Buffer.Length)
+                // Because the buffer was cleared, a scan that finds no '\r' runs past the received
+                // bytes to the end of the buffer. The rest of the read is then taken as an
+                // unterminated frame, and the caller reads again.
+                if (bytesPacked + frameSize >= bytesReceived)
                 {
                     deviceIsTerminated = false;
-                    frameSize = bytesReceived;
+                    frameSize = bytesReceived - bytesPacked;
                 }
 
                 byte[] data = new Byte[frameSize];
@@ -177,7 +177,9 @@ namespace Alrinor.Disto.Api.Communication
                 }
                 else
                 {
+                    // Only the first frame of a continuation read belongs to the last frame.
                     AppendToLastFrame(data, p_DataFrames);
+                    newFrame = true;
                 }
                 bytesPacked = bytesPacked + frameSize + (deviceIsTerminated? 1 : 0);
             }
@@ -323,8 +325,7 @@ namespace Alrinor.Disto.Api.Communication
             // so the body below runs only on pool threads.
             if (!System.Threading.Thread.CurrentThread.IsThreadPoolThread)
             {
-                var del = new AsyncCallback(_cbReceive);
-                del.BeginInvoke(p_AsyncResult, null, null);
+                System.Threading.ThreadPool.QueueUserWorkItem(delegate { _cbReceive(p_AsyncResult); });
                 return;
             }
 

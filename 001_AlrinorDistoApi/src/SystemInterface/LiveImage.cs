@@ -45,9 +45,9 @@ namespace Alrinor.Disto.Api.SystemInterface
             // The direction is cloned so the caller's copy is unaffected by the next packet.
             direction = _Direction.Clone();
             crosshair = _Crosshair;
-            // Zero maps to Face1, and every other value maps to Face2.
+            // Zero maps to One, and every other value maps to Two.
             orientation = (_Orientation == 0) ? 
-               VerticalAxisFace.Face1 : VerticalAxisFace.Face2;
+               VerticalAxisFace.One : VerticalAxisFace.Two;
             ImageData imageData = _Images.Get();
             // This is the ring slot's own array, not a copy. Only the first bufferSize bytes are
             // valid.
@@ -69,9 +69,9 @@ namespace Alrinor.Disto.Api.SystemInterface
       
       private void Unmarshal(byte[] p_Datagram, int p_Size)
       {
-          // The header is four doubles and three shorts (32 + 6 = 38 bytes), so any packet of 37
-          // bytes or fewer is rejected.
-          if (p_Datagram != null && p_Size > 37 && p_Size <= p_Datagram.Length)
+          // The header is four doubles and three shorts (32 + 6 = 38 bytes), padded to
+          // UDP_HEADER_SIZE (64 bytes), so any packet shorter than the header is rejected.
+          if (p_Datagram != null && p_Size >= Definitions.UDP_HEADER_SIZE && p_Size <= p_Datagram.Length)
           {
               int index = 0;
               double hz = UnmarshalDouble(p_Datagram, ref index);
@@ -81,8 +81,8 @@ namespace Alrinor.Disto.Api.SystemInterface
               short cx = UnmarshalShort(p_Datagram, ref index);
               short cy = UnmarshalShort(p_Datagram, ref index);
               short ortn = UnmarshalShort(p_Datagram, ref index);
-              // The index is 38 here, so a packet of p_Size 1038 gives imageSize 1000.
-              int imageSize = p_Size - index;
+              // The image follows the padded header, so a packet of p_Size 1064 gives imageSize 1000.
+              int imageSize = p_Size - Definitions.UDP_HEADER_SIZE;
               // The image must fit one preallocated 65536-byte slot, and reading it from offset 64
               // must stay inside the array. With imageSize 1000, the datagram must be at least
               // 1064 bytes long.

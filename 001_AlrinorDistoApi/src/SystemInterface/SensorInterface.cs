@@ -206,7 +206,7 @@ namespace Alrinor.Disto.Api.SystemInterface
             // The two data identifiers choose whether the device appends the channel to the SSID.
             // The enum is cast to int and back only to select between them. The channel value is
             // sent unchanged, with no range check here.
-            return SetValue((EDataIdentifier)(appendChannelToEssid ? (int)EDataIdentifier.WlanChnApp : (int)EDataIdentifier.WlanChnNoApp), channel);
+            return SetValue((EDataIdentifier)(appendChannelToEssid ? (int)EDataIdentifier.WlanChn : (int)EDataIdentifier.WlanChannel), channel);
         }
 
         /// <summary>
