@@ -6,6 +6,7 @@ using System.Net;
 using System.Net.NetworkInformation;
 using System.Text;
 using System.Threading;
+using Alrinor.Disto.Api.HardwareInterface;
 using Alrinor.Disto.Networking.Windows;
 
 namespace Alrinor.Disto.Networking
