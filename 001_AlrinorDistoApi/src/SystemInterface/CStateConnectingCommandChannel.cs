@@ -45,6 +45,8 @@ namespace Alrinor.Disto.Api.SystemInterface
         switch (p_Context.WaitOnActionDone((SyncObject) action1.GetServerSyncObj(), WaitMask.ReplyOrException, tcpTimeout1))
         {
           case EInterruptReason.ActionsDone:
+            // A refused connect ends the wait too: its exception goes to the handler below.
+            action1.GetServerSyncObj().ThrowIfFailed();
             sensorImplementation.Logger.Info((object) "... succeeded");
             action1.Done();
             CActionConnectEventChannel action2 = (CActionConnectEventChannel) p_Context.GetAction(20U);

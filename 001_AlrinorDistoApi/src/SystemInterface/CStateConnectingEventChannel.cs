@@ -43,6 +43,7 @@ namespace Alrinor.Disto.Api.SystemInterface
         switch (p_Context.WaitOnActionDone((SyncObject) action.GetServerSyncObj(), WaitMask.ReplyOrException, tcpTimeout))
         {
           case EInterruptReason.ActionsDone:
+            action.GetServerSyncObj().ThrowIfFailed();
             sensorImplementation.Logger.Info((object) "... succeeded");
             ((SensorInterface) sensorImplementation.GetInterface()).AccessibleSensorData.SensorIp = action.SensorIp;
             action.Done();
