@@ -367,10 +367,11 @@ namespace Alrinor.Disto.Api.SystemInterface
                 _BytesReceived = 0;
                 try
                 {
-                    _Sock.BeginReceiveFrom(_RecvBuffer, 0, _RecvBuffer.Length, SocketFlags.None, ref remoteEP, OnDataRecv, null);
-                    // The sync object is published only after BeginReceiveFrom succeeded, so the
-                    // callback can complete it only for a receive that is actually pending.
+                    // The sync object is published before BeginReceiveFrom, because a datagram
+                    // already waiting completes the receive at once and runs the callback inside
+                    // this call, on this thread.
                     _SyncObj = syncObj;
+                    _Sock.BeginReceiveFrom(_RecvBuffer, 0, _RecvBuffer.Length, SocketFlags.None, ref remoteEP, OnDataRecv, null);
                 }
                 catch (Exception e)
                 {
