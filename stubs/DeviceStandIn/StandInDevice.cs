@@ -12,7 +12,8 @@
 //    951  wrong PUK ("puk c")
 //    952  PUK-locked: every "pin c" is refused until the right "puk c"
 //    953  not allowed while a PIN is required ("pin s", "pin g", "puk s", "puk g" need PIN status 0 or 2)
-//   3153  V out of range: "pa"/"pr" whose target V lies outside [0.5236, 2.618] rad; nothing moves
+//   3153  V out of range: "pa"/"pr" whose target V lies outside [0.5236, 2.618] rad; nothing moves,
+//         except that a "pa" that also names Hz still moves Hz (then "EvPos: H !" only)
 // PIN status (id 602): 0 none set, 1 PIN required, 2 PIN accepted, 3 PUK-locked.
 // Motor status (ids 521/522): 1 = standing still (ready), 0 = moving.
 using System;
@@ -830,7 +831,7 @@ namespace Alrinor.Disto.DeviceStandIn
                 return _Err(p_Cmd, ErrMalformed);
             }
             double hz = _AngleAt(_H, p_Now), v = _AngleAt(_V, p_Now);
-            bool hasV = false;
+            bool hasV = false, hasHz = false;
             for (int i = 1; i < p_T.Length; i++)
             {
                 int colon = p_T[i].IndexOf(':');
@@ -854,6 +855,7 @@ namespace Alrinor.Disto.DeviceStandIn
                 if (isHz)
                 {
                     hz = target;
+                    hasHz = true;
                 }
                 else
                 {
@@ -861,18 +863,20 @@ namespace Alrinor.Disto.DeviceStandIn
                     hasV = true;
                 }
             }
-            if (hasV && (v < VMin || v > VMax))
+            bool vOut = hasV && (v < VMin || v > VMax);
+            if (vOut && !(hasHz && p_Cmd == "pa"))
             {
                 return _Err(p_Cmd, ErrVOutOfRange);
             }
             int seq = ++_MoveSeq;
             _Halt(_H, p_Now);
             _Halt(_V, p_Now);
-            _H.Positioning = _V.Positioning = true;
+            _H.Positioning = true;
+            _V.Positioning = !vOut;
             _H.Target = _Norm(hz);
             _V.Target = _Norm(v);
             p_After = () => Task.Delay(MoveMs).ContinueWith(_ => _FinishMove(p_Session, seq));
-            return p_Cmd + ": !";
+            return vOut ? _Err(p_Cmd, ErrVOutOfRange) : p_Cmd + ": !";
         }
 
         private void _FinishMove(Session p_Session, int p_Seq)
