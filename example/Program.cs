@@ -3,6 +3,7 @@
 using System;
 using Alrinor.Disto.Api.AsyncSubsystem;
 using Alrinor.Disto.Api.CommandInterface;
+using Alrinor.Disto.Api.GeoMath;
 using Alrinor.Disto.Api.HardwareInterface;
 using Alrinor.Disto.Api.SystemInterface;
 
@@ -24,6 +25,11 @@ public static class Program
             Console.WriteLine("software version: " + Wait(sensor.GetSoftwareVersion()).Result);
             SensorBatteryState battery = (SensorBatteryState)Wait(sensor.GetBatteryState()).Result;
             Console.WriteLine("battery:          " + battery.Voltage + " V, level " + battery.ChargingLevel);
+            SensorPoint point = (SensorPoint)Wait(sensor.MeasurePolar()).Result;
+            Console.WriteLine("measured:         Hz={0:F4} V={1:F4} Dist={2:F3} m", point.Hz, point.V, point.Dist);
+            // Angles in radians; the call returns when both axes have stopped.
+            SensorDirection direction = (SensorDirection)Wait(sensor.PositionAbsolute(1.0, 1.2)).Result;
+            Console.WriteLine("moved to:         Hz={0:F4} V={1:F4}", direction.Hz, direction.V);
             Wait(sensor.Disconnect());
             Console.WriteLine("state:            " + sensor.SensorData.State);
             return 0;
