@@ -671,7 +671,7 @@ namespace Alrinor.Disto.Api.CommandInterface
             }
         }
 
-        double GetValue(CToken p_Token)
+        internal static double GetValue(CToken p_Token)
         {
             double value;
             if (p_Token.Kind == ETokenKind.real)
@@ -846,38 +846,20 @@ namespace Alrinor.Disto.Api.CommandInterface
             switch (p_Id)
             {
                 case EDataIdentifier.HzTemp:
-                    _Temperatures.HzSensor = GetValue(p_Token);
+                    _Temperatures.HzSensor = CDirectionBuilder.GetValue(p_Token);
                     break;
 
                 case EDataIdentifier.VTemp:
-                    _Temperatures.VSensor = GetValue(p_Token);
+                    _Temperatures.VSensor = CDirectionBuilder.GetValue(p_Token);
                     break;
 
                 case EDataIdentifier.EdmTemp:
-                    _Temperatures.EdmSensor = GetValue(p_Token);
+                    _Temperatures.EdmSensor = CDirectionBuilder.GetValue(p_Token);
                     break;
 
                 default:
                     throw new ExceptionCommandInterface(Enum.GetName(typeof(EDataIdentifier), p_Id), 0);
             }
-        }
-
-        double GetValue(CToken p_Token)
-        {
-            double value;
-            if (p_Token.Kind == ETokenKind.real)
-            {
-                value = p_Token.GetDoubleValue();
-            }
-            else if (p_Token.Kind == ETokenKind.integer)
-            {
-                value = p_Token.GetIntValue();
-            }
-            else
-            {
-                throw new ExceptionCommandInterface(Enum.GetName(typeof(ETokenKind), p_Token.Kind), 0);
-            }
-            return value;
         }
         #endregion
     }
@@ -917,7 +899,7 @@ namespace Alrinor.Disto.Api.CommandInterface
             switch (p_Id)
             {
                 case EDataIdentifier.BatV:
-                    _BatteryState.Voltage = GetValue(p_Token);
+                    _BatteryState.Voltage = CDirectionBuilder.GetValue(p_Token);
                     break;
 
                 case EDataIdentifier.BatS:
@@ -927,24 +909,6 @@ namespace Alrinor.Disto.Api.CommandInterface
                 default:
                     throw new ExceptionCommandInterface(Enum.GetName(typeof(EDataIdentifier), p_Id), 0);
             }
-        }
-
-        double GetValue(CToken p_Token)
-        {
-            double value;
-            if (p_Token.Kind == ETokenKind.real)
-            {
-                value = p_Token.GetDoubleValue();
-            }
-            else if (p_Token.Kind == ETokenKind.integer)
-            {
-                value = p_Token.GetIntValue();
-            }
-            else
-            {
-                throw new ExceptionCommandInterface(Enum.GetName(typeof(ETokenKind), p_Token.Kind), 0);
-            }
-            return value;
         }
         #endregion
     }
