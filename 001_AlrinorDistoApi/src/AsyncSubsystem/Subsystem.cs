@@ -75,12 +75,11 @@ namespace Alrinor.Disto.Api.AsyncSubsystem
         }
 
         /// <summary>
-        /// Stops the worker if it still runs, shuts the current state down and deletes the
-        /// machine.
+        /// Shuts the current state down and deletes the machine; the subsystem has stopped the
+        /// worker before.
         /// </summary>
         public virtual void ExitInstance()
         {
-            StopStateMachine();
             DeleteStateMachine();
         }
 
