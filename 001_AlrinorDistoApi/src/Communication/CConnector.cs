@@ -31,27 +31,17 @@ namespace Alrinor.Disto.Api.Communication
         /// </summary>
         private readonly HashSet<String> _ClosedSeen = new HashSet<String>();
         private readonly HashSet<String> _ClosedReported = new HashSet<String>();
-        private ConnectionClosedHandler _ConnectionClosed;
-        private DataReceivedHandler _DataReceived;
         private Thread _MonitorThread;
         private ManualResetEvent _StopMonitoring;
 
-        public event ConnectionClosedHandler ConnectionClosed
-        {
-            add { _ConnectionClosed += value; }
-            remove { _ConnectionClosed -= value; }
-        }
+        public event ConnectionClosedHandler ConnectionClosed;
 
         /// <summary>
         /// Raised on the monitor thread when data waits on the event channel. The next monitor
         /// round starts only after the handler has returned, so the handler should read what is
         /// waiting; unread data raises the event again.
         /// </summary>
-        public event DataReceivedHandler DataReceived
-        {
-            add { _DataReceived += value; }
-            remove { _DataReceived -= value; }
-        }
+        public event DataReceivedHandler DataReceived;
 
         public Boolean IsMonitoring
         {
@@ -368,7 +358,7 @@ namespace Alrinor.Disto.Api.Communication
 
                 foreach (String connection in closed)
                 {
-                    ConnectionClosedHandler handler = _ConnectionClosed;
+                    ConnectionClosedHandler handler = ConnectionClosed;
                     if (handler != null && !p_Stop.WaitOne(0))
                     {
                         handler(this, connection);
@@ -376,7 +366,7 @@ namespace Alrinor.Disto.Api.Communication
                 }
                 foreach (String connection in readable)
                 {
-                    DataReceivedHandler handler = _DataReceived;
+                    DataReceivedHandler handler = DataReceived;
                     if (handler != null && !p_Stop.WaitOne(0))
                     {
                         handler(this, connection);
