@@ -5,21 +5,23 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
+using Alrinor.Disto.Api.Configuration;
+using Alrinor.Disto.Api.HardwareInterface;
 
 namespace Alrinor.Disto.Networking
 {
   /// <summary>
-  /// Searches devices over UDP.
-  /// Sends one ASCII datagram "SEARCH" from an ephemeral port on 127.0.0.1 to 127.0.0.1:22224 and
-  /// collects the answers for 1000 ms. Each device answers with one ASCII datagram
-  /// "SerialNumber;SoftwareName;SoftwareVersion;SoftwareVersionWlan" to the sender; the device's
-  /// IP is the answer's source address. Datagrams without exactly four fields are ignored.
+  /// Searches devices over UDP, in the device's own command form.
+  /// Sends one datagram with the requests "get 12", "get 16", "get 17" and "get 100" (serial
+  /// number, software name, software version, WLAN card version), each ended by '\r', to
+  /// SystemSettings.IpAddressWlan on SystemSettings.UdpCmdPort, and collects the answers for
+  /// SystemSettings.UdpTimeout ms. A device answers with one datagram holding one get reply per
+  /// request, "get: &lt;id&gt;:&lt;value&gt;\r", a string value marked by a leading '#'; the device's
+  /// IP is the answer's source address. Answers without a serial number are ignored.
   /// </summary>
   public class DistoOnWlanSearcher
   {
-    private const string Request = "SEARCH";
-    private const int ReplyTimeoutMs = 1000;
-    private readonly IPEndPoint _Target = new IPEndPoint(IPAddress.Loopback, 22224);
+    private static readonly EDataIdentifier[] _Requested = { EDataIdentifier.SN, EDataIdentifier.SwName, EDataIdentifier.SwVers, EDataIdentifier.WlanCard };
     private readonly List<IpDeviceDescriptor> _Devices = new List<IpDeviceDescriptor>();
     private Task _Search;
 
@@ -32,7 +34,8 @@ namespace Alrinor.Disto.Networking
       {
         _Devices.Clear();
       }
-      _Search = Task.Run(new Action(Search));
+      IPEndPoint target = new IPEndPoint(IPAddress.Parse(SystemSettings.IpAddressWlan), SystemSettings.UdpCmdPort);
+      _Search = Task.Run(() => Search(target, SystemSettings.UdpTimeout));
     }
 
     /// <summary>
@@ -51,16 +54,21 @@ namespace Alrinor.Disto.Networking
       }
     }
 
-    private void Search()
+    private void Search(IPEndPoint p_Target, int p_ReplyTimeoutMs)
     {
-      using (var client = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+      using (var client = new UdpClient(new IPEndPoint(IPAddress.Any, 0)))
       {
-        byte[] request = Encoding.ASCII.GetBytes(Request);
-        client.Send(request, request.Length, _Target);
-        Stopwatch sw = Stopwatch.StartNew();
-        while (sw.ElapsedMilliseconds < ReplyTimeoutMs)
+        var request = new StringBuilder();
+        foreach (EDataIdentifier id in _Requested)
         {
-          client.Client.ReceiveTimeout = (int)Math.Max(1, ReplyTimeoutMs - sw.ElapsedMilliseconds);
+          request.Append("get ").Append((int)id).Append('\r');
+        }
+        byte[] bytes = Encoding.ASCII.GetBytes(request.ToString());
+        client.Send(bytes, bytes.Length, p_Target);
+        Stopwatch sw = Stopwatch.StartNew();
+        while (sw.ElapsedMilliseconds < p_ReplyTimeoutMs)
+        {
+          client.Client.ReceiveTimeout = (int)Math.Max(1, p_ReplyTimeoutMs - sw.ElapsedMilliseconds);
           IPEndPoint remote = null;
           byte[] reply;
           try
@@ -71,16 +79,47 @@ namespace Alrinor.Disto.Networking
           {
             break;
           }
-          string[] fields = Encoding.ASCII.GetString(reply).Split(';');
-          if (fields.Length == 4)
+          Dictionary<int, string> values = ParseReply(Encoding.ASCII.GetString(reply));
+          if (values.ContainsKey((int)EDataIdentifier.SN))
           {
             lock (_Devices)
             {
-              _Devices.Add(new IpDeviceDescriptor(remote.Address.ToString(), fields[0], fields[1], fields[2], fields[3]));
+              _Devices.Add(new IpDeviceDescriptor(remote.Address.ToString(), Value(values, EDataIdentifier.SN), Value(values, EDataIdentifier.SwName),
+                                                  Value(values, EDataIdentifier.SwVers), Value(values, EDataIdentifier.WlanCard)));
             }
           }
         }
       }
+    }
+
+    /// <summary>
+    /// Reads the "get: &lt;id&gt;:&lt;value&gt;" lines of one answer; error replies and other lines are skipped.
+    /// </summary>
+    private static Dictionary<int, string> ParseReply(string p_Reply)
+    {
+      var values = new Dictionary<int, string>();
+      foreach (string line in p_Reply.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
+      {
+        if (!line.StartsWith("get:"))
+        {
+          continue;
+        }
+        string pair = line.Substring(4).Trim();
+        int colon = pair.IndexOf(':');
+        int id;
+        if (colon > 0 && int.TryParse(pair.Substring(0, colon), out id))
+        {
+          string value = pair.Substring(colon + 1);
+          values[id] = value.StartsWith("#") ? value.Substring(1) : value;
+        }
+      }
+      return values;
+    }
+
+    private static string Value(Dictionary<int, string> p_Values, EDataIdentifier p_Id)
+    {
+      string value;
+      return p_Values.TryGetValue((int)p_Id, out value) ? value : null;
     }
   }
 }

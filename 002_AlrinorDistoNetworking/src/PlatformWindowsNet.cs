@@ -6,6 +6,7 @@ using System.Net;
 using System.Net.NetworkInformation;
 using System.Text;
 using System.Threading;
+using Alrinor.Disto.Api.Configuration;
 using Alrinor.Disto.Api.HardwareInterface;
 using Alrinor.Disto.Networking.Windows;
 
@@ -349,8 +350,8 @@ namespace Alrinor.Disto.Networking
 		/// <param name="net">The network.</param>
         public bool ConnectToDistoWlanNetwork(WlanInterfaceWithNetwork net, bool useExistingProfile)
 		{
-			// The sensor address is fixed for every network found here.
-			return EnableWlan(net.Adapter, net.Network.Ssid, "192.168.87.81", net.Network.Key, useExistingProfile);
+			// Every network found here uses the sensor's WLAN address from SystemSettings.
+			return EnableWlan(net.Adapter, net.Network.Ssid, SystemSettings.IpAddressWlan, net.Network.Key, useExistingProfile);
 		}
 
 		/// <summary>

@@ -104,6 +104,7 @@ namespace Alrinor.Disto.DeviceStandIn
             _Values[70] = "0.0";
             _Values[71] = "0.0";
             _Values[72] = "0.0";
+            _Values[100] = "#" + _Options.WlanSoftwareVersion;
             _Values[102] = _Options.Channel.ToString(CultureInfo.InvariantCulture);
             _Values[105] = "#" + (_Options.Essid ?? "3DD_" + _Options.SerialNumber.ToString(CultureInfo.InvariantCulture));
             _Values[2100] = "0";
@@ -514,6 +515,11 @@ namespace Alrinor.Disto.DeviceStandIn
                 {
                     break;
                 }
+                if (n > 1 && buf[0] == (byte)'g')
+                {
+                    _AnswerSearch(Encoding.ASCII.GetString(buf, 0, n), from);
+                    continue;
+                }
                 if (n < 1 || buf[0] != (byte)'I')
                 {
                     continue;
@@ -534,6 +540,23 @@ namespace Alrinor.Disto.DeviceStandIn
                 Buffer.BlockCopy(_Jpeg, 0, frame, 64, _Jpeg.Length);
                 try { _Udp.SendTo(frame, from); } catch (SocketException) { }
             }
+        }
+
+        /// <summary>
+        /// A device search (DistoOnWlanSearcher): one datagram of '\r'-ended "get &lt;id&gt;" requests,
+        /// answered in one datagram with the get reply of each, as on the command channel.
+        /// </summary>
+        private void _AnswerSearch(string p_Requests, EndPoint p_From)
+        {
+            StringBuilder reply = new StringBuilder();
+            foreach (string request in p_Requests.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                Action after;
+                reply.Append(request.StartsWith("get ") ? _Handle(null, request, out after) : _Err("get", ErrMalformed)).Append('\r');
+            }
+            _Say("udp search from " + p_From + ": " + reply.ToString().Replace('\r', ' '));
+            byte[] bytes = Encoding.ASCII.GetBytes(reply.ToString());
+            try { _Udp.SendTo(bytes, p_From); } catch (SocketException) { }
         }
 
         private void _Say(string p_Text)

@@ -23,6 +23,9 @@ namespace Alrinor.Disto.DeviceStandIn
         /// <summary>Software version, id 17, answered as a #string (--swversion).</summary>
         public string SoftwareVersion { get; set; } = "1.0.0";
 
+        /// <summary>WLAN card software version, id 100, answered as a #string (--wlanversion).</summary>
+        public string WlanSoftwareVersion { get; set; } = "2.0.0";
+
         /// <summary>Operating hours, id 8, always answered with a '.' (--hours).</summary>
         public double OperatingHours { get; set; } = 123.5;
 
@@ -54,9 +57,9 @@ namespace Alrinor.Disto.DeviceStandIn
         public TextWriter Log { get; set; } = null;
 
         public const string Usage =
-            "DeviceStandIn [--type 3DDisto|LD5+] [--serial N] [--equipment N] [--swversion TEXT] [--hours H.H]\n" +
-            "              [--essid TEXT] [--channel N] [--pin NNNN] [--puk NNNNNNNN] [--room WxDxH] [--height H]\n" +
-            "Listens on 127.0.0.1: TCP 22222 (commands), TCP 22223 (events), UDP 22222 (live image).\n" +
+            "DeviceStandIn [--type 3DDisto|LD5+] [--serial N] [--equipment N] [--swversion TEXT] [--wlanversion TEXT]\n" +
+            "              [--hours H.H] [--essid TEXT] [--channel N] [--pin NNNN] [--puk NNNNNNNN] [--room WxDxH] [--height H]\n" +
+            "Listens on 127.0.0.1: TCP 22222 (commands), TCP 22223 (events), UDP 22222 (live image, device search).\n" +
             "Every line typed on stdin is sent on the event channel (e.g. \"EvKey: 5 d\").";
 
         /// <summary>
@@ -79,6 +82,7 @@ namespace Alrinor.Disto.DeviceStandIn
                     case "--serial": o.SerialNumber = _Int(name, value); break;
                     case "--equipment": o.EquipmentNumber = _Int(name, value); break;
                     case "--swversion": o.SoftwareVersion = value; break;
+                    case "--wlanversion": o.WlanSoftwareVersion = value; break;
                     case "--hours": o.OperatingHours = _Double(name, value); break;
                     case "--essid": o.Essid = value; break;
                     case "--channel": o.Channel = _Int(name, value); break;

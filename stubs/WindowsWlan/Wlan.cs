@@ -1,6 +1,6 @@
 // Stand-in for the Windows Native Wi-Fi API wrapper (the managed wrapper around wlanapi.dll):
 // the Wlan declarations that PlatformWindowsNet uses, and nothing else. Enum values are the
-// Win32 ones. This machine has no Native Wi-Fi, see WlanClient.cs.
+// Win32 ones. The stand-in radio behind them is in Radio.cs.
 using System;
 using System.ComponentModel;
 using System.Text;

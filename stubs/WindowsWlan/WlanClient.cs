@@ -1,17 +1,32 @@
 // Stand-in for the Windows Native Wi-Fi API wrapper (the managed wrapper around wlanapi.dll):
-// WlanClient and its nested WlanInterface, only the members PlatformWindowsNet uses.
-// This machine has no WLAN interfaces, so Interfaces is an empty array and every code path that
-// needs an interface sees none. An interface keeps its own state (connection state, profiles,
-// networks); nothing fills in networks, so a scan finds none.
+// WlanClient and its nested WlanInterface, only the members PlatformWindowsNet uses. They answer
+// from the stand-in radio file (Radio.cs): every call reads it afresh, so a connection made by the
+// netsh stand-in shows at once. Without the file the client cannot be created, as when the
+// Windows WLAN service is not running.
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Linq;
+using System.Text;
 using System.Xml.Linq;
 
 namespace Alrinor.Disto.Networking.Windows
 {
   public class WlanClient
   {
-    private readonly WlanInterface[] _Interfaces = new WlanInterface[0];
+    private readonly WlanInterface[] _Interfaces;
+
+    /// <summary>
+    /// Opens the radio named by WLAN_STANDIN_RADIO; throws ERROR_SERVICE_NOT_ACTIVE without it.
+    /// </summary>
+    public WlanClient()
+    {
+      string path = System.Environment.GetEnvironmentVariable(Radio.FileVariable);
+      if (string.IsNullOrEmpty(path) || !System.IO.File.Exists(path))
+      {
+        throw new Win32Exception(1062);
+      }
+      _Interfaces = Radio.Load(path).Interfaces.Select(i => new WlanInterface(path, i.Name)).ToArray();
+    }
 
     public WlanInterface[] Interfaces
     {
@@ -26,13 +41,27 @@ namespace Alrinor.Disto.Networking.Windows
       public event WlanNotificationEventHandler WlanNotification;
       public event WlanReasonNotificationEventHandler WlanReasonNotification;
 
-      private string _Name;
-      private string _Description;
-      private Wlan.WlanInterfaceState _State = Wlan.WlanInterfaceState.Disconnected;
-      private Wlan.WlanConnectionAttributes _Connection;
-      private readonly List<Wlan.WlanBssEntry> _BssList = new List<Wlan.WlanBssEntry>();
-      private readonly List<Wlan.WlanAvailableNetwork> _Networks = new List<Wlan.WlanAvailableNetwork>();
-      private readonly Dictionary<string, string> _Profiles = new Dictionary<string, string>();
+      private readonly string _Path;
+      private readonly string _Name;
+
+      internal WlanInterface(string p_Path, string p_Name)
+      {
+        _Path = p_Path;
+        _Name = p_Name;
+      }
+
+      private RadioInterface Read()
+      {
+        return Radio.Load(_Path).Interfaces.First(i => i.Name == _Name);
+      }
+
+      private static Wlan.Dot11Ssid Ssid(string p_Ssid)
+      {
+        byte[] bytes = Encoding.ASCII.GetBytes(p_Ssid ?? string.Empty);
+        var ssid = new Wlan.Dot11Ssid { SSIDLength = (uint)bytes.Length, SSID = new byte[32] };
+        bytes.CopyTo(ssid.SSID, 0);
+        return ssid;
+      }
 
       public string InterfaceName
       {
@@ -41,27 +70,44 @@ namespace Alrinor.Disto.Networking.Windows
 
       public string InterfaceDescription
       {
-        get { return _Description; }
+        get { return Read().Description; }
       }
 
       public Wlan.WlanInterfaceState InterfaceState
       {
-        get { return _State; }
+        get { return Read().State; }
       }
 
+      /// <summary>
+      /// The network and profile of the current connection; empty when not connected.
+      /// </summary>
       public Wlan.WlanConnectionAttributes CurrentConnection
       {
-        get { return _Connection; }
+        get
+        {
+          RadioInterface radio = Read();
+          var connection = new Wlan.WlanConnectionAttributes();
+          if (radio.State == Wlan.WlanInterfaceState.Connected)
+          {
+            connection.wlanAssociationAttributes.dot11Ssid = Ssid(radio.Ssid);
+            connection.profileName = radio.Profile;
+          }
+          return connection;
+        }
       }
 
       public void Disconnect()
       {
-        _State = Wlan.WlanInterfaceState.Disconnected;
-        _Connection = new Wlan.WlanConnectionAttributes();
+        Radio.Change(_Path, _Name, i =>
+        {
+          i.State = Wlan.WlanInterfaceState.Disconnected;
+          i.Ssid = null;
+          i.Profile = null;
+        });
       }
 
       /// <summary>
-      /// A scan of the interface's own network list completes at once.
+      /// The radio's networks are always current, so a scan completes at once.
       /// </summary>
       public void Scan()
       {
@@ -73,12 +119,18 @@ namespace Alrinor.Disto.Networking.Windows
 
       public Wlan.WlanBssEntry[] GetNetworkBssList()
       {
-        return _BssList.ToArray();
+        return Read().Networks.Select(n => new Wlan.WlanBssEntry { dot11Ssid = Ssid(n.Ssid), linkQuality = n.LinkQuality }).ToArray();
       }
 
       public Wlan.WlanAvailableNetwork[] GetAvailableNetworkList(Wlan.WlanGetAvailableNetworkFlags flags)
       {
-        return _Networks.ToArray();
+        return Read().Networks.Select(n => new Wlan.WlanAvailableNetwork
+        {
+          dot11Ssid = Ssid(n.Ssid),
+          dot11BssType = n.AdHoc ? Wlan.Dot11BssType.Independent : Wlan.Dot11BssType.Infrastructure,
+          networkConnectable = n.Connectable,
+          securityEnabled = n.Secured
+        }).ToArray();
       }
 
       /// <summary>
@@ -87,21 +139,24 @@ namespace Alrinor.Disto.Networking.Windows
       public Wlan.WlanReasonCode SetProfile(Wlan.WlanProfileFlags flags, string profileXml, bool overwrite)
       {
         string name = XDocument.Parse(profileXml).Root.Elements().First(e => e.Name.LocalName == "name").Value;
-        if (overwrite || !_Profiles.ContainsKey(name))
+        Radio.Change(_Path, _Name, i =>
         {
-          _Profiles[name] = profileXml;
-        }
+          if (overwrite || !i.Profiles.ContainsKey(name))
+          {
+            i.Profiles[name] = profileXml;
+          }
+        });
         return Wlan.WlanReasonCode.Success;
       }
 
       public Wlan.WlanProfileInfo[] GetProfiles()
       {
-        return _Profiles.Keys.Select(n => new Wlan.WlanProfileInfo { profileName = n }).ToArray();
+        return Read().Profiles.Keys.Select(n => new Wlan.WlanProfileInfo { profileName = n }).ToArray();
       }
 
       public string GetProfileXml(string profileName)
       {
-        return _Profiles[profileName];
+        return Read().Profiles[profileName];
       }
     }
   }

@@ -78,5 +78,24 @@ namespace Alrinor.Disto.Tests
       device.NetworkAccess = ENetworkAccess.Wlan;
       Assert.False(device.IsDisconnect());
     }
+
+    [Fact]
+    public void TcpConfigTakesIp4AddressesAndComparesSlash24Subnets()
+    {
+      Assert.True(TcpConfig.IsValidIp4("10.0.0.7"));
+      Assert.False(TcpConfig.IsValidIp4("fe80::1"));
+      Assert.False(TcpConfig.IsValidIp4("10.0.7"));
+      Assert.True(TcpConfig.SubnetMatch("10.0.0.7", "10.0.0.81"));
+      Assert.False(TcpConfig.SubnetMatch("10.0.1.7", "10.0.0.81"));
+    }
+
+    [Fact]
+    public void NextIpStaysInTheSensorSubnetAndSkipsTheSensor()
+    {
+      Assert.Equal("10.0.0.82", TcpConfig.GetNextIp("10.0.0.81", "10.0.0.81"));
+      Assert.Equal("10.0.0.82", TcpConfig.GetNextIp("10.0.0.80", "10.0.0.81"));
+      Assert.Equal("10.0.0.1", TcpConfig.GetNextIp("10.0.0.254", "10.0.0.81"));
+      Assert.Equal("10.0.0.5", TcpConfig.GetNextIp("10.0.9.4", "10.0.0.81"));
+    }
   }
 }

@@ -19,12 +19,13 @@ namespace Alrinor.Disto.Api.Configuration
 		private const string _IpAddressRndis = "192.168.86.81";
 
 		/// <summary>
-		/// Gets the ip address in WLAN mode.
+		/// Gets or sets the ip address in WLAN mode.
 		/// </summary>
 		/// <value>The ip address.</value>
 		public static string IpAddressWlan
 		{
 			get { return _IpAddressWlan; }
+			set { _IpAddressWlan = value; }
 		}
 
 		/// <summary>
