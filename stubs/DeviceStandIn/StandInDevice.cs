@@ -554,8 +554,9 @@ namespace Alrinor.Disto.DeviceStandIn
                 Action after;
                 reply.Append(request.StartsWith("get ") ? _Handle(null, request, out after) : _Err("get", ErrMalformed)).Append('\r');
             }
-            _Say("udp search from " + p_From + ": " + reply.ToString().Replace('\r', ' '));
-            byte[] bytes = Encoding.ASCII.GetBytes(reply.ToString());
+            string text = reply.ToString();
+            _Say("udp search from " + p_From + ": " + text.Replace('\r', ' '));
+            byte[] bytes = Encoding.ASCII.GetBytes(text);
             try { _Udp.SendTo(bytes, p_From); } catch (SocketException) { }
         }
 
