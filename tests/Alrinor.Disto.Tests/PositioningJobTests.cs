@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Threading;
 using Alrinor.Disto.Api.AsyncSubsystem;
 using Alrinor.Disto.Api.CommandInterface;
 using Alrinor.Disto.Api.GeoMath;
@@ -80,7 +81,8 @@ namespace Alrinor.Disto.Tests
           : s.Sensor.PositionAbsolute(PositioningAxis.Vertical, 3.0));
         Assert.True(r.IsError);
         Assert.Equal(3153, r.ErrorCode);
-        Assert.Equal(SensorState.Ready, s.Sensor.SensorData.State);
+        // The refusal signals the caller before the machine goes back to Ready.
+        Assert.True(SpinWait.SpinUntil(() => s.Sensor.SensorData.State == SensorState.Ready, DeviceSession.WaitMs));
         AssertAt(s, p_WithHz ? 1.0 : 0.0, Math.PI / 2);
       }
     }
