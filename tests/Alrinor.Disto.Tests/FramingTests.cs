@@ -1,10 +1,13 @@
 using System;
+using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using Alrinor.Disto.Api.CommandInterface;
 using Alrinor.Disto.Api.Communication;
+using Alrinor.Disto.Api.HardwareInterface;
 using Alrinor.Disto.Api.Logging;
 using Xunit;
 
@@ -86,6 +89,42 @@ namespace Alrinor.Disto.Tests
       Send("H !\r");
 
       Assert.Equal(new[] { "EvLev: 1", "EvPos: H !" }, await receiving.WaitAsync(TimeSpan.FromSeconds(5)));
+    }
+
+    [Fact]
+    public void SingleReadWithoutTerminatorGivesOnlyTheBytesRead()
+    {
+      Send("12.");
+      WaitForAvailable(3);
+
+      Assert.Equal("12.", new CTcpReceiver(new DummyLogger(), Channel, _Connector).ReceiveMsg().Payload);
+    }
+
+    [Fact]
+    public void RequestsWriteNumbersWithAPointUnderACommaCulture()
+    {
+      CultureInfo culture = CultureInfo.CurrentCulture;
+      CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+      try
+      {
+        CCommandInterpreter interpreter = new CCommandInterpreter(new DummyLogger(), Channel, _Connector, null);
+        interpreter.PositionAbsolute(PositioningAxis.Horizontal, 1.5, PositioningAngle.Corrected);
+        interpreter.PositionRelative(1.5, 0.25, PositioningAngle.Corrected);
+        interpreter.SetValue(EDataIdentifier.HTime, 2.5);
+      }
+      finally
+      {
+        CultureInfo.CurrentCulture = culture;
+      }
+      string expected = "pa 21:1.500000e+000\rpr 21:1.500000e+000 22:2.500000e-001\rset 8:2.500000e+000\r";
+      byte[] buffer = new byte[expected.Length];
+      int read = 0;
+      _Device.ReceiveTimeout = 5000;
+      while (read < buffer.Length)
+      {
+        read += _Device.Receive(buffer, read, buffer.Length - read, SocketFlags.None);
+      }
+      Assert.Equal(expected, Encoding.ASCII.GetString(buffer));
     }
 
     [Fact]

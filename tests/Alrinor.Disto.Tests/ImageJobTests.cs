@@ -4,6 +4,7 @@ using System.Threading;
 using Alrinor.Disto.Api.CommandInterface;
 using Alrinor.Disto.Api.GeoMath;
 using Alrinor.Disto.Api.HardwareInterface;
+using Alrinor.Disto.Api.SystemInterface;
 using Xunit;
 
 namespace Alrinor.Disto.Tests
@@ -58,6 +59,15 @@ namespace Alrinor.Disto.Tests
         frame.Reset();
         Assert.False(frame.Wait(500));
       }
+    }
+
+    [Fact]
+    public void ImageRingIndexCountsFromTheWritePositionForWritesAndReads()
+    {
+      RingBuf<string> ring = new RingBuf<string>(3, 0);
+      ring.Put("a");
+      ring[0] = "b";
+      Assert.Equal("b", ring[0]);
     }
   }
 }

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Threading.Tasks;
 using Alrinor.Disto.Api.CommandInterface;
 using Alrinor.Disto.Api.GeoMath;
 using Alrinor.Disto.Api.HardwareInterface;
@@ -28,6 +29,12 @@ namespace Alrinor.Disto.Tests
       Assert.True(response.IsError);
       Assert.Equal(996, response.ErrorCode);
       Assert.Null(response.Result);
+
+      // Trailing whitespace of any kind ends the reply, and the code ends at its last digit.
+      Assert.Equal(996, Parse("get: @E0996\n").ErrorCode);
+      Task<Response> parsing = Task.Run(() => Parse("get: @E0996!"));
+      Assert.True(parsing.Wait(5000), "the lexer did not stop after the error code");
+      Assert.Equal(996, parsing.Result.ErrorCode);
     }
 
     [Fact]

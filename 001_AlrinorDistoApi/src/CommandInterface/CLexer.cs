@@ -82,10 +82,12 @@ namespace Alrinor.Disto.Api.CommandInterface
 
                 switch (c)
                 {
-                    // Reached only when a trailing '\r' or space was skipped up to the end of the
-                    // input; either one ends the reply.
+                    // Reached only when trailing whitespace was skipped up to the end of the
+                    // input; it ends the reply.
                     case '\r':
                     case ' ':
+                    case '\n':
+                    case '\t':
                         token = new CToken(ETokenKind.trm, '\r', _index);
                         break;
 
@@ -258,7 +260,8 @@ namespace Alrinor.Disto.Api.CommandInterface
 	    /// <returns></returns>
 	    int Error(string p_Input)
 	    {
-            // Needs "@E" followed by at least one digit: "@E40" gives 40.
+            // Needs "@E" followed by at least one digit: "@E40" gives 40. The code ends at the
+            // first character that is not a digit.
             string strResult = string.Empty;
             if (p_Input[_index] != '@' || 3 > (p_Input.Length - _index))
             {
@@ -280,7 +283,7 @@ namespace Alrinor.Disto.Api.CommandInterface
                     ++_index;
                 }
             }
-            while (_index < p_Input.Length && !Char.IsWhiteSpace(c));
+            while (_index < p_Input.Length && Char.IsDigit(c));
 
 		    if (strResult.Length == 0)
 		    {

@@ -167,7 +167,7 @@ namespace Alrinor.Disto.Api.Communication
         /// Handles one round of readiness. Select drops every socket that is not readable from
         /// readSockets, so the loop below sees only readable ones. The list is rebuilt on each call
         /// so that connections added or removed in the previous round are included. Returns true
-        /// once the loopback peer has sent the terminate message.
+        /// once the loopback peer has sent the terminate message, whatever else was read that round.
         /// </summary>
         public Boolean Listen()
         {
@@ -179,12 +179,29 @@ namespace Alrinor.Disto.Api.Communication
                 readSockets.Add(socket);
             }
 
-            foreach (Socket socket in _ClientSockets.Values)
+            // RemoveConnection changes the dictionary from other threads, so it is copied under
+            // the lock, and a socket it closed meanwhile only ends this round.
+            Monitor.Enter(_Guard);
+            try
             {
-                readSockets.Add(socket);
+                foreach (Socket socket in _ClientSockets.Values)
+                {
+                    readSockets.Add(socket);
+                }
+            }
+            finally
+            {
+                Monitor.Exit(_Guard);
             }
 
-            Socket.Select(readSockets, null, null, Int32.MaxValue);
+            try
+            {
+                Socket.Select(readSockets, null, null, Int32.MaxValue);
+            }
+            catch (ObjectDisposedException)
+            {
+                return terminate;
+            }
 
 
             for (Int32 i = 0; i < readSockets.Count; ++i)
@@ -197,7 +214,7 @@ namespace Alrinor.Disto.Api.Communication
                 }
                 else
                 {
-                    terminate = _HandleReadableClientSocket(asyncSocket);
+                    terminate |= _HandleReadableClientSocket(asyncSocket);
                 }
             }
             return terminate;

@@ -97,15 +97,17 @@ namespace Alrinor.Disto.Api.Communication
             int frameSize = GetFrameSize(_Buffer, 0, '\r');
 
             // frameSize + 1 < bytesReceived means bytes followed the terminator. For example,
-            // "A\rB\r" (4 bytes) returns "A" and logs 2 discarded bytes. frameSize equals
-            // bytesReceived only when the read filled the whole buffer without a '\r'.
+            // "A\rB\r" (4 bytes) returns "A" and logs 2 discarded bytes. With no '\r' among the
+            // received bytes the scan runs on through the cleared rest of the buffer, and only the
+            // received bytes are returned.
             if (frameSize + 1 < bytesReceived)
             {
                 _Logger.Warn("terminator found before the end of the received datagram - discarding received data after the terminator");
                 _Logger.Warn(string.Format("bufferLength={0} bytesReceived={1} frameSize={2} - discarded {3} bytes", _Buffer.Length, bytesReceived, frameSize, bytesReceived - frameSize - 1));
             }
-            else if (frameSize == bytesReceived)
+            else if (frameSize >= bytesReceived)
             {
+                frameSize = bytesReceived;
                 _Logger.Warn("no terminator found - receive buffer may be too small");
                 _Logger.Warn(string.Format("bufferLength={0} bytesReceived={1}", _Buffer.Length, bytesReceived));
             }
@@ -234,17 +236,23 @@ namespace Alrinor.Disto.Api.Communication
         public Message[] ReceiveMsgs()
         {
             List<Byte[]> dataPackets;
-            Receive(_ConnectionManager.GetConnection(_ConnectionName), out dataPackets);
-
-            Message[] result = new Message[dataPackets.Count];
-
-            for (int i = 0; i < dataPackets.Count; i++)
+            Message[] result;
+            try
             {
-                result[i] = Unmarshal(dataPackets[i], 0, dataPackets[i].Length);
-                _Logger.Info(string.Format("sync recv[{0}]: {1}", result[i].ChannelName, result[i].Payload));
-            }
+                Receive(_ConnectionManager.GetConnection(_ConnectionName), out dataPackets);
 
-            _ConnectionManager.ReleaseConnection(_ConnectionName);
+                result = new Message[dataPackets.Count];
+
+                for (int i = 0; i < dataPackets.Count; i++)
+                {
+                    result[i] = Unmarshal(dataPackets[i], 0, dataPackets[i].Length);
+                    _Logger.Info(string.Format("sync recv[{0}]: {1}", result[i].ChannelName, result[i].Payload));
+                }
+            }
+            finally
+            {
+                _ConnectionManager.ReleaseConnection(_ConnectionName);
+            }
 
             return result;
         }

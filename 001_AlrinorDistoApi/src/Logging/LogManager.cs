@@ -24,13 +24,17 @@ namespace Alrinor.Disto.Api.Logging
 		{
 		    ILog logger;
 		    // A repeated name returns the cached instance, so each name is resolved only once.
-		    if (_logRepository.TryGetValue(name, out logger))
+		    // Loggers are asked for from several threads, so the cache is used under its lock.
+		    lock (_logRepository)
 		    {
+		        if (_logRepository.TryGetValue(name, out logger))
+		        {
+		            return logger;
+		        }
+		        logger = CreateLogger(name);
+		        _logRepository.Add(name, logger);
 		        return logger;
 		    }
-		    logger = CreateLogger(name);
-		    _logRepository.Add(name, logger);
-		    return logger;
 		}
 
 		public static ILog GetLogger(Type type)

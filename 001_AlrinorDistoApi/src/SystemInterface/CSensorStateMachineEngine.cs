@@ -492,15 +492,18 @@ namespace Alrinor.Disto.Api.SystemInterface
 
         /// <summary>
         /// Drops each stop waiter that was just signalled, comparing by reference; a waiter set
-        /// after the array was filled is kept. These Clear methods do not take the lock.
+        /// after the array was filled is kept. These Clear methods take the lock the setters take.
         /// </summary>
         internal void ClearStopSyncObjs(SyncObjArray p_SyncObjArray)
         {
-            foreach (SyncObject syncObj in p_SyncObjArray)
+            lock (this)
             {
-                if (syncObj == _StopBSyncObj)       _StopBSyncObj = null;
-                else if (syncObj == _StopHSyncObj)  _StopHSyncObj = null;
-                else if (syncObj == _StopVSyncObj)  _StopVSyncObj = null;
+                foreach (SyncObject syncObj in p_SyncObjArray)
+                {
+                    if (syncObj == _StopBSyncObj)       _StopBSyncObj = null;
+                    else if (syncObj == _StopHSyncObj)  _StopHSyncObj = null;
+                    else if (syncObj == _StopVSyncObj)  _StopVSyncObj = null;
+                }
             }
         }
 
@@ -510,9 +513,12 @@ namespace Alrinor.Disto.Api.SystemInterface
         /// </summary>
         internal void ClearLevelChangedSyncObj(SyncObjArray p_SyncObjArray)
         {
-            foreach (SyncObject syncObj in p_SyncObjArray)
+            lock (this)
             {
-                if (syncObj == _LevelChangedSyncObj) _LevelChangedSyncObj = null;
+                foreach (SyncObject syncObj in p_SyncObjArray)
+                {
+                    if (syncObj == _LevelChangedSyncObj) _LevelChangedSyncObj = null;
+                }
             }
         }
 
@@ -522,9 +528,12 @@ namespace Alrinor.Disto.Api.SystemInterface
         /// </summary>
         internal void ClearCalibrationSyncObj(SyncObjArray p_SyncObjArray)
         {
-            foreach (SyncObject syncObj in p_SyncObjArray)
+            lock (this)
             {
-                if (syncObj == _CalibrationSyncObj) _CalibrationSyncObj = null;
+                foreach (SyncObject syncObj in p_SyncObjArray)
+                {
+                    if (syncObj == _CalibrationSyncObj) _CalibrationSyncObj = null;
+                }
             }
         }
     }

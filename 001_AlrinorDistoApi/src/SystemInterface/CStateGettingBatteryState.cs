@@ -72,12 +72,13 @@ namespace Alrinor.Disto.Api.SystemInterface
       }
       catch (ExceptionCommandInterface ex)
       {
-        // Unlike the other paths, action.Done is not called here before the session stops.
+        action.Done();
         throw new ExceptionCleanupStop((Exception) ex);
       }
       catch (Exception ex)
       {
         sensorImplementation.Logger.Error((object) "get battery failed", ex);
+        action.Done();
         // Aborting the interpreter discards the outstanding command so the next session starts
         // clean.
         sensorImplementation.CommandInterpreter.Abort();

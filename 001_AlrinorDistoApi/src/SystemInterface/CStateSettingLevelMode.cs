@@ -87,8 +87,9 @@ namespace Alrinor.Disto.Api.SystemInterface
                     }
                     else
                     {
-                        // On a device error the result is never assembled and the machine returns
-                        // to ready.
+                        // On a device error the caller gets the error reply and the machine
+                        // returns to ready.
+                        command.AssembleResult(response);
                         sensor.Logger.Warn(string.Format("level mode {0} failed with error @E{1:0000}", action.LevelMode.ToString(), response.ErrorCode));
                         sensor.ChangeState(CStateReady.Instance);
                     }

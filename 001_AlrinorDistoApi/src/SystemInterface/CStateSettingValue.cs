@@ -68,37 +68,53 @@ namespace Alrinor.Disto.Api.SystemInterface
             SyncObject<Message> actionSync = (SyncObject<Message>)action.GetServerSyncObj();
             CommandSetValue<T> command = (CommandSetValue<T>)p_Context.GetCurrentCommandContext();
 
-            // This wait has no stop action and no timeout argument, and there is no exception
-            // handling in this method.
-            EInterruptReason reason = p_Context.WaitOnActionDone(actionSync);
-
-            // For any reason other than None the state stays unchanged and no action is released.
-            if (reason == EInterruptReason.ActionsDone)
+            // This wait has no stop action and no timeout argument. A reply that cannot be
+            // translated releases the action and leaves the state through a cleanup, as in the
+            // other setting states.
+            try
             {
-                Response response = sensorImpl.CommandInterpreter.Translate(actionSync);
-                command.AssembleResult(response);
+                EInterruptReason reason = p_Context.WaitOnActionDone(actionSync);
 
-                // Done runs after the result is assembled, in both the success and the error path.
-                action.Done();
-
-                if (!response.IsError)
+                // For any reason other than None the state stays unchanged and no action is released.
+                if (reason == EInterruptReason.ActionsDone)
                 {
-                    EDataIdentifier dataId = action.DataID;
+                    Response response = sensorImpl.CommandInterpreter.Translate(actionSync);
+                    command.AssembleResult(response);
 
-                    if (dataId == EDataIdentifier.TiltSensitivityMode)
+                    // Done runs after the result is assembled, in both the success and the error path.
+                    action.Done();
+
+                    if (!response.IsError)
                     {
-                        // Only tilt sensitivity mode is mirrored locally; other data ids are only
-                        // sent to the device. The cast through object requires Value to be a boxed
-                        // TiltSensorMode, otherwise it throws.
-                        sensorImpl.UpdateTiltSensitivityMode((TiltSensorMode)(object)action.Value);
+                        EDataIdentifier dataId = action.DataID;
+
+                        if (dataId == EDataIdentifier.TiltSensitivityMode)
+                        {
+                            // Only tilt sensitivity mode is mirrored locally; other data ids are only
+                            // sent to the device. The cast through object requires Value to be a boxed
+                            // TiltSensorMode, otherwise it throws.
+                            sensorImpl.UpdateTiltSensitivityMode((TiltSensorMode)(object)action.Value);
+                        }
                     }
+                    else
+                    {
+                        sensorImpl.Logger.Warn(string.Format("set value {0} failed with error @E{1:0000}", action.DataID.ToString(), response.ErrorCode));
+                    }
+                    // Every reply, success or error, ends in the ready state.
+                    p_Context.ChangeState(CStateReady.Instance);
                 }
-                else
-                {
-                    sensorImpl.Logger.Warn(string.Format("set value {0} failed with error @E{1:0000}", action.DataID.ToString(), response.ErrorCode));
-                }
-                // Every reply, success or error, ends in the ready state.
-                p_Context.ChangeState(CStateReady.Instance);
+            }
+            catch (ExceptionCommandInterface e)
+            {
+                action.Done();
+                throw new ExceptionCleanupStop(e);
+            }
+            catch (Exception e)
+            {
+                sensorImpl.Logger.Error(string.Format("set value {0} failed", action.DataID.ToString()), e);
+                action.Done();
+                sensorImpl.CommandInterpreter.Abort();
+                throw new ExceptionCleanupInitialize(e);
             }
         }
 

@@ -119,7 +119,8 @@ namespace Alrinor.Disto.Api.SystemInterface
 			set
 			{
 				m_Mutex.WaitOne();  // acquire mutex
-				m_Buffer[index] = value;
+				// Counts from the write position, as the getter does.
+				m_Buffer[(m_i + index) % m_Size] = value;
 				m_Mutex.ReleaseMutex(); // release mutex
 			}
 		}

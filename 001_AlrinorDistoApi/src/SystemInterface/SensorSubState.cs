@@ -425,12 +425,14 @@ namespace Alrinor.Disto.Api.SystemInterface
 			catch (ExceptionCommandInterface e)
 			{
 				// actually a warning (command could not be executed)
+				action.Done();
 				throw new ExceptionCleanupStop(e);
 			}
 			catch (Exception e)
 			{
 				context.Logger.Error("get value failed", e);
 
+				action.Done();
 				context.CommandInterpreter.Abort();
 
 				throw new ExceptionCleanupInitialize(e);
