@@ -36,16 +36,30 @@ namespace Alrinor.Disto.Api.SystemInterface
       CActionGetFace action = (CActionGetFace) p_Context.GetAction(31U);
       SyncObject<Message> serverSyncObj = (SyncObject<Message>) action.GetServerSyncObj();
       CCommandSensor commandContext = (CCommandSensor) p_Context.GetCurrentCommandContext();
-      // Waits with no timeout and has no exception handling; any reason other than ActionsDone
-      // leaves the state unchanged.
-      switch (p_Context.WaitOnActionDone((SyncObject) serverSyncObj))
+      // Waits with no timeout; any reason other than ActionsDone leaves the state unchanged.
+      try
       {
-        case EInterruptReason.ActionsDone:
-          Response response = sensorImplementation.CommandInterpreter.Translate(serverSyncObj);
-          commandContext.AssembleResult(response);
-          action.Done();
-          p_Context.ChangeState((State) CStateReady.Instance);
-          break;
+        switch (p_Context.WaitOnActionDone((SyncObject) serverSyncObj))
+        {
+          case EInterruptReason.ActionsDone:
+            Response response = sensorImplementation.CommandInterpreter.Translate(serverSyncObj);
+            commandContext.AssembleResult(response);
+            action.Done();
+            p_Context.ChangeState((State) CStateReady.Instance);
+            break;
+        }
+      }
+      catch (ExceptionCommandInterface e)
+      {
+        action.Done();
+        throw new ExceptionCleanupStop(e);
+      }
+      catch (System.Exception e)
+      {
+        sensorImplementation.Logger.Error((object) "get face failed", e);
+        action.Done();
+        sensorImplementation.CommandInterpreter.Abort();
+        throw new ExceptionCleanupInitialize(e);
       }
     }
   }

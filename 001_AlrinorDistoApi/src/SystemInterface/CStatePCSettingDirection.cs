@@ -52,51 +52,66 @@ namespace Alrinor.Disto.Api.SystemInterface
             var t_SyncObj = (SyncObject<Alrinor.Disto.Api.Communication.Message>)t_Action.GetServerSyncObj();
             CCommandSensor t_Command = (CCommandSensor)p_Context.GetCurrentCommandContext();
             // The wait has no timeout; an interrupt ends the method without releasing the action.
-            EInterruptReason t_InterruptReason = p_Context.WaitOnActionDone(t_SyncObj);
-            if (t_InterruptReason == EInterruptReason.ActionsDone)
+            try
             {
-                Response t_Response = t_SensorImplementation.CommandInterpreter.Translate(t_SyncObj);
-                t_Command.AssembleResult(t_Response);
-                if (!t_Response.IsError)
+                EInterruptReason t_InterruptReason = p_Context.WaitOnActionDone(t_SyncObj);
+                if (t_InterruptReason == EInterruptReason.ActionsDone)
                 {
-                    t_SensorImplementation.UpdateAxisDirection(t_Action.Axis, t_Action.Direction);
-                    t_Action.Done();
-                    // During start-up a velocity must be set after the direction. Its axis and
-                    // velocity come from the current command, which has to be a
-                    // CommandPositionAccelerate or the cast throws.
-                    if (t_IsStartUp)
+                    Response t_Response = t_SensorImplementation.CommandInterpreter.Translate(t_SyncObj);
+                    t_Command.AssembleResult(t_Response);
+                    if (!t_Response.IsError)
                     {
-                        CActionSetPositionVelocity t_Action2 = (CActionSetPositionVelocity)t_SensorImplementation.GetAction((uint)EActionIdentifiers.SetPositionVelocity);
-                        CommandPositionAccelerate t_PositionAccelerateCommand =
-                            (CommandPositionAccelerate)t_SensorImplementation.GetCurrentCommandContext();
-                        t_Action2.Axis = t_PositionAccelerateCommand.Axis;
-                        t_Action2.Velocity = t_PositionAccelerateCommand.Velocity;
-                        // The start-up flag is passed on so that the velocity state goes on to
-                        // start the move.
-                        p_Context.ChangeState(CStatePCSettingVelocity.Instance, t_Action2, t_IsStartUp);
+                        t_SensorImplementation.UpdateAxisDirection(t_Action.Axis, t_Action.Direction);
+                        t_Action.Done();
+                        // During start-up a velocity must be set after the direction. Its axis and
+                        // velocity come from the current command, which has to be a
+                        // CommandPositionAccelerate or the cast throws.
+                        if (t_IsStartUp)
+                        {
+                            CActionSetPositionVelocity t_Action2 = (CActionSetPositionVelocity)t_SensorImplementation.GetAction((uint)EActionIdentifiers.SetPositionVelocity);
+                            CommandPositionAccelerate t_PositionAccelerateCommand =
+                                (CommandPositionAccelerate)t_SensorImplementation.GetCurrentCommandContext();
+                            t_Action2.Axis = t_PositionAccelerateCommand.Axis;
+                            t_Action2.Velocity = t_PositionAccelerateCommand.Velocity;
+                            // The start-up flag is passed on so that the velocity state goes on to
+                            // start the move.
+                            p_Context.ChangeState(CStatePCSettingVelocity.Instance, t_Action2, t_IsStartUp);
+                        }
+                        else
+                        {
+                            p_Context.ChangeState(CStatePCMoving.Instance);
+                        }
                     }
                     else
                     {
-                        p_Context.ChangeState(CStatePCMoving.Instance);
+                        t_SensorImplementation.Logger.Warn(
+                            string.Format("position direction of axis {0} to {1} failed with error @E{2:0000}", t_Action.Axis.ToString(), t_Action.Direction.ToString(), t_Response.ErrorCode));
+                        t_Action.Done();
+                        // If either axis is still moving or stopping, control goes back to the moving
+                        // state so that its motor-stop events are still handled; otherwise the machine
+                        // goes to Ready.
+                        if (t_SensorImplementation.IsAxisInState(AxisState.Moving) || t_SensorImplementation.IsAxisInState(AxisState.Stopping))
+                        {
+                            p_Context.ChangeState(CStatePCMoving.Instance);
+                        }
+                        else
+                        {
+                            p_Context.ChangeState(CStateReady.Instance);
+                        }
                     }
                 }
-                else
-                {
-                    t_SensorImplementation.Logger.Warn(
-                        string.Format("position direction of axis {0} to {1} failed with error @E{2:0000}", t_Action.Axis.ToString(), t_Action.Direction.ToString(), t_Response.ErrorCode));
-                    t_Action.Done();
-                    // If either axis is still moving or stopping, control goes back to the moving
-                    // state so that its motor-stop events are still handled; otherwise the machine
-                    // goes to Ready.
-                    if (t_SensorImplementation.IsAxisInState(AxisState.Moving) || t_SensorImplementation.IsAxisInState(AxisState.Stopping))
-                    {
-                        p_Context.ChangeState(CStatePCMoving.Instance);
-                    }
-                    else
-                    {
-                        p_Context.ChangeState(CStateReady.Instance);
-                    }
-                }
+            }
+            catch (ExceptionCommandInterface e)
+            {
+                t_Action.Done();
+                throw new ExceptionCleanupStop(e);
+            }
+            catch (System.Exception e)
+            {
+                t_SensorImplementation.Logger.Error(string.Format("position direction of axis {0} failed", t_Action.Axis.ToString()), e);
+                t_Action.Done();
+                t_SensorImplementation.CommandInterpreter.Abort();
+                throw new ExceptionCleanupInitialize(e);
             }
         }
     }

@@ -52,50 +52,65 @@ namespace Alrinor.Disto.Api.SystemInterface
             CActionSetPositionVelocity t_Action = (CActionSetPositionVelocity)t_SensorImplementation.GetAction((uint)EActionIdentifiers.SetPositionVelocity);
             var t_SyncObj = (SyncObject<Alrinor.Disto.Api.Communication.Message>)t_Action.GetServerSyncObj();
             CCommandSensor t_Command = (CCommandSensor)p_Context.GetCurrentCommandContext();
-            EInterruptReason t_InterruptReason = p_Context.WaitOnActionDone(t_SyncObj);
-            if (t_InterruptReason == EInterruptReason.ActionsDone)
+            try
             {
-                SensorInterface t_Interface = (SensorInterface)t_SensorImplementation.GetInterface();
-                Response t_Response = t_SensorImplementation.CommandInterpreter.Translate(t_SyncObj);
-                t_Command.AssembleResult(t_Response);
-                if (!t_Response.IsError)
+                EInterruptReason t_InterruptReason = p_Context.WaitOnActionDone(t_SyncObj);
+                if (t_InterruptReason == EInterruptReason.ActionsDone)
                 {
-                    // The stored velocity is only updated after a reply without error.
-                    t_SensorImplementation.UpdateAxisVelocity(t_Action.Axis, t_Action.Velocity);
-                    // A go is only issued at start-up when the target axis is neither moving nor
-                    // stopping. An axis already in motion just picks up the new velocity.
-                    if (t_IsStartUp &&
-                        !t_SensorImplementation.IsAxisInState(t_Action.Axis, AxisState.Moving) &&
-                        !t_SensorImplementation.IsAxisInState(t_Action.Axis, AxisState.Stopping))
+                    SensorInterface t_Interface = (SensorInterface)t_SensorImplementation.GetInterface();
+                    Response t_Response = t_SensorImplementation.CommandInterpreter.Translate(t_SyncObj);
+                    t_Command.AssembleResult(t_Response);
+                    if (!t_Response.IsError)
                     {
-                        t_Action.Done();
-                        CActionPositionGo t_Action2 = (CActionPositionGo)t_SensorImplementation.GetAction((uint)EActionIdentifiers.PositionGo);
-                        // The go is sent for the same axis the velocity was set on.
-                        t_Action2.Axis = t_Action.Axis;
-                        p_Context.ChangeState(CStatePCAccelerating.Instance, t_Action2);
+                        // The stored velocity is only updated after a reply without error.
+                        t_SensorImplementation.UpdateAxisVelocity(t_Action.Axis, t_Action.Velocity);
+                        // A go is only issued at start-up when the target axis is neither moving nor
+                        // stopping. An axis already in motion just picks up the new velocity.
+                        if (t_IsStartUp &&
+                            !t_SensorImplementation.IsAxisInState(t_Action.Axis, AxisState.Moving) &&
+                            !t_SensorImplementation.IsAxisInState(t_Action.Axis, AxisState.Stopping))
+                        {
+                            t_Action.Done();
+                            CActionPositionGo t_Action2 = (CActionPositionGo)t_SensorImplementation.GetAction((uint)EActionIdentifiers.PositionGo);
+                            // The go is sent for the same axis the velocity was set on.
+                            t_Action2.Axis = t_Action.Axis;
+                            p_Context.ChangeState(CStatePCAccelerating.Instance, t_Action2);
+                        }
+                        else
+                        {
+                            t_Action.Done();
+                            p_Context.ChangeState(CStatePCMoving.Instance);
+                        }
                     }
                     else
                     {
+                        t_SensorImplementation.Logger.Warn(
+                            string.Format("set velocity of axis {0} to {1} failed with error @E{2:0000}", t_Action.Axis.ToString(), t_Action.Velocity, t_Response.ErrorCode));
                         t_Action.Done();
-                        p_Context.ChangeState(CStatePCMoving.Instance);
+                        // An error leads back to Moving while either axis is still in motion, and to
+                        // Ready otherwise.
+                        if (t_SensorImplementation.IsAxisInState(AxisState.Moving) || t_SensorImplementation.IsAxisInState(AxisState.Stopping))
+                        {
+                            p_Context.ChangeState(CStatePCMoving.Instance);
+                        }
+                        else
+                        {
+                            p_Context.ChangeState(CStateReady.Instance);
+                        }
                     }
                 }
-                else
-                {
-                    t_SensorImplementation.Logger.Warn(
-                        string.Format("set velocity of axis {0} to {1} failed with error @E{2:0000}", t_Action.Axis.ToString(), t_Action.Velocity, t_Response.ErrorCode));
-                    t_Action.Done();
-                    // An error leads back to Moving while either axis is still in motion, and to
-                    // Ready otherwise.
-                    if (t_SensorImplementation.IsAxisInState(AxisState.Moving) || t_SensorImplementation.IsAxisInState(AxisState.Stopping))
-                    {
-                        p_Context.ChangeState(CStatePCMoving.Instance);
-                    }
-                    else
-                    {
-                        p_Context.ChangeState(CStateReady.Instance);
-                    }
-                }
+            }
+            catch (ExceptionCommandInterface e)
+            {
+                t_Action.Done();
+                throw new ExceptionCleanupStop(e);
+            }
+            catch (System.Exception e)
+            {
+                t_SensorImplementation.Logger.Error(string.Format("set velocity of axis {0} failed", t_Action.Axis.ToString()), e);
+                t_Action.Done();
+                t_SensorImplementation.CommandInterpreter.Abort();
+                throw new ExceptionCleanupInitialize(e);
             }
         }
 

@@ -42,22 +42,37 @@ namespace Alrinor.Disto.Api.SystemInterface
 
             // Any result other than Default leaves the state unchanged and the action not marked
             // done.
-            if (p_Context.WaitOnActionDone(syncObj) == EInterruptReason.ActionsDone)
+            try
             {
-                Response response = context.CommandInterpreter.Translate(syncObj);
-
-                // An error reply is only logged, so the device is still treated as going down and
-                // the disconnect follows.
-                if (response.IsError)
+                if (p_Context.WaitOnActionDone(syncObj) == EInterruptReason.ActionsDone)
                 {
-                    // just a warning - continue with power-off...
-                    context.Logger.Warn(String.Format("power off failed with error @E{0:0000}", response.ErrorCode));
+                    Response response = context.CommandInterpreter.Translate(syncObj);
+
+                    // An error reply is only logged, so the device is still treated as going down and
+                    // the disconnect follows.
+                    if (response.IsError)
+                    {
+                        // just a warning - continue with power-off...
+                        context.Logger.Warn(String.Format("power off failed with error @E{0:0000}", response.ErrorCode));
+                    }
+
+                    action.Done();
+
+                    p_Context.ChangeState(CStateDisconnectingCommandChannel.Instance,
+                                          p_Context.GetAction((uint)EActionIdentifiers.DisconnectCommandChannel));
                 }
-
+            }
+            catch (ExceptionCommandInterface e)
+            {
                 action.Done();
-
-                p_Context.ChangeState(CStateDisconnectingCommandChannel.Instance,
-                                      p_Context.GetAction((uint)EActionIdentifiers.DisconnectCommandChannel));
+                throw new ExceptionCleanupStop(e);
+            }
+            catch (Exception e)
+            {
+                context.Logger.Error("power off failed", e);
+                action.Done();
+                context.CommandInterpreter.Abort();
+                throw new ExceptionCleanupInitialize(e);
             }
         }
     }

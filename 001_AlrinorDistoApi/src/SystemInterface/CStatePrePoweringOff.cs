@@ -41,27 +41,42 @@ namespace Alrinor.Disto.Api.SystemInterface
 
             SyncObject<Message> syncObj = (SyncObject<Message>)action.GetServerSyncObj();
 
-            if (p_Context.WaitOnActionDone(syncObj) == EInterruptReason.ActionsDone)
+            try
             {
-                Response response = context.CommandInterpreter.Translate(syncObj);
-
-                // The cached image mode changes only on success, so after a failure it still shows
-                // the old mode.
-                if (!response.IsError)
+                if (p_Context.WaitOnActionDone(syncObj) == EInterruptReason.ActionsDone)
                 {
-                    context.UpdateImageMode(ImageMode.LiveImageDisabled);
-                }
-                else
-                {
-                    // just a warning - power-off nevertheless...
-                    context.Logger.Warn(String.Format("set image mode to {0} failed with error @E{1:0000}",
-                                                      action.ImageMode.ToString(), response.ErrorCode));
-                }
+                    Response response = context.CommandInterpreter.Translate(syncObj);
 
+                    // The cached image mode changes only on success, so after a failure it still shows
+                    // the old mode.
+                    if (!response.IsError)
+                    {
+                        context.UpdateImageMode(ImageMode.LiveImageDisabled);
+                    }
+                    else
+                    {
+                        // just a warning - power-off nevertheless...
+                        context.Logger.Warn(String.Format("set image mode to {0} failed with error @E{1:0000}",
+                                                          action.ImageMode.ToString(), response.ErrorCode));
+                    }
+
+                    action.Done();
+
+                    p_Context.ChangeState(CStatePoweringOff.Instance,
+                                          p_Context.GetAction((uint)EActionIdentifiers.PowerOff));
+                }
+            }
+            catch (ExceptionCommandInterface e)
+            {
                 action.Done();
-
-                p_Context.ChangeState(CStatePoweringOff.Instance,
-                                      p_Context.GetAction((uint)EActionIdentifiers.PowerOff));
+                throw new ExceptionCleanupStop(e);
+            }
+            catch (Exception e)
+            {
+                context.Logger.Error(String.Format("set image mode to {0} failed", action.ImageMode.ToString()), e);
+                action.Done();
+                context.CommandInterpreter.Abort();
+                throw new ExceptionCleanupInitialize(e);
             }
         }
     }

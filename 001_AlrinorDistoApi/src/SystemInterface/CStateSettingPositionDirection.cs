@@ -54,36 +54,51 @@ namespace Alrinor.Disto.Api.SystemInterface
             CCommandSensor t_Command = (CCommandSensor)p_Context.GetCurrentCommandContext();
             // Blocks until the device replies to the direction action. On interrupt the method
             // does nothing more, so there is no result, no Done call and no state change.
-            EInterruptReason t_InterruptReason = p_Context.WaitOnActionDone(t_SyncObj);
-            if (t_InterruptReason == EInterruptReason.ActionsDone)
+            try
             {
-                Response t_Response = t_SensorImplementation.CommandInterpreter.Translate(t_SyncObj);
-                if (!t_Response.IsError)
+                EInterruptReason t_InterruptReason = p_Context.WaitOnActionDone(t_SyncObj);
+                if (t_InterruptReason == EInterruptReason.ActionsDone)
                 {
-                    SensorInterface t_Interface = (SensorInterface)t_SensorImplementation.GetInterface();
-                    // Both applies one direction to the horizontal and the vertical axis alike.
-                    if (t_Action.Axis == PositioningAxis.Both)
+                    Response t_Response = t_SensorImplementation.CommandInterpreter.Translate(t_SyncObj);
+                    if (!t_Response.IsError)
                     {
-                        t_Interface.AccessibleSensorData.AccessibleAxisData(PositioningAxis.Horizontal).Direction = t_Action.Direction;
-                        t_Interface.AccessibleSensorData.AccessibleAxisData(PositioningAxis.Vertical).Direction = t_Action.Direction;
+                        SensorInterface t_Interface = (SensorInterface)t_SensorImplementation.GetInterface();
+                        // Both applies one direction to the horizontal and the vertical axis alike.
+                        if (t_Action.Axis == PositioningAxis.Both)
+                        {
+                            t_Interface.AccessibleSensorData.AccessibleAxisData(PositioningAxis.Horizontal).Direction = t_Action.Direction;
+                            t_Interface.AccessibleSensorData.AccessibleAxisData(PositioningAxis.Vertical).Direction = t_Action.Direction;
+                        }
+                        else
+                        {
+                            t_Interface.AccessibleSensorData.AccessibleAxisData(t_Action.Axis).Direction = t_Action.Direction;
+                        }
                     }
                     else
                     {
-                        t_Interface.AccessibleSensorData.AccessibleAxisData(t_Action.Axis).Direction = t_Action.Direction;
+                        // On an error reply the stored directions keep their old values; only the
+                        // warning is logged.
+                        t_SensorImplementation.Logger.Warn(
+                            string.Format("position direction {0} to {1} failed with error @E{2:0000}", t_Action.Axis.ToString(), t_Action.Direction.ToString(), t_Response.ErrorCode.ToString()));
                     }
+                    // The response is handed back in both the success and the error case before the
+                    // action is released and the machine returns to Ready.
+                    t_Command.AssembleResult(t_Response);
+                    t_Action.Done();
+                    p_Context.ChangeState(CStateReady.Instance);
                 }
-                else
-                {
-                    // On an error reply the stored directions keep their old values; only the
-                    // warning is logged.
-                    t_SensorImplementation.Logger.Warn(
-                        string.Format("position direction {0} to {1} failed with error @E{2:0000}", t_Action.Axis.ToString(), t_Action.Direction.ToString(), t_Response.ErrorCode.ToString()));
-                }
-                // The response is handed back in both the success and the error case before the
-                // action is released and the machine returns to Ready.
-                t_Command.AssembleResult(t_Response);
+            }
+            catch (ExceptionCommandInterface e)
+            {
                 t_Action.Done();
-                p_Context.ChangeState(CStateReady.Instance);
+                throw new ExceptionCleanupStop(e);
+            }
+            catch (System.Exception e)
+            {
+                t_SensorImplementation.Logger.Error(string.Format("position direction {0} failed", t_Action.Axis.ToString()), e);
+                t_Action.Done();
+                t_SensorImplementation.CommandInterpreter.Abort();
+                throw new ExceptionCleanupInitialize(e);
             }
         }
     }

@@ -55,37 +55,52 @@ namespace Alrinor.Disto.Api.SystemInterface
             // Blocks until the device replies to the velocity action or the wait is interrupted.
             // On any interrupt nothing further happens here: no result is assembled, the action is
             // not marked done and the state is not changed.
-            EInterruptReason t_InterruptReason = p_Context.WaitOnActionDone(t_SyncObj);
-            if (t_InterruptReason == EInterruptReason.ActionsDone)
+            try
             {
-                Response t_Response = t_SensorImplementation.CommandInterpreter.Translate(t_SyncObj);
-                if (!t_Response.IsError)
+                EInterruptReason t_InterruptReason = p_Context.WaitOnActionDone(t_SyncObj);
+                if (t_InterruptReason == EInterruptReason.ActionsDone)
                 {
-                   SensorInterface t_Interface = (SensorInterface)t_SensorImplementation.GetInterface();
-                    // Both means one velocity for the two axes, so each axis record gets the same
-                    // value written to it.
-                    if (t_Action.Axis == PositioningAxis.Both)
+                    Response t_Response = t_SensorImplementation.CommandInterpreter.Translate(t_SyncObj);
+                    if (!t_Response.IsError)
                     {
-                        t_Interface.AccessibleSensorData.AccessibleAxisData(PositioningAxis.Horizontal).Velocity = t_Action.Velocity;
-                        t_Interface.AccessibleSensorData.AccessibleAxisData(PositioningAxis.Vertical).Velocity = t_Action.Velocity;
+                       SensorInterface t_Interface = (SensorInterface)t_SensorImplementation.GetInterface();
+                        // Both means one velocity for the two axes, so each axis record gets the same
+                        // value written to it.
+                        if (t_Action.Axis == PositioningAxis.Both)
+                        {
+                            t_Interface.AccessibleSensorData.AccessibleAxisData(PositioningAxis.Horizontal).Velocity = t_Action.Velocity;
+                            t_Interface.AccessibleSensorData.AccessibleAxisData(PositioningAxis.Vertical).Velocity = t_Action.Velocity;
+                        }
+                        else
+                        {
+                           t_Interface.AccessibleSensorData.AccessibleAxisData(t_Action.Axis).Velocity = t_Action.Velocity;
+                        }
                     }
                     else
                     {
-                       t_Interface.AccessibleSensorData.AccessibleAxisData(t_Action.Axis).Velocity = t_Action.Velocity;
+                        // Axis data is only written after a reply without error, so a failed set
+                        // leaves the stored velocity as it was.
+                        t_SensorImplementation.Logger.Warn(
+                            string.Format("position velocity {0} to {1} failed with error @E{2:0000}", t_Action.Axis.ToString(), t_Action.Velocity.ToString(), t_Response.ErrorCode.ToString()));
                     }
+                    // The result goes to the caller whether or not the device reported an error, and
+                    // the machine always returns to Ready afterwards.
+                    t_Command.AssembleResult(t_Response);
+                    t_Action.Done();
+                    p_Context.ChangeState(CStateReady.Instance);
                 }
-                else
-                {
-                    // Axis data is only written after a reply without error, so a failed set
-                    // leaves the stored velocity as it was.
-                    t_SensorImplementation.Logger.Warn(
-                        string.Format("position velocity {0} to {1} failed with error @E{2:0000}", t_Action.Axis.ToString(), t_Action.Velocity.ToString(), t_Response.ErrorCode.ToString()));
-                }
-                // The result goes to the caller whether or not the device reported an error, and
-                // the machine always returns to Ready afterwards.
-                t_Command.AssembleResult(t_Response);
+            }
+            catch (ExceptionCommandInterface e)
+            {
                 t_Action.Done();
-                p_Context.ChangeState(CStateReady.Instance);
+                throw new ExceptionCleanupStop(e);
+            }
+            catch (System.Exception e)
+            {
+                t_SensorImplementation.Logger.Error(string.Format("position velocity {0} failed", t_Action.Axis.ToString()), e);
+                t_Action.Done();
+                t_SensorImplementation.CommandInterpreter.Abort();
+                throw new ExceptionCleanupInitialize(e);
             }
         }
     }
