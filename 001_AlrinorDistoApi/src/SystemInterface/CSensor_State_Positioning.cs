@@ -133,19 +133,20 @@ namespace Alrinor.Disto.Api.SystemInterface
                 {
                     Response response = instance.CommandInterpreter.Translate(syncObj);
                     cmdCtx.AssembleResult(response);
-                    // The axis is marked stopping even on an error reply, before choosing the next
-                    // state.
-                    instance.UpdateAxisState(action.Axis, AxisState.Stopping);
                     action.Done();
                     if (!response.IsError)
                     {
-                        // Success leads to the moving state, which waits for the stop event with a
-                        // timer.
+                        // Only an accepted stop marks the axis stopping. Success leads to the
+                        // moving state, which waits for the stop event with a timer.
+                        instance.UpdateAxisState(action.Axis, AxisState.Stopping);
                         p_Context.ChangeState(CStateMoving.Instance);
                     }
                     else
                     {
                         instance.Logger.Warn(string.Format("position stop {0} failed with error @E{1:0000}", action.Axis.ToString(), response.ErrorCode));
+                        // No motor-stopped event follows a refused stop, so the caller is
+                        // signalled here.
+                        cmdCtx.SignalCompletion();
                         p_Context.ChangeState(CStateReady.Instance);
                     }
                 }

@@ -59,21 +59,22 @@ namespace Alrinor.Disto.Api.SystemInterface
                 {
                     Response t_Response = t_SensorImplementation.CommandInterpreter.Translate(t_SyncObj);
                     t_Command.AssembleResult(t_Response);
-                    // The axis is marked as stopping even when the reply carries an error.
-                    t_SensorImplementation.UpdateAxisState(t_Action.Axis, AxisState.Stopping);
                     t_Action.Done();
                     if (!t_Response.IsError)
                     {
-                        // Back in Moving, the stopping axis starts the 2000 ms timer and waits for
-                        // its motor-stopped event.
+                        // Only a stop the device accepted marks the axis as stopping. Back in
+                        // Moving, the stopping axis starts the 2000 ms timer and waits for its
+                        // motor-stopped event.
+                        t_SensorImplementation.UpdateAxisState(t_Action.Axis, AxisState.Stopping);
                         p_Context.ChangeState(CStatePCMoving.Instance);
                     }
                     else
                     {
                         t_SensorImplementation.Logger.Warn(
                             string.Format("position stop {0} failed with error @E{1:0000}", t_Action.Axis.ToString(), t_Response.ErrorCode));
-                        // On an error reply the machine goes straight to Ready, even though the
-                        // axis is still marked as stopping.
+                        // No motor-stopped event follows a refused stop, so the caller is
+                        // signalled here before the machine goes straight to Ready.
+                        t_Command.SignalCompletion();
                         p_Context.ChangeState(CStateReady.Instance);
                     }
                 }
