@@ -183,10 +183,14 @@ namespace Alrinor.Disto.Networking
 			bool result = false;
 			WlanClient.WlanInterface wlanInterface = GetWlanInterface(adapterName);
 			// An unknown adapter name falls back to the first WLAN interface. If no WLAN client
-			// exists, wlanInterface stays null.
+			// or no WLAN interface exists, wlanInterface stays null and nothing can be connected.
 			if (wlanInterface == null)
 			{
 				wlanInterface = GetWlanInterface(string.Empty);
+			}
+			if (wlanInterface == null)
+			{
+				return false;
 			}
 
 			// When already connected to the requested network, nothing is saved and nothing is
@@ -260,6 +264,10 @@ namespace Alrinor.Disto.Networking
 				{
 					_Logger.Error("Error disconnecting wlan", err);
 				}
+				// ReconnectWlan subscribes the handler again, so it is removed before the
+				// interface is dropped.
+				_wlanInterface.WlanReasonNotification -=
+					new WlanClient.WlanInterface.WlanReasonNotificationEventHandler(WlanReasonNotificationHandler);
 				// Cleared even when disconnecting failed, so a second call does nothing and
 				// returns false.
 				_wlanInterface = null;
@@ -371,13 +379,14 @@ namespace Alrinor.Disto.Networking
                     // The event is reset before Scan so that a completion from an earlier scan
                     // cannot end this wait early.
                     _wlanScanCompleted.Reset();
-                    // This adds another handler subscription on every scan. Set is idempotent, so
-                    // repeated calls are harmless to the wait.
+                    // The handler is subscribed for this scan only and removed after the wait,
+                    // so repeated scans do not pile up subscriptions.
                     wlanInterface.WlanNotification += WlanNotificationReceived;
                     wlanInterface.Scan();
                     // The BSS list is read even when no completion arrives within 4 s. In that
                     // case it holds whatever the interface has cached.
                     bool completed = _wlanScanCompleted.WaitOne(4000);
+                    wlanInterface.WlanNotification -= WlanNotificationReceived;
                     if (!completed)
                     {
                         Console.WriteLine("Scan not completed.");
@@ -494,9 +503,8 @@ namespace Alrinor.Disto.Networking
 		/// </returns>
 		private bool SsidMatch(string requestedSsid, string availableSsid)
 		{
-			// A prefix match: requesting "ABC" also selects "ABC-123". An empty request matches
-			// every network, so GetNetwork returns the first one that has a non-empty SSID.
-			return availableSsid.StartsWith(requestedSsid);           
+			// The SSIDs must be equal: "ABC-123" is another network than the requested "ABC".
+			return availableSsid == requestedSsid;
 		}
 
 		/// <summary>
@@ -668,10 +676,13 @@ namespace Alrinor.Disto.Networking
 			psi.CreateNoWindow = true;
 			psi.WindowStyle = ProcessWindowStyle.Hidden;
 			// call it
-			var process = Process.Start(psi);
-			// wait max 2 seconds for the given process to terminate
-			process.WaitForExit(2000);
-			Logger.Info("...completed. Exit Code: " + process.ExitCode);
+			using var process = Process.Start(psi);
+			// wait max 2 seconds for the given process to terminate; the exit code exists only
+			// once it has. A netsh still running is left to finish while the caller waits.
+			if (process.WaitForExit(2000))
+			{
+				Logger.Info("...completed. Exit Code: " + process.ExitCode);
+			}
 		}
 
 		/// <summary>
@@ -687,10 +698,12 @@ namespace Alrinor.Disto.Networking
 			psi.CreateNoWindow = true;
 			psi.WindowStyle = ProcessWindowStyle.Hidden;
 			// call it
-			Process process = Process.Start(psi);
-			// wait max 2 seconds
-			process.WaitForExit(2000);
-			Logger.Info("...completed. Exit Code: " + process.ExitCode);
+			using Process process = Process.Start(psi);
+			// wait max 2 seconds; the exit code exists only once it has exited
+			if (process.WaitForExit(2000))
+			{
+				Logger.Info("...completed. Exit Code: " + process.ExitCode);
+			}
 		}
 
 		/// <summary>
@@ -1055,8 +1068,8 @@ namespace Alrinor.Disto.Networking
 			_Logger.Debug("GetNetworkAdapter...");
 			try
 			{
-				ManagementClass mgmtClass = new ManagementClass("Win32_NetworkAdapterConfiguration");
-				ManagementObjectCollection mgmtObjComplete = mgmtClass.GetInstances();
+				using ManagementClass mgmtClass = new ManagementClass("Win32_NetworkAdapterConfiguration");
+				using ManagementObjectCollection mgmtObjComplete = mgmtClass.GetInstances();
 				foreach (ManagementObject mgmtObj in mgmtObjComplete)
 				{
 					// With p_IpEnabledRequired false, adapters without IP enabled can match too.
@@ -1082,6 +1095,8 @@ namespace Alrinor.Disto.Networking
 							}
 						}
 					}
+					// only the adapter returned is kept
+					mgmtObj.Dispose();
 				}
 			}
 			catch (Exception err)

@@ -107,6 +107,38 @@ namespace Alrinor.Disto.Tests
     }
 
     [Fact]
+    public void EnableWlanWithoutWlanClientOrInterfaceFails()
+    {
+      Environment.SetEnvironmentVariable("WLAN_STANDIN_RADIO", null);
+      Assert.False(new PlatformWindowsNet().EnableWlan("Wi-Fi", "3DD_1760123", "127.0.0.1"));
+      File.WriteAllText(_Radio, """{ "interfaces": [] }""");
+      Environment.SetEnvironmentVariable("WLAN_STANDIN_RADIO", _Radio);
+      Assert.False(new PlatformWindowsNet().EnableWlan("Wi-Fi", "3DD_1760123", "127.0.0.1"));
+    }
+
+    [Fact]
+    public void ConnectWaitsForANetshThatTakesLongerThanTwoSeconds()
+    {
+      string slow = Directory.CreateTempSubdirectory("netsh-").FullName;
+      string script = Path.Combine(slow, "netsh");
+      File.WriteAllText(script, "#!/bin/sh\nsleep 3\nexec \"" + Path.Combine(AppContext.BaseDirectory, "netsh", "netsh") + "\" \"$@\"\n");
+      File.SetUnixFileMode(script, UnixFileMode.UserRead | UnixFileMode.UserExecute);
+      Environment.SetEnvironmentVariable("PATH", slow + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+      try
+      {
+        // Disconnected first, so that only the slow netsh's connect can end the wait for a connection.
+        Radio.Disconnect();
+        var net = new PlatformWindowsNet();
+        Assert.True(net.ConnectToDistoWlanNetwork(net.GetDistoWlanNetworks()[0], false));
+        Assert.Equal("3DD_1760123", Radio.CurrentConnection.profileName);
+      }
+      finally
+      {
+        Directory.Delete(slow, true);
+      }
+    }
+
+    [Fact]
     public void CheckRndisIpWithoutAdapterIsFalse()
     {
       // WMI is not supported here, so no RNDIS adapter is found.
