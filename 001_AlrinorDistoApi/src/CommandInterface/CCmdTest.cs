@@ -294,7 +294,7 @@ namespace Alrinor.Disto.Api.CommandInterface
                                 {
                                     strGetResponse.Append(ValueParams[0].GetIntValue().ToString());
                                     strGetResponse.Append(":");
-                                    int val = randNumGen.Next(1);
+                                    int val = randNumGen.Next(2);
                                     strGetResponse.Append(val.ToString());
                                 }
                                 break;
@@ -328,7 +328,7 @@ namespace Alrinor.Disto.Api.CommandInterface
                                 {
                                     strGetResponse.Append(ValueParams[0].GetIntValue().ToString());
                                     strGetResponse.Append(":");
-                                    strGetResponse.Append(randNumGen.Next(1));
+                                    strGetResponse.Append(randNumGen.Next(2));
                                 }
                                 break;
 

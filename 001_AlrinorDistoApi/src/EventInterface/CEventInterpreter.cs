@@ -108,7 +108,7 @@ namespace Alrinor.Disto.Api.EventInterface
 			lock (_Guard)
 			{
 				// With a command already pending, the new SyncObject gets an invalid-usage
-				// exception.
+				// exception and the message is not sent.
 				if (_SyncObj == null)
 				{
 					_SyncObj = ret;
@@ -116,12 +116,11 @@ namespace Alrinor.Disto.Api.EventInterface
 				else
 				{
 					ret.AttachException(new ExceptionInvalidUsage());
+					return ret;
 				}
 			}
 
 			var ch = p_Command.ChannelName;
-			// The message goes out even when the invalid-usage exception was attached, because the
-			// send sits outside the check.
 			_Forwarder.SendMsg(ch, p_Command);
 			_Connector.ReleaseConnection(ch);
 
@@ -138,11 +137,19 @@ namespace Alrinor.Disto.Api.EventInterface
 			var rx = new CTcpReceiver(_Logger, p_Connection, (CConnector)p_ConnectionManager);
 			Message[] evs = rx.ReceiveMsgs();
 
-			// Messages are translated and raised in order; null results ("a" replies and
-			// unsupported payloads) are skipped.
+			// Messages are translated and raised in order; null results ("a" replies, unsupported
+			// and malformed payloads) are skipped.
 			for (int i = 0; i < evs.Length; ++i)
 			{
-				ISensorEvent e = Translate(evs[i]);
+				ISensorEvent e = null;
+				try
+				{
+					e = Translate(evs[i]);
+				}
+				catch (Exception exc)
+				{
+					_Logger.Error("error interpreting event!", exc);
+				}
 				if (e != null)
 				{
 					_QueueEvent(e);
@@ -161,7 +168,7 @@ namespace Alrinor.Disto.Api.EventInterface
 			ISensorEvent ret = null;
 
 			// A null Payload throws here, and the exception is caught and logged in
-			// OnDataReceived.
+			// ReadEvents.
 			_Logger.Debug("translating event: " + p_Message.Payload);
 
 			if (p_Message.Payload.StartsWith("EvPos"))
@@ -593,8 +600,8 @@ namespace Alrinor.Disto.Api.EventInterface
 		/// <returns></returns>
 		private bool OnDataReceived(IConnectionManager p_ConnectionManager, string p_Connection)
 		{
-			// Exceptions are logged and not rethrown, so one bad message does not stop the
-			// connector; the other messages in the same batch are then dropped too.
+			// Exceptions are logged and not rethrown, so a failed read or handler does not stop
+			// the connector; the other messages in the same batch are then dropped.
 			try
 			{
 				ReadEvents(p_ConnectionManager, p_Connection);

@@ -611,8 +611,7 @@ namespace Alrinor.Disto.Api.HardwareInterface
 
     public override string ToString()
     {
-      // ToString reads the fields directly without calling _Init, so before any key property is
-      // used all of them are 0.
+      _Init();
       string m = string.Empty;
 
       if (_Code == _Dist)

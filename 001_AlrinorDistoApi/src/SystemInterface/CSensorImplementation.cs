@@ -224,8 +224,9 @@ namespace Alrinor.Disto.Api.SystemInterface
             // The polling thread is stopped first, because it uses this instance while the queue
             // and channels are torn down below.
             StopDataMonitoring();
-            // The event queue is shut down before the interpreter is unhooked. After this point a
-            // late device event could reach a null _EventQueue.
+            // The interpreter is unhooked before the event queue is shut down, so a late device
+            // event cannot reach a null _EventQueue.
+            _EventInterpreter.EventReceived -= OnEventReceived;
             _EventQueue.Shutdown();
             _EventQueue = null;
             _CommandChannel = String.Empty;

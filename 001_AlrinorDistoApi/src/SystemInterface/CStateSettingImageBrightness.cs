@@ -61,7 +61,7 @@ namespace Alrinor.Disto.Api.SystemInterface
                 else
                 {
                     context.Logger.Warn(String.Format("image brightness {0} failed with error @E{1:0000}",
-                                                       action.ImageBrightness.ToString(), response.ErrorCode.ToString()));
+                                                       action.ImageBrightness.ToString(), response.ErrorCode));
                 }
 
                 action.Done();

@@ -125,6 +125,10 @@ namespace Alrinor.Disto.Api.SystemInterface
 				PinAction.Done();
 				throw new ExceptionCleanupStop(e);
 			}
+			catch (ExceptionCleanupStop)
+			{
+				throw;
+			}
 			catch (Exception e)
 			{
 				Sensor.Logger.Error("pin status failed", e);
