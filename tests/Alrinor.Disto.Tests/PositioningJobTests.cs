@@ -131,6 +131,7 @@ namespace Alrinor.Disto.Tests
         {
           () => si.PositionAbsolute(hz, 1.0), () => si.PositionAbsoluteNi(hz, 1.0),
           () => si.PositionRelative(hz, 1.0), () => si.PositionRelativeNi(hz, 1.0),
+          () => si.PositionAbsolute(1.0, 1.0), () => si.PositionAbsoluteNi(1.0, 1.0),
           () => si.PositionRelative(1.0, 1.0), () => si.PositionRelativeNi(1.0, 1.0),
           () => si.SetPositioningVelocity(hz, 50), () => si.SetPositioningDirection(hz, PositioningDirection.Positive),
           () => si.StartPositioning(hz), () => si.StopPositioning(hz),
@@ -141,9 +142,6 @@ namespace Alrinor.Disto.Tests
           Assert.Throws<ExceptionUnsupportedCommand>(() => call());
         }
         Assert.Equal(0.0, s.Device.Hz);
-        // The absolute pair has no guard.
-        DeviceSession.Ok(si.PositionAbsoluteNi(0.5, 1.2));
-        AssertAt(s, 0.5, 1.2);
       }
     }
   }

@@ -67,7 +67,7 @@ namespace Alrinor.Disto.Api.SystemInterface
                     else
                     {
                         t_SensorImplementation.Logger.Warn(
-                            string.Format("position go of axis {0} failed with error @E{1:0000}", t_Action.Axis.ToString(), t_Response.ErrorCode.ToString()));
+                            string.Format("position go of axis {0} failed with error @E{1:0000}", t_Action.Axis.ToString(), t_Response.ErrorCode));
                         // After a failed go, the machine stays in Moving while any axis is active, so
                         // that stop events are still received.
                         if (t_SensorImplementation.IsAxisInState(AxisState.Moving) || t_SensorImplementation.IsAxisInState(AxisState.Stopping))

@@ -79,7 +79,7 @@ namespace Alrinor.Disto.Api.SystemInterface
                         // On an error reply the stored directions keep their old values; only the
                         // warning is logged.
                         t_SensorImplementation.Logger.Warn(
-                            string.Format("position direction {0} to {1} failed with error @E{2:0000}", t_Action.Axis.ToString(), t_Action.Direction.ToString(), t_Response.ErrorCode.ToString()));
+                            string.Format("position direction {0} to {1} failed with error @E{2:0000}", t_Action.Axis.ToString(), t_Action.Direction.ToString(), t_Response.ErrorCode));
                     }
                     // The response is handed back in both the success and the error case before the
                     // action is released and the machine returns to Ready.

@@ -81,7 +81,7 @@ namespace Alrinor.Disto.Api.SystemInterface
                         // Axis data is only written after a reply without error, so a failed set
                         // leaves the stored velocity as it was.
                         t_SensorImplementation.Logger.Warn(
-                            string.Format("position velocity {0} to {1} failed with error @E{2:0000}", t_Action.Axis.ToString(), t_Action.Velocity.ToString(), t_Response.ErrorCode.ToString()));
+                            string.Format("position velocity {0} to {1} failed with error @E{2:0000}", t_Action.Axis.ToString(), t_Action.Velocity.ToString(), t_Response.ErrorCode));
                     }
                     // The result goes to the caller whether or not the device reported an error, and
                     // the machine always returns to Ready afterwards.

@@ -559,8 +559,7 @@ namespace Alrinor.Disto.Api.SystemInterface
         /// </remarks>
         public SyncObject<Response> PositionAbsolute(Double horizontal, Double vertical)
         {
-            // Unlike the single-axis overloads and the relative HzV overloads, the absolute HzV
-            // pair has no LD5Plus check, so these calls are queued on every device type.
+            ThrowExceptionWhenDistoLd5Plus();
             return ExecuteSensorCommand(new CommandPositionAbsoluteHzV(_Implementation, horizontal, vertical, PositioningAngle.Corrected));
         }
 
@@ -575,6 +574,7 @@ namespace Alrinor.Disto.Api.SystemInterface
         /// </remarks>
         public SyncObject<Response> PositionAbsoluteNi(Double horizontalNi, Double verticalNi)
         {
+            ThrowExceptionWhenDistoLd5Plus();
             return ExecuteSensorCommand(new CommandPositionAbsoluteHzV(_Implementation, horizontalNi, verticalNi, PositioningAngle.NotCorrected));
         }
 
