@@ -45,28 +45,43 @@ namespace Alrinor.Disto.Api.SystemInterface
 
             // On any interrupt other than Default the state does not change and the action stays
             // pending.
-            if (p_Context.WaitOnActionDone(syncObj) == EInterruptReason.ActionsDone)
-            {				
-                Response response = context.CommandInterpreter.Translate(syncObj);
-                // The caller gets the reply before the cache is touched, so it sees errors too.
-                command.AssembleResult(response);
+            try
+            {
+                if (p_Context.WaitOnActionDone(syncObj) == EInterruptReason.ActionsDone)
+                {				
+                    Response response = context.CommandInterpreter.Translate(syncObj);
+                    // The caller gets the reply before the cache is touched, so it sees errors too.
+                    command.AssembleResult(response);
 
-                if (!response.IsError)
-                {
-                    SensorInterface sensorInterface = (SensorInterface)context.GetInterface();
-                    // Written only on success, so AccessibleSensorData keeps the last brightness
-                    // the device accepted.
-                    sensorInterface.AccessibleSensorData.ImageBrightness = action.ImageBrightness;
-                }
-                else
-                {
-                    context.Logger.Warn(String.Format("image brightness {0} failed with error @E{1:0000}",
-                                                       action.ImageBrightness.ToString(), response.ErrorCode));
-                }
+                    if (!response.IsError)
+                    {
+                        SensorInterface sensorInterface = (SensorInterface)context.GetInterface();
+                        // Written only on success, so AccessibleSensorData keeps the last brightness
+                        // the device accepted.
+                        sensorInterface.AccessibleSensorData.ImageBrightness = action.ImageBrightness;
+                    }
+                    else
+                    {
+                        context.Logger.Warn(String.Format("image brightness {0} failed with error @E{1:0000}",
+                                                           action.ImageBrightness.ToString(), response.ErrorCode));
+                    }
 
+                    action.Done();
+
+                    p_Context.ChangeState(CStateReady.Instance);
+                }
+            }
+            catch (ExceptionCommandInterface e)
+            {
                 action.Done();
-
-                p_Context.ChangeState(CStateReady.Instance);
+                throw new ExceptionCleanupStop(e);
+            }
+            catch (Exception e)
+            {
+                context.Logger.Error(String.Format("image brightness {0} failed", action.ImageBrightness.ToString()), e);
+                action.Done();
+                context.CommandInterpreter.Abort();
+                throw new ExceptionCleanupInitialize(e);
             }
         }
     }
