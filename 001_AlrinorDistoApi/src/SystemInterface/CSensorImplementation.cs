@@ -225,15 +225,13 @@ namespace Alrinor.Disto.Api.SystemInterface
             // and channels are torn down below.
             StopDataMonitoring();
             // The interpreter is unhooked before the event queue is shut down, so a late device
-            // event cannot reach a null _EventQueue.
+            // event cannot reach a null _EventQueue, and the interpreter keeps no reference to
+            // this instance.
             _EventInterpreter.EventReceived -= OnEventReceived;
             _EventQueue.Shutdown();
             _EventQueue = null;
             _CommandChannel = String.Empty;
             _EventChannel = String.Empty;
-            // The handler is removed before the field is cleared, so the interpreter keeps no
-            // reference to this instance.
-            _EventInterpreter.EventReceived -= OnEventReceived;
             _EventInterpreter = null;
             _CommandInterpreter = null;
             // The live image sender is stopped before the image mode is reset, so the sensor data
