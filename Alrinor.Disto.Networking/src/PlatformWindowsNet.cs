@@ -392,9 +392,8 @@ namespace Alrinor.Disto.Networking
                         Console.WriteLine("Scan not completed.");
                     }
                     Wlan.WlanBssEntry[] wlanBssList = wlanInterface.GetNetworkBssList();
-                    foreach (Wlan.WlanBssEntry bssEntry in wlanBssList)
+                    foreach (Wlan.WlanBssEntry bss in wlanBssList)
                     {
-                        Wlan.WlanBssEntry bss = bssEntry;
                         // SSIDLength bounds the bytes decoded, because the SSID buffer may be
                         // longer than the name.
                         string sSsid = Encoding.ASCII.GetString(bss.dot11Ssid.SSID, 0, (int)bss.dot11Ssid.SSIDLength);
