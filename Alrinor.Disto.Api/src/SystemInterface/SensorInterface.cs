@@ -204,9 +204,8 @@ namespace Alrinor.Disto.Api.SystemInterface
         public SyncObject<Response> SetWlanChannel(int channel, bool appendChannelToEssid)
         {
             // The two data identifiers choose whether the device appends the channel to the SSID.
-            // The enum is cast to int and back only to select between them. The channel value is
-            // sent unchanged, with no range check here.
-            return SetValue((EDataIdentifier)(appendChannelToEssid ? (int)EDataIdentifier.WlanChn : (int)EDataIdentifier.WlanChannel), channel);
+            // The channel value is sent unchanged, with no range check here.
+            return SetValue(appendChannelToEssid ? EDataIdentifier.WlanChn : EDataIdentifier.WlanChannel, channel);
         }
 
         /// <summary>
