@@ -236,7 +236,7 @@ namespace Alrinor.Disto.Api.GeoMath
 
       // Values under 1e-5 return 0, which also covers small negatives that Sqrt would turn into
       // NaN.
-      if (System.Math.Abs(horDist) < 0.00001)
+      if (System.Math.Abs(horDist) < MathConstants.SmallValue)
       {
         // In some cases a negative value is calculated further on because of rounding errors.
         // This situation should be avoided.
