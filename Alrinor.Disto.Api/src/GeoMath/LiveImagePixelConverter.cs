@@ -94,9 +94,9 @@ namespace Alrinor.Disto.Api.GeoMath
 
       // Focal lengths scale with image width relative to 640 pixels, e.g. F0 1800, zoom 2 and
       // width 1280 give 1800 * 2 * 2 = 7200.
-      var tmp = ImageSize.Width / (double) 640;
-      _Fh = _F0 * zoom * tmp;
-      _Fv = _F0 * zoom * tmp;
+      var widthScale = ImageSize.Width / (double) 640;
+      _Fh = _F0 * zoom * widthScale;
+      _Fv = _F0 * zoom * widthScale;
       _crosshairPosition = crosshair;
 
       double sv = Math.Sin(sensorDirection.NiV);

@@ -187,16 +187,16 @@ namespace Alrinor.Disto.Api.GeoMath
       {
         // Dividing by zero length gives NaN or infinity without throwing, so NaN passes through
         // Acos and the catch does not see it.
-        double tmp = ScalarProduct(this, p_SecondVector) / this.Length / p_SecondVector.Length;
+        double cosAngle = ScalarProduct(this, p_SecondVector) / this.Length / p_SecondVector.Length;
 
         // Rounding can push the cosine slightly beyond plus or minus 1, where Acos would return
         // NaN.
-        if (System.Math.Abs(tmp) > 1.0)
+        if (System.Math.Abs(cosAngle) > 1.0)
         {
-          tmp = System.Math.Sign(tmp);
+          cosAngle = System.Math.Sign(cosAngle);
         }
 
-        angle = System.Math.Acos(tmp);
+        angle = System.Math.Acos(cosAngle);
       }
       catch
       {

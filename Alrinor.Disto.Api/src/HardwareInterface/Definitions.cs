@@ -612,29 +612,29 @@ namespace Alrinor.Disto.Api.HardwareInterface
     public override string ToString()
     {
       _Init();
-      string m = string.Empty;
+      string keyName = string.Empty;
 
       if (_Code == _Dist)
       {
-        m = " Dist";
+        keyName = " Dist";
       }
       else if (_Code == _Up)
       {
-        m = " Up";       
+        keyName = " Up";       
       } 
       else if (_Code == _Down)
       {
-        m = " Down";        
+        keyName = " Down";        
       } 
       else if (_Code == _Left)
       {
-        m = " Left";       
+        keyName = " Left";       
       } 
       else if (_Code == _Right)
       {
-        m = " Right";       
+        keyName = " Right";       
       }
-      return base.ToString() + m;
+      return base.ToString() + keyName;
     }
   }
 }
