@@ -94,7 +94,7 @@ namespace Alrinor.Disto.Api.GeoMath
 
       // Focal lengths scale with image width relative to 640 pixels, e.g. F0 1800, zoom 2 and
       // width 1280 give 1800 * 2 * 2 = 7200.
-      var widthScale = ImageSize.Width / (double) 640;
+      var widthScale = ImageSize.Width / (double) ResolutionVGA.Width;
       _Fh = _F0 * zoom * widthScale;
       _Fv = _F0 * zoom * widthScale;
       _crosshairPosition = crosshair;
