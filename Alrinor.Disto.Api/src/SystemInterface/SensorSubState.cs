@@ -77,13 +77,13 @@ namespace Alrinor.Disto.Api.SystemInterface
 				if (p_Event.State == InclinationPlaneState.Identical)
 				{
 					handled = true;
-					p_Context.ChangeState(CStateMeasuringAngle.Instance, p_Context.GetAction(3u));
+					p_Context.ChangeState(CStateMeasuringAngle.Instance, p_Context.GetAction((uint)EActionIdentifiers.MeasureAngle));
 				}
 				else if (p_Event.State == InclinationPlaneState.Disabled)
 				{
 					context.UpdateLevelMode(LevelMode.Disabled);
 					handled = true;
-					p_Context.ChangeState(CStateMeasuringAngle.Instance, p_Context.GetAction(3u));
+					p_Context.ChangeState(CStateMeasuringAngle.Instance, p_Context.GetAction((uint)EActionIdentifiers.MeasureAngle));
 				}
 				else
 				{
@@ -96,7 +96,7 @@ namespace Alrinor.Disto.Api.SystemInterface
 				if (p_Event.State == InclinationPlaneState.Disabled)
 				{
 					handled = true;
-					p_Context.ChangeState(CStateMeasuringAngle.Instance, p_Context.GetAction(3u));
+					p_Context.ChangeState(CStateMeasuringAngle.Instance, p_Context.GetAction((uint)EActionIdentifiers.MeasureAngle));
 				}
 				else
 				{
@@ -156,7 +156,7 @@ namespace Alrinor.Disto.Api.SystemInterface
 					}
 					else
 					{
-						p_Context.ChangeState(CStateMeasuringAngle.Instance, p_Context.GetAction(3u));
+						p_Context.ChangeState(CStateMeasuringAngle.Instance, p_Context.GetAction((uint)EActionIdentifiers.MeasureAngle));
 					}
 				}
 				else if (p_Event.GetSystemWarning() == ESystemWarning.LevelSensorInitializing)
@@ -218,7 +218,7 @@ namespace Alrinor.Disto.Api.SystemInterface
 		internal override void Do(StateMachineContext p_Context, params object[] parameters)
 		{
 			CSensorImplementation context = (CSensorImplementation)p_Context;		// aliasing!
-			CActionGetMotorStatus action = (CActionGetMotorStatus)context.GetAction(16u);
+			CActionGetMotorStatus action = (CActionGetMotorStatus)context.GetAction((uint)EActionIdentifiers.GetMotorStatus);
 			SyncObject<Message> syncobj = (SyncObject<Message>)action.GetServerSyncObj();
 			CCommandSensor command = (CCommandSensor)p_Context.GetCurrentCommandContext();
 
@@ -293,7 +293,7 @@ namespace Alrinor.Disto.Api.SystemInterface
 		internal override void Do(StateMachineContext p_Context, params object[] parameters)
 		{
 			CSensorImplementation context = (CSensorImplementation)p_Context;		// aliasing!
-			AsyncSubsystem.Action action = p_Context.GetAction(32u);
+			AsyncSubsystem.Action action = p_Context.GetAction((uint)EActionIdentifiers.GetTemperatures);
 			SyncObject<Message> syncobj = (SyncObject<Message>)action.GetServerSyncObj();
 			CCommandSensor command = (CCommandSensor)p_Context.GetCurrentCommandContext();
 
@@ -361,7 +361,7 @@ namespace Alrinor.Disto.Api.SystemInterface
 		internal override void Do(StateMachineContext p_Context, params object[] parameters)
 		{
 			CSensorImplementation context = (CSensorImplementation)p_Context;		// aliasing!
-			CActionGetValue action = (CActionGetValue)p_Context.GetAction(25u);
+			CActionGetValue action = (CActionGetValue)p_Context.GetAction((uint)EActionIdentifiers.GetValue);
 			SyncObject<Message> syncobj = (SyncObject<Message>)action.GetServerSyncObj();
 			CCommandSensor command = (CCommandSensor)p_Context.GetCurrentCommandContext();
 
@@ -501,7 +501,7 @@ namespace Alrinor.Disto.Api.SystemInterface
 			}
 			finally
 			{
-				p_Context.ChangeState(CStateDisconnectingCommandChannel.Instance, p_Context.GetAction(19u));
+				p_Context.ChangeState(CStateDisconnectingCommandChannel.Instance, p_Context.GetAction((uint)EActionIdentifiers.DisconnectCommandChannel));
 			}
 		}
 	}
@@ -528,7 +528,7 @@ namespace Alrinor.Disto.Api.SystemInterface
 		internal override void Do(StateMachineContext p_Context, params object[] parameters)
 		{
 			CSensorImplementation context = (CSensorImplementation)p_Context;		// aliasing!
-			CActionGetBatteryState action = (CActionGetBatteryState)p_Context.GetAction(33u);
+			CActionGetBatteryState action = (CActionGetBatteryState)p_Context.GetAction((uint)EActionIdentifiers.GetBatteryState);
 			SyncObject<Message> syncobj = (SyncObject<Message>)action.GetServerSyncObj();
 
 			try
@@ -553,7 +553,7 @@ namespace Alrinor.Disto.Api.SystemInterface
 
 					// next command in series
 					// set laser off to avoid burning a laser at sub-level
-					CActionSetLaserMode laserAction = (CActionSetLaserMode)p_Context.GetAction(1u);
+					CActionSetLaserMode laserAction = (CActionSetLaserMode)p_Context.GetAction((uint)EActionIdentifiers.SetLaserMode);
 					laserAction.LaserMode = LaserMode.Off;
 					p_Context.ChangeState(CStateInitSettingLaserMode.Instance, laserAction);
 				}
@@ -606,7 +606,7 @@ namespace Alrinor.Disto.Api.SystemInterface
 		internal override void Do(StateMachineContext p_Context, params object[] parameters)
 		{
 			CSensorImplementation context = (CSensorImplementation)p_Context;		// aliasing!
-			CActionGetValue action = (CActionGetValue)p_Context.GetAction(25u);
+			CActionGetValue action = (CActionGetValue)p_Context.GetAction((uint)EActionIdentifiers.GetValue);
 			SyncObject<Message> syncobj = (SyncObject<Message>)action.GetServerSyncObj();
 
 			try
@@ -689,7 +689,7 @@ namespace Alrinor.Disto.Api.SystemInterface
 		internal override void Do(StateMachineContext p_Context, params object[] parameters)
 		{
 			CSensorImplementation context = (CSensorImplementation)p_Context;		// aliasing!
-			CActionGetValue action = (CActionGetValue)p_Context.GetAction(25u);
+			CActionGetValue action = (CActionGetValue)p_Context.GetAction((uint)EActionIdentifiers.GetValue);
 			SyncObject<Message> syncobj = (SyncObject<Message>)action.GetServerSyncObj();
 
 			try
@@ -772,7 +772,7 @@ namespace Alrinor.Disto.Api.SystemInterface
 		internal override void Do(StateMachineContext p_Context, params object[] parameters)
 		{
 			CSensorImplementation context = (CSensorImplementation)p_Context;		// aliasing!
-			CActionGetValue action = (CActionGetValue)p_Context.GetAction(25u);
+			CActionGetValue action = (CActionGetValue)p_Context.GetAction((uint)EActionIdentifiers.GetValue);
 			SyncObject<Message> syncobj = (SyncObject<Message>)action.GetServerSyncObj();
 
 			try
