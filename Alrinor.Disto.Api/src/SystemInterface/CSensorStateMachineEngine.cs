@@ -276,9 +276,9 @@ namespace Alrinor.Disto.Api.SystemInterface
                 new CActionPowerOff(_Context),
 
                 new CActionGetValue(_Context),
-                new CActionSetValue<int>(26u, _Context),
-                new CActionSetValue<double>(27u, _Context),
-                new CActionSetValue<string>(28u, _Context),
+                new CActionSetValue<int>(CActionSetValue<int>.ActionIntegerID, _Context),
+                new CActionSetValue<double>(CActionSetValue<double>.ActionDoubleID, _Context),
+                new CActionSetValue<string>(CActionSetValue<string>.ActionStringID, _Context),
             };
             return ret;
         }
