@@ -379,12 +379,12 @@ namespace Alrinor.Disto.Api.SystemInterface
         protected override void OnStateChange(State p_State, object[] p_Parameters)
         {
             CSensorImplementation context = (CSensorImplementation)_Context;
-            SensorInterface p_SensorInterfaceObject = (SensorInterface)context.GetInterface();
+            SensorInterface sensorApi = (SensorInterface)context.GetInterface();
 
             context.Logger.Debug("StateChange: " + p_State.ToString());
 
             CStateSensor sensorState = (CStateSensor)p_State;
-            p_SensorInterfaceObject.AccessibleSensorData.State = sensorState.GetExternalState();
+            sensorApi.AccessibleSensorData.State = sensorState.GetExternalState();
         }
 
         /// <summary>
