@@ -408,7 +408,6 @@ namespace Alrinor.Disto.Api.SystemInterface
         /// </summary>
         internal void GetLevelChangedSyncObjToSignal(ref SyncObjArray p_SyncObjArray)
         {
-            CSensorImplementation sensorImpl = (CSensorImplementation)_Context;
             p_SyncObjArray.SignalCompletion();
             p_SyncObjArray.Synchronize();
             p_SyncObjArray.Clear();
@@ -417,7 +416,6 @@ namespace Alrinor.Disto.Api.SystemInterface
 
         internal void GetCalibrationFinishedSyncObjToSignal(ref SyncObjArray p_SyncObjArray)
         {
-            CSensorImplementation sensorImpl = (CSensorImplementation)_Context;
             p_SyncObjArray.SignalCompletion();
             p_SyncObjArray.Synchronize();
             p_SyncObjArray.Clear();
@@ -449,7 +447,6 @@ namespace Alrinor.Disto.Api.SystemInterface
         /// </summary>
         internal void GetStopSyncObjsToSignal(PositioningAxis p_Axis, ref SyncObjArray p_SyncObjArray)
         {
-            CSensorImplementation sensorImpl = (CSensorImplementation)_Context;
             p_SyncObjArray.SignalCompletion();
             p_SyncObjArray.Synchronize();
             p_SyncObjArray.Clear();
