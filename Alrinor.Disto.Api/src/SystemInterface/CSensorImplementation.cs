@@ -261,7 +261,7 @@ namespace Alrinor.Disto.Api.SystemInterface
                 // The cast throws InvalidCastException if the action registered under this id is
                 // not a CActionConnectCommandChannel. Its SensorIp must already be set by a
                 // connect.
-                CActionConnectCommandChannel ac = (CActionConnectCommandChannel)GetAction(18);
+                CActionConnectCommandChannel ac = (CActionConnectCommandChannel)GetAction((uint)EActionIdentifiers.ConnectCommandChannel);
                 int port = SystemSettings.UdpCmdPort;
                 int timeout = SystemSettings.UdpTimeout;
                 _UdpClient = new CUdpSender(GetContextID() + ".UdpSender", _Logger, ss.LiveImage, ac.SensorIp, port, ImagePeriod, timeout);
