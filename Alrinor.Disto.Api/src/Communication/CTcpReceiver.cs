@@ -130,15 +130,15 @@ namespace Alrinor.Disto.Api.Communication
 
             p_DataFrames   = new List<Byte[]>();
 
-            Boolean deviceIsTerminated = ReceiveFromSocket(p_Socket, p_DataFrames, true) ;
-            while (!deviceIsTerminated)
+            Boolean lastFrameTerminated = ReceiveFromSocket(p_Socket, p_DataFrames, true) ;
+            while (!lastFrameTerminated)
             {
-                deviceIsTerminated = ReceiveFromSocket(p_Socket, p_DataFrames, false);
+                lastFrameTerminated = ReceiveFromSocket(p_Socket, p_DataFrames, false);
                 
             }
 
-            TimeSpan at = DateTime.Now - start;
-            Console.WriteLine("Event received. Duration in ms:" + at.TotalMilliseconds);
+            TimeSpan duration = DateTime.Now - start;
+            Console.WriteLine("Event received. Duration in ms:" + duration.TotalMilliseconds);
         }
 
         private bool ReceiveFromSocket(Socket p_Socket, List<byte[]> p_DataFrames, bool newFrame)
@@ -151,7 +151,7 @@ namespace Alrinor.Disto.Api.Communication
 
 
             // reconstruct strings
-            bool deviceIsTerminated = true;
+            bool lastFrameTerminated = true;
 
             // Splits one read at each '\r', and bytesPacked skips the terminator after each frame.
             // Receiving "A\rBC\r" (5 bytes) yields "A" (bytesPacked 2) and then "BC" (bytesPacked
@@ -166,7 +166,7 @@ namespace Alrinor.Disto.Api.Communication
                 // unterminated frame, and the caller reads again.
                 if (bytesPacked + frameSize >= bytesReceived)
                 {
-                    deviceIsTerminated = false;
+                    lastFrameTerminated = false;
                     frameSize = bytesReceived - bytesPacked;
                 }
 
@@ -183,7 +183,7 @@ namespace Alrinor.Disto.Api.Communication
                     AppendToLastFrame(data, p_DataFrames);
                     newFrame = true;
                 }
-                bytesPacked = bytesPacked + frameSize + (deviceIsTerminated? 1 : 0);
+                bytesPacked = bytesPacked + frameSize + (lastFrameTerminated? 1 : 0);
             }
 
             if (bytesPacked < bytesReceived)
@@ -191,7 +191,7 @@ namespace Alrinor.Disto.Api.Communication
                 _Logger.Warn("terminator found before the end of the received datagram(s) - discarding received data after the terminator");
                 _Logger.Warn(string.Format("bufferLength={0} bytesReceived={1} bytesPacked={2} - discarded {3} bytes", _Buffer.Length, bytesReceived, bytesPacked, bytesReceived - bytesPacked));
             }
-            return deviceIsTerminated;
+            return lastFrameTerminated;
         }
 
         /// <summary>
