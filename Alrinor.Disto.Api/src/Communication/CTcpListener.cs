@@ -206,15 +206,15 @@ namespace Alrinor.Disto.Api.Communication
 
             for (Int32 i = 0; i < readSockets.Count; ++i)
             {
-                Socket asyncSocket = (Socket) readSockets[i];
+                Socket readableSocket = (Socket) readSockets[i];
 
-                if (_ServerSockets.Contains(asyncSocket))
+                if (_ServerSockets.Contains(readableSocket))
                 {
-                    _HandleReadableServerSocket(asyncSocket);
+                    _HandleReadableServerSocket(readableSocket);
                 }
                 else
                 {
-                    terminate |= _HandleReadableClientSocket(asyncSocket);
+                    terminate |= _HandleReadableClientSocket(readableSocket);
                 }
             }
             return terminate;
