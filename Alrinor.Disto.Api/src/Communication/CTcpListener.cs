@@ -387,7 +387,7 @@ namespace Alrinor.Disto.Api.Communication
 
             // These bytes must match TERMINATE and the '\r' check, and must arrive as exactly 2
             // bytes.
-            buffer[0] = ((Byte)'t');
+            buffer[0] = ((Byte)TERMINATE);
             buffer[1] = ((Byte)'\r');
           
             clientSocket.Send(buffer);
