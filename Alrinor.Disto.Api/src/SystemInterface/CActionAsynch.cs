@@ -12,7 +12,7 @@ namespace Alrinor.Disto.Api.SystemInterface
         /// Action IDs are distinct per action type; keep this one unique among the other Action
         /// subclasses.
         /// </summary>
-        public const uint ActionID = 23;
+        public const uint ActionID = (uint)EActionIdentifiers.Pin;
 
         private Alrinor.Disto.Api.HardwareInterface.EPinAction _Action;
         private int _Pin;
@@ -49,7 +49,7 @@ namespace Alrinor.Disto.Api.SystemInterface
     /// </summary>
     internal class CActionPuk : Action
     {
-        public const uint ActionID = 24;
+        public const uint ActionID = (uint)EActionIdentifiers.Puk;
 
         private Alrinor.Disto.Api.HardwareInterface.EPukAction _Action;
         private int _Puk;
@@ -85,7 +85,7 @@ namespace Alrinor.Disto.Api.SystemInterface
     /// </summary>
     internal class CActionSetImageBrightness : Action
     {
-        public const uint ActionID = 6;
+        public const uint ActionID = (uint)EActionIdentifiers.SetImageBrightness;
 
         private Alrinor.Disto.Api.HardwareInterface.ImageBrightness _ImageBrightness;
 
@@ -113,7 +113,7 @@ namespace Alrinor.Disto.Api.SystemInterface
     /// </summary>
     internal class CActionSetImageZoom : Action
     {
-        public const uint ActionID = 7;
+        public const uint ActionID = (uint)EActionIdentifiers.SetImageZoom;
 
         private Alrinor.Disto.Api.HardwareInterface.ImageZoom _ImageZoom;
 
@@ -141,7 +141,7 @@ namespace Alrinor.Disto.Api.SystemInterface
     /// </summary>
     internal class CActionGetValue : Action
     {
-        public const uint ActionID = 25;
+        public const uint ActionID = (uint)EActionIdentifiers.GetValue;
 
         private Alrinor.Disto.Api.HardwareInterface.EDataIdentifier _Id;
 
@@ -170,9 +170,9 @@ namespace Alrinor.Disto.Api.SystemInterface
     /// </summary>
     internal class CActionSetValue<T> : Action
     {
-        public const uint ActionIntegerID = 26;
-        public const uint ActionDoubleID = 27;
-        public const uint ActionStringID = 28;
+        public const uint ActionIntegerID = (uint)EActionIdentifiers.SetIntegerValue;
+        public const uint ActionDoubleID = (uint)EActionIdentifiers.SetDoubleValue;
+        public const uint ActionStringID = (uint)EActionIdentifiers.SetStringValue;
 
         private Alrinor.Disto.Api.HardwareInterface.EDataIdentifier _DataId;
         private T _Value;
@@ -218,7 +218,7 @@ namespace Alrinor.Disto.Api.SystemInterface
     /// </summary>
     internal class CActionGetFace : Action
     {
-        public const uint ActionID = 31;
+        public const uint ActionID = (uint)EActionIdentifiers.GetFace;
 
         public CActionGetFace(StateMachineContext context)
             : base(ActionID, context)
@@ -238,7 +238,7 @@ namespace Alrinor.Disto.Api.SystemInterface
     /// </summary>
     internal class CActionGetTemperature : Action
     {
-        public const uint ActionID = 32;
+        public const uint ActionID = (uint)EActionIdentifiers.GetTemperatures;
 
         public CActionGetTemperature(StateMachineContext context)
             : base(ActionID, context)
@@ -255,7 +255,7 @@ namespace Alrinor.Disto.Api.SystemInterface
 
     internal class CActionGetBatteryState : Action
     {
-        public const uint ActionID = 33;
+        public const uint ActionID = (uint)EActionIdentifiers.GetBatteryState;
 
         public CActionGetBatteryState(StateMachineContext context)
             : base(ActionID, context)
