@@ -86,12 +86,12 @@ namespace Alrinor.Disto.Api.SystemInterface
               // The image must fit one preallocated 65536-byte slot, and reading it from offset 64
               // must stay inside the array. With imageSize 1000, the datagram must be at least
               // 1064 bytes long.
-              if (imageSize > IMAGE_BUFFER_SIZE || 64 + imageSize > p_Datagram.Length)
+              if (imageSize > IMAGE_BUFFER_SIZE || Definitions.UDP_HEADER_SIZE + imageSize > p_Datagram.Length)
               {
                   throw new ExceptionInvalidParameter();
               }
               Set(hz, v, nhz, nv, cx, cy, ortn,
-                 p_Datagram, 64, imageSize);
+                 p_Datagram, Definitions.UDP_HEADER_SIZE, imageSize);
           }
           else
           {
