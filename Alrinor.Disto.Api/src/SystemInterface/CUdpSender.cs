@@ -275,7 +275,7 @@ namespace Alrinor.Disto.Api.SystemInterface
             // Example: with a 200 ms period and a 150 ms exchange the idle time is 50 ms; an
             // exchange longer than the period gives a negative value, which the loop clamps to 1
             // ms.
-            int actualTimeMs = (int)((TimeSpan)(p_StopTime - p_StartTime)).TotalMilliseconds;
+            int actualTimeMs = (int)(p_StopTime - p_StartTime).TotalMilliseconds;
             _TimeIdleMs = _PeriodMs - actualTimeMs;
         }
         #endregion
