@@ -35,7 +35,7 @@ namespace Alrinor.Disto.Api.SystemInterface
     internal override void Do(StateMachineContext p_Context, object[] parameters)
     {
       CSensorImplementation sensorImplementation = (CSensorImplementation) p_Context;
-      CActionConnectCommandChannel action1 = (CActionConnectCommandChannel) p_Context.GetAction(18U);
+      CActionConnectCommandChannel action1 = (CActionConnectCommandChannel) p_Context.GetAction((uint)EActionIdentifiers.ConnectCommandChannel);
       try
       {
         int tcpTimeout1 = sensorImplementation.TcpTimeout;
@@ -49,7 +49,7 @@ namespace Alrinor.Disto.Api.SystemInterface
             action1.GetServerSyncObj().ThrowIfFailed();
             sensorImplementation.Logger.Info((object) "... succeeded");
             action1.Done();
-            CActionConnectEventChannel action2 = (CActionConnectEventChannel) p_Context.GetAction(20U);
+            CActionConnectEventChannel action2 = (CActionConnectEventChannel) p_Context.GetAction((uint)EActionIdentifiers.ConnectEventChannel);
             // The event channel must target the same device as the command channel.
             action2.SensorIp = action1.SensorIp;
             p_Context.ChangeState((State) CStateConnectingEventChannel.Instance, (Alrinor.Disto.Api.AsyncSubsystem.Action) action2);

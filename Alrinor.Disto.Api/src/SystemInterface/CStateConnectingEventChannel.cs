@@ -35,7 +35,7 @@ namespace Alrinor.Disto.Api.SystemInterface
     internal override void Do(StateMachineContext p_Context, object[] parameters)
     {
       CSensorImplementation sensorImplementation = (CSensorImplementation) p_Context;
-      CActionConnectEventChannel action = (CActionConnectEventChannel) p_Context.GetAction(20U);
+      CActionConnectEventChannel action = (CActionConnectEventChannel) p_Context.GetAction((uint)EActionIdentifiers.ConnectEventChannel);
       try
       {
         int tcpTimeout = sensorImplementation.TcpTimeout;
@@ -50,7 +50,7 @@ namespace Alrinor.Disto.Api.SystemInterface
             // Monitoring starts before the state change so the pinging state already has both
             // channels watched.
             sensorImplementation.StartChannelMonitoring();
-            p_Context.ChangeState((State) CStatePingingEventChannel.Instance, p_Context.GetAction(34U));
+            p_Context.ChangeState((State) CStatePingingEventChannel.Instance, p_Context.GetAction((uint)EActionIdentifiers.PingEventChannel));
             break;
           case EInterruptReason.Timeout:
             sensorImplementation.Logger.Error((object) string.Format("... timed out after {0}ms", (object) tcpTimeout));

@@ -33,7 +33,7 @@ namespace Alrinor.Disto.Api.SystemInterface
     {
       CSensorImplementation sensorImplementation = (CSensorImplementation) p_Context;
       ((SensorInterface) sensorImplementation.GetInterface()).AccessibleSensorData.Reset();
-      CActionConnectCommandChannel action = (CActionConnectCommandChannel) p_Context.GetAction(18U);
+      CActionConnectCommandChannel action = (CActionConnectCommandChannel) p_Context.GetAction((uint)EActionIdentifiers.ConnectCommandChannel);
       action.SensorIp = targetIp;
       p_Context.ChangeState((State) CStateConnectingCommandChannel.Instance, (Alrinor.Disto.Api.AsyncSubsystem.Action) action);
     }

@@ -34,7 +34,7 @@ namespace Alrinor.Disto.Api.SystemInterface
     internal override void Do(StateMachineContext p_Context, object[] parameters)
     {
       CSensorImplementation sensorImplementation = (CSensorImplementation) p_Context;
-      CActionDisconnectCommandChannel action = (CActionDisconnectCommandChannel) p_Context.GetAction(19U);
+      CActionDisconnectCommandChannel action = (CActionDisconnectCommandChannel) p_Context.GetAction((uint)EActionIdentifiers.DisconnectCommandChannel);
       try
       {
         int tcpTimeout = sensorImplementation.TcpTimeout;
@@ -43,7 +43,7 @@ namespace Alrinor.Disto.Api.SystemInterface
           case EInterruptReason.ActionsDone:
             sensorImplementation.Logger.Info((object) string.Format("disconnected {0}", (object) sensorImplementation.CommandChannel));
             action.Done();
-            p_Context.ChangeState((State) CStateDisconnectingEventChannel.Instance, p_Context.GetAction(21U));
+            p_Context.ChangeState((State) CStateDisconnectingEventChannel.Instance, p_Context.GetAction((uint)EActionIdentifiers.DisconnectEventChannel));
             break;
           case EInterruptReason.Timeout:
             sensorImplementation.Logger.Error((object) string.Format("disconnect of {0} timed out after {1}ms", (object) sensorImplementation.CommandChannel, (object) tcpTimeout));
@@ -59,7 +59,7 @@ namespace Alrinor.Disto.Api.SystemInterface
         sensorImplementation.Logger.Warn((object) string.Format("abort disconnect of {0} {1}", (object) sensorImplementation.CommandChannel, (object) (flag ? "succeeded" : "skipped")));
         // A failure is not rethrown, so the event channel is still closed after a failed command
         // channel disconnect.
-        p_Context.ChangeState((State) CStateDisconnectingEventChannel.Instance, p_Context.GetAction(21U));
+        p_Context.ChangeState((State) CStateDisconnectingEventChannel.Instance, p_Context.GetAction((uint)EActionIdentifiers.DisconnectEventChannel));
       }
     }
   }

@@ -34,7 +34,7 @@ namespace Alrinor.Disto.Api.SystemInterface
     internal override void Do(StateMachineContext p_Context, object[] parameters)
     {
       CSensorImplementation sensorImplementation = (CSensorImplementation) p_Context;
-      CActionDisconnectEventChannel action = (CActionDisconnectEventChannel) p_Context.GetAction(21U);
+      CActionDisconnectEventChannel action = (CActionDisconnectEventChannel) p_Context.GetAction((uint)EActionIdentifiers.DisconnectEventChannel);
       try
       {
         int tcpTimeout = sensorImplementation.TcpTimeout;

@@ -40,7 +40,7 @@ namespace Alrinor.Disto.Api.SystemInterface
       // triggered it.
       SensorEventBatteryStateChanged stateChanged = parameters != null ? (SensorEventBatteryStateChanged) parameters[0] : (SensorEventBatteryStateChanged) null;
       CSensorImplementation sensorImplementation = (CSensorImplementation) p_Context;
-      Alrinor.Disto.Api.AsyncSubsystem.Action action = p_Context.GetAction(33U);
+      Alrinor.Disto.Api.AsyncSubsystem.Action action = p_Context.GetAction((uint)EActionIdentifiers.GetBatteryState);
       SyncObject<Message> serverSyncObj = (SyncObject<Message>) action.GetServerSyncObj();
       CCommandSensor commandContext = (CCommandSensor) p_Context.GetCurrentCommandContext();
       try

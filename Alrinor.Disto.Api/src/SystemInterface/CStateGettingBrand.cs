@@ -37,7 +37,7 @@ namespace Alrinor.Disto.Api.SystemInterface
     internal override void Do(StateMachineContext p_Context, object[] parameters)
     {
       CSensorImplementation sensorImplementation = (CSensorImplementation) p_Context;
-      CActionGetValue action = (CActionGetValue) p_Context.GetAction(25U);
+      CActionGetValue action = (CActionGetValue) p_Context.GetAction((uint)EActionIdentifiers.GetValue);
       SyncObject<Message> serverSyncObj = (SyncObject<Message>) action.GetServerSyncObj();
       try
       {

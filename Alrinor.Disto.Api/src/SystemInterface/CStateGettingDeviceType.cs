@@ -37,7 +37,7 @@ namespace Alrinor.Disto.Api.SystemInterface
     internal override void Do(StateMachineContext machineContext, object[] parameters)
     {
       CSensorImplementation sensorImplementation = (CSensorImplementation) machineContext;
-      CActionGetValue action1 = (CActionGetValue) machineContext.GetAction(25U);
+      CActionGetValue action1 = (CActionGetValue) machineContext.GetAction((uint)EActionIdentifiers.GetValue);
       SyncObject<Message> serverSyncObj = (SyncObject<Message>) action1.GetServerSyncObj();
       try
       {
@@ -53,7 +53,7 @@ namespace Alrinor.Disto.Api.SystemInterface
               switch (edeviceType)
               {
                 case EDeviceType.Disto3D:
-                  CActionPin action2 = (CActionPin) machineContext.GetAction(23U);
+                  CActionPin action2 = (CActionPin) machineContext.GetAction((uint)EActionIdentifiers.Pin);
                   // A pin of -1 with the Status action queries state rather than submitting a
                   // code.
                   action2.Pin = -1;

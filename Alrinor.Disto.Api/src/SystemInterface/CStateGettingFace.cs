@@ -33,7 +33,7 @@ namespace Alrinor.Disto.Api.SystemInterface
     internal override void Do(StateMachineContext p_Context, object[] parameters)
     {
       CSensorImplementation sensorImplementation = (CSensorImplementation) p_Context;
-      CActionGetFace action = (CActionGetFace) p_Context.GetAction(31U);
+      CActionGetFace action = (CActionGetFace) p_Context.GetAction((uint)EActionIdentifiers.GetFace);
       SyncObject<Message> serverSyncObj = (SyncObject<Message>) action.GetServerSyncObj();
       CCommandSensor commandContext = (CCommandSensor) p_Context.GetCurrentCommandContext();
       // Waits with no timeout; any reason other than ActionsDone leaves the state unchanged.

@@ -37,7 +37,7 @@ namespace Alrinor.Disto.Api.SystemInterface
     internal override void Do(StateMachineContext p_Context, object[] parameters)
     {
       CSensorImplementation sensorImplementation = (CSensorImplementation) p_Context;
-      CActionImageSnap action1 = (CActionImageSnap) p_Context.GetAction(9U);
+      CActionImageSnap action1 = (CActionImageSnap) p_Context.GetAction((uint)EActionIdentifiers.ImageSnap);
       SyncObject<Message> serverSyncObj = (SyncObject<Message>) action1.GetServerSyncObj();
       CCommandSensor commandContext = (CCommandSensor) sensorImplementation.GetCurrentCommandContext();
       try
@@ -55,7 +55,7 @@ namespace Alrinor.Disto.Api.SystemInterface
             if (!response.IsError)
             {
               // An angle is measured only after a successful snap; an error returns to Ready.
-              p_Context.ChangeState((State) CStateMeasuringAngle.Instance, p_Context.GetAction(3U));
+              p_Context.ChangeState((State) CStateMeasuringAngle.Instance, p_Context.GetAction((uint)EActionIdentifiers.MeasureAngle));
               break;
             }
             sensorImplementation.Logger.Warn((object) string.Format("image snap {0} failed with error @E{1:0000}", (object) action1.ImageResolution, (object) response.ErrorCode));
