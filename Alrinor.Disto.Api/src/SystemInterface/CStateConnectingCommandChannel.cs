@@ -29,7 +29,7 @@ namespace Alrinor.Disto.Api.SystemInterface
 
     public static void Delete()
     {
-      _Instance = (CStateConnectingCommandChannel) null;
+      _Instance = null;
     }
 
     internal override void Do(StateMachineContext p_Context, object[] parameters)
@@ -39,30 +39,30 @@ namespace Alrinor.Disto.Api.SystemInterface
       try
       {
         int tcpTimeout1 = sensorImplementation.TcpTimeout;
-        sensorImplementation.Logger.Info((object) string.Format("... waiting for response for {0}ms", (object) tcpTimeout1));
+        sensorImplementation.Logger.Info(string.Format("... waiting for response for {0}ms", tcpTimeout1));
         // Waits at most TcpTimeout milliseconds for the command channel connection to be
         // confirmed.
-        switch (p_Context.WaitOnActionDone((SyncObject) action1.GetServerSyncObj(), WaitMask.ReplyOrException, tcpTimeout1))
+        switch (p_Context.WaitOnActionDone(action1.GetServerSyncObj(), WaitMask.ReplyOrException, tcpTimeout1))
         {
           case EInterruptReason.ActionsDone:
             // A refused connect ends the wait too: its exception goes to the handler below.
             action1.GetServerSyncObj().ThrowIfFailed();
-            sensorImplementation.Logger.Info((object) "... succeeded");
+            sensorImplementation.Logger.Info("... succeeded");
             action1.Done();
             CActionConnectEventChannel action2 = (CActionConnectEventChannel) p_Context.GetAction((uint)EActionIdentifiers.ConnectEventChannel);
             // The event channel must target the same device as the command channel.
             action2.SensorIp = action1.SensorIp;
-            p_Context.ChangeState((State) CStateConnectingEventChannel.Instance, (Alrinor.Disto.Api.AsyncSubsystem.Action) action2);
+            p_Context.ChangeState(CStateConnectingEventChannel.Instance, action2);
             break;
           case EInterruptReason.Timeout:
-            sensorImplementation.Logger.Error((object) string.Format("... timed out after {0}ms", (object) tcpTimeout1));
+            sensorImplementation.Logger.Error(string.Format("... timed out after {0}ms", tcpTimeout1));
             // Caught by the handler below, which aborts the pending connect before rethrowing.
             throw new ExceptionTimeout();
         }
       }
       catch (Exception ex)
       {
-        sensorImplementation.Logger.Info((object) "... failed", ex);
+        sensorImplementation.Logger.Info("... failed", ex);
         action1.Done();
         // Only the command channel is aborted here, because the event channel has not been started
         // yet.

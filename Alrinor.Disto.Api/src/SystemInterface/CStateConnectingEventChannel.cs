@@ -29,7 +29,7 @@ namespace Alrinor.Disto.Api.SystemInterface
 
     public static void Delete()
     {
-      _Instance = (CStateConnectingEventChannel) null;
+      _Instance = null;
     }
 
     internal override void Do(StateMachineContext p_Context, object[] parameters)
@@ -39,27 +39,27 @@ namespace Alrinor.Disto.Api.SystemInterface
       try
       {
         int tcpTimeout = sensorImplementation.TcpTimeout;
-        sensorImplementation.Logger.Info((object) string.Format("... waiting for response for {0}ms", (object) tcpTimeout));
-        switch (p_Context.WaitOnActionDone((SyncObject) action.GetServerSyncObj(), WaitMask.ReplyOrException, tcpTimeout))
+        sensorImplementation.Logger.Info(string.Format("... waiting for response for {0}ms", tcpTimeout));
+        switch (p_Context.WaitOnActionDone(action.GetServerSyncObj(), WaitMask.ReplyOrException, tcpTimeout))
         {
           case EInterruptReason.ActionsDone:
             action.GetServerSyncObj().ThrowIfFailed();
-            sensorImplementation.Logger.Info((object) "... succeeded");
+            sensorImplementation.Logger.Info("... succeeded");
             ((SensorInterface) sensorImplementation.GetInterface()).AccessibleSensorData.SensorIp = action.SensorIp;
             action.Done();
             // Monitoring starts before the state change so the pinging state already has both
             // channels watched.
             sensorImplementation.StartChannelMonitoring();
-            p_Context.ChangeState((State) CStatePingingEventChannel.Instance, p_Context.GetAction((uint)EActionIdentifiers.PingEventChannel));
+            p_Context.ChangeState(CStatePingingEventChannel.Instance, p_Context.GetAction((uint)EActionIdentifiers.PingEventChannel));
             break;
           case EInterruptReason.Timeout:
-            sensorImplementation.Logger.Error((object) string.Format("... timed out after {0}ms", (object) tcpTimeout));
+            sensorImplementation.Logger.Error(string.Format("... timed out after {0}ms", tcpTimeout));
             throw new ExceptionTimeout();
         }
       }
       catch (Exception ex)
       {
-        sensorImplementation.Logger.Info((object) "... failed", ex);
+        sensorImplementation.Logger.Info("... failed", ex);
         action.Done();
         // Only the event channel is aborted; the command channel is left to the cleanup that
         // ExceptionCleanupInitialize triggers.

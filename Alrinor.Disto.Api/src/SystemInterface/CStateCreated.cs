@@ -25,12 +25,12 @@ namespace Alrinor.Disto.Api.SystemInterface
 
     public static void Delete()
     {
-      _Instance = (CStateCreated) null;
+      _Instance = null;
     }
 
     internal override void Startup(StateMachineContext p_Context)
     {
-      p_Context.ChangeState((State) CStateDisconnected.Instance);
+      p_Context.ChangeState(CStateDisconnected.Instance);
     }
   }
 }

@@ -26,7 +26,7 @@ namespace Alrinor.Disto.Api.SystemInterface
 
     public static void Delete()
     {
-      _Instance = (CStateDisconnected) null;
+      _Instance = null;
     }
 
     public override void Connect(StateMachineContext p_Context, string targetIp)
@@ -35,18 +35,18 @@ namespace Alrinor.Disto.Api.SystemInterface
       ((SensorInterface) sensorImplementation.GetInterface()).AccessibleSensorData.Reset();
       CActionConnectCommandChannel action = (CActionConnectCommandChannel) p_Context.GetAction((uint)EActionIdentifiers.ConnectCommandChannel);
       action.SensorIp = targetIp;
-      p_Context.ChangeState((State) CStateConnectingCommandChannel.Instance, (Alrinor.Disto.Api.AsyncSubsystem.Action) action);
+      p_Context.ChangeState(CStateConnectingCommandChannel.Instance, action);
     }
 
     internal override void Shutdown(StateMachineContext p_Context)
     {
-      p_Context.ChangeState((State) CStateTerminated.Instance);
+      p_Context.ChangeState(CStateTerminated.Instance);
     }
 
     public override void Disconnect(StateMachineContext p_Context)
     {
       // Disconnecting while already disconnected re-enters this state instead of failing.
-      p_Context.ChangeState((State) this);
+      p_Context.ChangeState(this);
     }
 
     /// <summary>

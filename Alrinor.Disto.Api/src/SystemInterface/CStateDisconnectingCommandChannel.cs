@@ -28,7 +28,7 @@ namespace Alrinor.Disto.Api.SystemInterface
 
     public static void Delete()
     {
-      _Instance = (CStateDisconnectingCommandChannel) null;
+      _Instance = null;
     }
 
     internal override void Do(StateMachineContext p_Context, object[] parameters)
@@ -38,28 +38,28 @@ namespace Alrinor.Disto.Api.SystemInterface
       try
       {
         int tcpTimeout = sensorImplementation.TcpTimeout;
-        switch (p_Context.WaitOnActionDone((SyncObject) action.GetServerSyncObj(), WaitMask.ReplyOrException, tcpTimeout))
+        switch (p_Context.WaitOnActionDone(action.GetServerSyncObj(), WaitMask.ReplyOrException, tcpTimeout))
         {
           case EInterruptReason.ActionsDone:
-            sensorImplementation.Logger.Info((object) string.Format("disconnected {0}", (object) sensorImplementation.CommandChannel));
+            sensorImplementation.Logger.Info(string.Format("disconnected {0}", sensorImplementation.CommandChannel));
             action.Done();
-            p_Context.ChangeState((State) CStateDisconnectingEventChannel.Instance, p_Context.GetAction((uint)EActionIdentifiers.DisconnectEventChannel));
+            p_Context.ChangeState(CStateDisconnectingEventChannel.Instance, p_Context.GetAction((uint)EActionIdentifiers.DisconnectEventChannel));
             break;
           case EInterruptReason.Timeout:
-            sensorImplementation.Logger.Error((object) string.Format("disconnect of {0} timed out after {1}ms", (object) sensorImplementation.CommandChannel, (object) tcpTimeout));
+            sensorImplementation.Logger.Error(string.Format("disconnect of {0} timed out after {1}ms", sensorImplementation.CommandChannel, tcpTimeout));
             throw new ExceptionTimeout();
         }
       }
       catch (Exception ex)
       {
-        sensorImplementation.Logger.Error((object) string.Format("disconnect of {0} failed!", (object) sensorImplementation.CommandChannel), ex);
+        sensorImplementation.Logger.Error(string.Format("disconnect of {0} failed!", sensorImplementation.CommandChannel), ex);
         action.Done();
         // Returns false when there was nothing to abort, which is logged as skipped.
         bool flag = sensorImplementation.Connector.AbortDisconnect(sensorImplementation.CommandChannel);
-        sensorImplementation.Logger.Warn((object) string.Format("abort disconnect of {0} {1}", (object) sensorImplementation.CommandChannel, (object) (flag ? "succeeded" : "skipped")));
+        sensorImplementation.Logger.Warn(string.Format("abort disconnect of {0} {1}", sensorImplementation.CommandChannel, flag ? "succeeded" : "skipped"));
         // A failure is not rethrown, so the event channel is still closed after a failed command
         // channel disconnect.
-        p_Context.ChangeState((State) CStateDisconnectingEventChannel.Instance, p_Context.GetAction((uint)EActionIdentifiers.DisconnectEventChannel));
+        p_Context.ChangeState(CStateDisconnectingEventChannel.Instance, p_Context.GetAction((uint)EActionIdentifiers.DisconnectEventChannel));
       }
     }
   }

@@ -28,7 +28,7 @@ namespace Alrinor.Disto.Api.SystemInterface
 
     public static void Delete()
     {
-      _Instance = (CStateDisconnectingEventChannel) null;
+      _Instance = null;
     }
 
     internal override void Do(StateMachineContext p_Context, object[] parameters)
@@ -38,27 +38,27 @@ namespace Alrinor.Disto.Api.SystemInterface
       try
       {
         int tcpTimeout = sensorImplementation.TcpTimeout;
-        switch (p_Context.WaitOnActionDone((SyncObject) action.GetServerSyncObj(), WaitMask.ReplyOrException, tcpTimeout))
+        switch (p_Context.WaitOnActionDone(action.GetServerSyncObj(), WaitMask.ReplyOrException, tcpTimeout))
         {
           case EInterruptReason.ActionsDone:
-            sensorImplementation.Logger.Info((object) string.Format("disconnected {0}", (object) sensorImplementation.EventChannel));
+            sensorImplementation.Logger.Info(string.Format("disconnected {0}", sensorImplementation.EventChannel));
             action.Done();
-            p_Context.ChangeState((State) CStateDisconnected.Instance);
+            p_Context.ChangeState(CStateDisconnected.Instance);
             break;
           case EInterruptReason.Timeout:
-            sensorImplementation.Logger.Error((object) string.Format("disconnect of {0} timed out after {1}ms", (object) sensorImplementation.EventChannel, (object) tcpTimeout));
+            sensorImplementation.Logger.Error(string.Format("disconnect of {0} timed out after {1}ms", sensorImplementation.EventChannel, tcpTimeout));
             throw new ExceptionTimeout();
         }
       }
       catch (Exception ex)
       {
-        sensorImplementation.Logger.Error((object) string.Format("disconnect of {0} failed!", (object) sensorImplementation.EventChannel), ex);
+        sensorImplementation.Logger.Error(string.Format("disconnect of {0} failed!", sensorImplementation.EventChannel), ex);
         action.Done();
         // Returns false when there was nothing to abort, which is logged as skipped.
         bool flag = sensorImplementation.Connector.AbortDisconnect(sensorImplementation.EventChannel);
-        sensorImplementation.Logger.Warn((object) string.Format("abort disconnect of {0} {1}", (object) sensorImplementation.EventChannel, (object) (flag ? "succeeded" : "skipped")));
+        sensorImplementation.Logger.Warn(string.Format("abort disconnect of {0} {1}", sensorImplementation.EventChannel, flag ? "succeeded" : "skipped"));
         // A failure is not rethrown, so shutdown always reaches Disconnected.
-        p_Context.ChangeState((State) CStateDisconnected.Instance);
+        p_Context.ChangeState(CStateDisconnected.Instance);
       }
     }
   }
