@@ -31,21 +31,21 @@ namespace Alrinor.Disto.Api.SystemInterface
 
     public static void Delete()
     {
-      _Instance = (CStateGettingBatteryState) null;
+      _Instance = null;
     }
 
     internal override void Do(StateMachineContext p_Context, object[] parameters)
     {
       // parameters is null for a plain query; otherwise element 0 is the battery event that
       // triggered it.
-      SensorEventBatteryStateChanged stateChanged = parameters != null ? (SensorEventBatteryStateChanged) parameters[0] : (SensorEventBatteryStateChanged) null;
+      SensorEventBatteryStateChanged stateChanged = parameters != null ? (SensorEventBatteryStateChanged) parameters[0] : null;
       CSensorImplementation sensorImplementation = (CSensorImplementation) p_Context;
       Alrinor.Disto.Api.AsyncSubsystem.Action action = p_Context.GetAction((uint)EActionIdentifiers.GetBatteryState);
       SyncObject<Message> serverSyncObj = (SyncObject<Message>) action.GetServerSyncObj();
       CCommandSensor commandContext = (CCommandSensor) p_Context.GetCurrentCommandContext();
       try
       {
-        switch (p_Context.WaitOnActionDone((SyncObject) serverSyncObj, WaitMask.ReplyOrException, sensorImplementation.TcpTimeout))
+        switch (p_Context.WaitOnActionDone(serverSyncObj, WaitMask.ReplyOrException, sensorImplementation.TcpTimeout))
         {
           case EInterruptReason.ActionsDone:
             Response response = sensorImplementation.CommandInterpreter.Translate(serverSyncObj);
@@ -57,7 +57,7 @@ namespace Alrinor.Disto.Api.SystemInterface
             }
             else
             {
-              sensorImplementation.Logger.Warn((object) string.Format("get battery failed with error @E{0:0000}", (object) response.ErrorCode));
+              sensorImplementation.Logger.Warn(string.Format("get battery failed with error @E{0:0000}", response.ErrorCode));
             }
             // The caller's command gets the result, error or not, before the history is restored.
             commandContext.AssembleResult(response);
@@ -66,18 +66,18 @@ namespace Alrinor.Disto.Api.SystemInterface
             p_Context.RestoreHistory();
             break;
           case EInterruptReason.Timeout:
-            sensorImplementation.Logger.Error((object) string.Format("get battery timed out after {0}ms!", (object) sensorImplementation.TcpTimeout));
+            sensorImplementation.Logger.Error(string.Format("get battery timed out after {0}ms!", sensorImplementation.TcpTimeout));
             throw new ExceptionTimeout();
         }
       }
       catch (ExceptionCommandInterface ex)
       {
         action.Done();
-        throw new ExceptionCleanupStop((Exception) ex);
+        throw new ExceptionCleanupStop(ex);
       }
       catch (Exception ex)
       {
-        sensorImplementation.Logger.Error((object) "get battery failed", ex);
+        sensorImplementation.Logger.Error("get battery failed", ex);
         action.Done();
         // Aborting the interpreter discards the outstanding command so the next session starts
         // clean.

@@ -31,7 +31,7 @@ namespace Alrinor.Disto.Api.SystemInterface
 
     public static void Delete()
     {
-      _Instance = (CStateGettingBrand) null;
+      _Instance = null;
     }
 
     internal override void Do(StateMachineContext p_Context, object[] parameters)
@@ -41,7 +41,7 @@ namespace Alrinor.Disto.Api.SystemInterface
       SyncObject<Message> serverSyncObj = (SyncObject<Message>) action.GetServerSyncObj();
       try
       {
-        EInterruptReason interruptReason = p_Context.WaitOnActionDone((SyncObject) serverSyncObj, WaitMask.ReplyOrException, sensorImplementation.TcpTimeout);
+        EInterruptReason interruptReason = p_Context.WaitOnActionDone(serverSyncObj, WaitMask.ReplyOrException, sensorImplementation.TcpTimeout);
         // Read once so the compare and the exception report the same brand.
         EBrand supportedBrand = sensorImplementation.SupportedBrand;
         switch (interruptReason)
@@ -58,31 +58,31 @@ namespace Alrinor.Disto.Api.SystemInterface
               {
                 // The same get-value action is reused for the next query, which asks for SwName.
                 action.ID = EDataIdentifier.SwName;
-                p_Context.ChangeState((State) CStateGettingDeviceType.Instance, (Alrinor.Disto.Api.AsyncSubsystem.Action) action);
+                p_Context.ChangeState(CStateGettingDeviceType.Instance, action);
                 break;
               }
-              sensorImplementation.Logger.Warn((object) string.Format("Connecting unsupported device brand {0}. Disconnect!", (object) result));
+              sensorImplementation.Logger.Warn(string.Format("Connecting unsupported device brand {0}. Disconnect!", result));
               // ExceptionUnsupportedBrand is caught by the general catch below and becomes a
               // cleanup-initialize.
               throw new ExceptionUnsupportedBrand(supportedBrand);
             }
-            sensorImplementation.Logger.Warn((object) string.Format("get value {0} failed with error @E{1:0000}", (object) action.ID, (object) response.ErrorCode));
+            sensorImplementation.Logger.Warn(string.Format("get value {0} failed with error @E{1:0000}", action.ID, response.ErrorCode));
             action.Done();
             // An error reply is treated the same as a wrong brand.
             throw new ExceptionUnsupportedBrand(supportedBrand);
           case EInterruptReason.Timeout:
-            sensorImplementation.Logger.Error((object) string.Format("Getting deviceType timed out after {0}ms", (object) sensorImplementation.TcpTimeout));
+            sensorImplementation.Logger.Error(string.Format("Getting deviceType timed out after {0}ms", sensorImplementation.TcpTimeout));
             throw new ExceptionTimeout();
         }
       }
       catch (ExceptionCommandInterface ex)
       {
         action.Done();
-        throw new ExceptionCleanupStop((Exception) ex);
+        throw new ExceptionCleanupStop(ex);
       }
       catch (Exception ex)
       {
-        sensorImplementation.Logger.Error((object) string.Format("get value {0} failed", (object) action.ID), ex);
+        sensorImplementation.Logger.Error(string.Format("get value {0} failed", action.ID), ex);
         action.Done();
         sensorImplementation.CommandInterpreter.Abort();
         throw new ExceptionCleanupInitialize(ex);

@@ -31,7 +31,7 @@ namespace Alrinor.Disto.Api.SystemInterface
 
     public static void Delete()
     {
-      _instance = (CStateGettingDeviceType) null;
+      _instance = null;
     }
 
     internal override void Do(StateMachineContext machineContext, object[] parameters)
@@ -41,7 +41,7 @@ namespace Alrinor.Disto.Api.SystemInterface
       SyncObject<Message> serverSyncObj = (SyncObject<Message>) action1.GetServerSyncObj();
       try
       {
-        switch (machineContext.WaitOnActionDone((SyncObject) serverSyncObj, WaitMask.ReplyOrException, sensorImplementation.TcpTimeout))
+        switch (machineContext.WaitOnActionDone(serverSyncObj, WaitMask.ReplyOrException, sensorImplementation.TcpTimeout))
         {
           case EInterruptReason.ActionsDone:
             Response response = sensorImplementation.CommandInterpreter.Translate(serverSyncObj);
@@ -58,38 +58,38 @@ namespace Alrinor.Disto.Api.SystemInterface
                   // code.
                   action2.Pin = -1;
                   action2.PinAction = EPinAction.Status;
-                  machineContext.ChangeState((State) CStateSecurityGettingPinStatus.Instance, (Alrinor.Disto.Api.AsyncSubsystem.Action) action2);
+                  machineContext.ChangeState(CStateSecurityGettingPinStatus.Instance, action2);
                   break;
                 case EDeviceType.DistoLd5Plus:
                   StartSensorInit(sensorImplementation);
                   break;
                 default:
-                  sensorImplementation.Logger.Warn((object) string.Format("Connecting unsupported device type {0}. Disconnect!", (object) edeviceType));
+                  sensorImplementation.Logger.Warn(string.Format("Connecting unsupported device type {0}. Disconnect!", edeviceType));
                   // Any other model ends the session through cleanup-initialize.
                   throw new ExceptionUnsupportedDeviceType();
               }
             }
             else
             {
-              sensorImplementation.Logger.Warn((object) string.Format("get value {0} failed with error @E{1:0000}", (object) action1.ID, (object) response.ErrorCode));
+              sensorImplementation.Logger.Warn(string.Format("get value {0} failed with error @E{1:0000}", action1.ID, response.ErrorCode));
               action1.Done();
               // An error reply is treated as an unsupported model.
               throw new ExceptionUnsupportedDeviceType();
             }
             break;
           case EInterruptReason.Timeout:
-            sensorImplementation.Logger.Error((object) string.Format("Getting deviceType timed out after {0} ms", (object) sensorImplementation.TcpTimeout));
+            sensorImplementation.Logger.Error(string.Format("Getting deviceType timed out after {0} ms", sensorImplementation.TcpTimeout));
             throw new ExceptionTimeout();
         }
       }
       catch (ExceptionCommandInterface ex)
       {
         action1.Done();
-        throw new ExceptionCleanupStop((Exception) ex);
+        throw new ExceptionCleanupStop(ex);
       }
       catch (Exception ex)
       {
-        sensorImplementation.Logger.Error((object) string.Format("get value {0} failed", (object) action1.ID), ex);
+        sensorImplementation.Logger.Error(string.Format("get value {0} failed", action1.ID), ex);
         action1.Done();
         sensorImplementation.CommandInterpreter.Abort();
         throw new ExceptionCleanupInitialize(ex);

@@ -27,7 +27,7 @@ namespace Alrinor.Disto.Api.SystemInterface
 
     public static void Delete()
     {
-      _Instance = (CStateGettingFace) null;
+      _Instance = null;
     }
 
     internal override void Do(StateMachineContext p_Context, object[] parameters)
@@ -39,13 +39,13 @@ namespace Alrinor.Disto.Api.SystemInterface
       // Waits with no timeout; any reason other than ActionsDone leaves the state unchanged.
       try
       {
-        switch (p_Context.WaitOnActionDone((SyncObject) serverSyncObj))
+        switch (p_Context.WaitOnActionDone(serverSyncObj))
         {
           case EInterruptReason.ActionsDone:
             Response response = sensorImplementation.CommandInterpreter.Translate(serverSyncObj);
             commandContext.AssembleResult(response);
             action.Done();
-            p_Context.ChangeState((State) CStateReady.Instance);
+            p_Context.ChangeState(CStateReady.Instance);
             break;
         }
       }
@@ -56,7 +56,7 @@ namespace Alrinor.Disto.Api.SystemInterface
       }
       catch (System.Exception e)
       {
-        sensorImplementation.Logger.Error((object) "get face failed", e);
+        sensorImplementation.Logger.Error("get face failed", e);
         action.Done();
         sensorImplementation.CommandInterpreter.Abort();
         throw new ExceptionCleanupInitialize(e);

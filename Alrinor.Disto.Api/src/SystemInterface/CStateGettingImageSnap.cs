@@ -31,7 +31,7 @@ namespace Alrinor.Disto.Api.SystemInterface
 
     public static void Delete()
     {
-      _Instance = (CStateGettingImageSnap) null;
+      _Instance = null;
     }
 
     internal override void Do(StateMachineContext p_Context, object[] parameters)
@@ -45,7 +45,7 @@ namespace Alrinor.Disto.Api.SystemInterface
         // Higher resolutions take longer, so the timeout scales; e.g. 2000ms with factor 3 gives
         // 6000ms.
         int tcpTimeout = sensorImplementation.TcpTimeout * Alrinor.Disto.Api.HardwareInterface.Definitions.GetTimeoutFactor(action1.ImageResolution);
-        switch (p_Context.WaitOnActionDone((SyncObject) serverSyncObj, WaitMask.ReplyOrException, tcpTimeout))
+        switch (p_Context.WaitOnActionDone(serverSyncObj, WaitMask.ReplyOrException, tcpTimeout))
         {
           case EInterruptReason.ActionsDone:
             Response response = sensorImplementation.CommandInterpreter.Translate(serverSyncObj);
@@ -55,25 +55,25 @@ namespace Alrinor.Disto.Api.SystemInterface
             if (!response.IsError)
             {
               // An angle is measured only after a successful snap; an error returns to Ready.
-              p_Context.ChangeState((State) CStateMeasuringAngle.Instance, p_Context.GetAction((uint)EActionIdentifiers.MeasureAngle));
+              p_Context.ChangeState(CStateMeasuringAngle.Instance, p_Context.GetAction((uint)EActionIdentifiers.MeasureAngle));
               break;
             }
-            sensorImplementation.Logger.Warn((object) string.Format("image snap {0} failed with error @E{1:0000}", (object) action1.ImageResolution, (object) response.ErrorCode));
-            p_Context.ChangeState((State) CStateReady.Instance);
+            sensorImplementation.Logger.Warn(string.Format("image snap {0} failed with error @E{1:0000}", action1.ImageResolution, response.ErrorCode));
+            p_Context.ChangeState(CStateReady.Instance);
             break;
           case EInterruptReason.Timeout:
-            sensorImplementation.Logger.Error((object) string.Format("image snap {0} timed out after {1}ms", (object) action1.ImageResolution, (object) tcpTimeout));
+            sensorImplementation.Logger.Error(string.Format("image snap {0} timed out after {1}ms", action1.ImageResolution, tcpTimeout));
             throw new ExceptionTimeout();
         }
       }
       catch (ExceptionCommandInterface ex)
       {
         action1.Done();
-        throw new ExceptionCleanupStop((Exception) ex);
+        throw new ExceptionCleanupStop(ex);
       }
       catch (Exception ex)
       {
-        sensorImplementation.Logger.Error((object) string.Format("image snap {0} failed", (object) action1.ImageResolution));
+        sensorImplementation.Logger.Error(string.Format("image snap {0} failed", action1.ImageResolution));
         action1.Done();
         sensorImplementation.CommandInterpreter.Abort();
         throw new ExceptionCleanupInitialize(ex);
