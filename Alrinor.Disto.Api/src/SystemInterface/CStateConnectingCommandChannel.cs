@@ -35,27 +35,27 @@ namespace Alrinor.Disto.Api.SystemInterface
     internal override void Do(StateMachineContext p_Context, object[] parameters)
     {
       CSensorImplementation sensorImplementation = (CSensorImplementation) p_Context;
-      CActionConnectCommandChannel action1 = (CActionConnectCommandChannel) p_Context.GetAction((uint)EActionIdentifiers.ConnectCommandChannel);
+      CActionConnectCommandChannel action = (CActionConnectCommandChannel) p_Context.GetAction((uint)EActionIdentifiers.ConnectCommandChannel);
       try
       {
-        int tcpTimeout1 = sensorImplementation.TcpTimeout;
-        sensorImplementation.Logger.Info(string.Format("... waiting for response for {0}ms", tcpTimeout1));
+        int tcpTimeout = sensorImplementation.TcpTimeout;
+        sensorImplementation.Logger.Info(string.Format("... waiting for response for {0}ms", tcpTimeout));
         // Waits at most TcpTimeout milliseconds for the command channel connection to be
         // confirmed.
-        switch (p_Context.WaitOnActionDone(action1.GetServerSyncObj(), WaitMask.ReplyOrException, tcpTimeout1))
+        switch (p_Context.WaitOnActionDone(action.GetServerSyncObj(), WaitMask.ReplyOrException, tcpTimeout))
         {
           case EInterruptReason.ActionsDone:
             // A refused connect ends the wait too: its exception goes to the handler below.
-            action1.GetServerSyncObj().ThrowIfFailed();
+            action.GetServerSyncObj().ThrowIfFailed();
             sensorImplementation.Logger.Info("... succeeded");
-            action1.Done();
-            CActionConnectEventChannel action2 = (CActionConnectEventChannel) p_Context.GetAction((uint)EActionIdentifiers.ConnectEventChannel);
+            action.Done();
+            CActionConnectEventChannel eventChannelAction = (CActionConnectEventChannel) p_Context.GetAction((uint)EActionIdentifiers.ConnectEventChannel);
             // The event channel must target the same device as the command channel.
-            action2.SensorIp = action1.SensorIp;
-            p_Context.ChangeState(CStateConnectingEventChannel.Instance, action2);
+            eventChannelAction.SensorIp = action.SensorIp;
+            p_Context.ChangeState(CStateConnectingEventChannel.Instance, eventChannelAction);
             break;
           case EInterruptReason.Timeout:
-            sensorImplementation.Logger.Error(string.Format("... timed out after {0}ms", tcpTimeout1));
+            sensorImplementation.Logger.Error(string.Format("... timed out after {0}ms", tcpTimeout));
             // Caught by the handler below, which aborts the pending connect before rethrowing.
             throw new ExceptionTimeout();
         }
@@ -63,7 +63,7 @@ namespace Alrinor.Disto.Api.SystemInterface
       catch (Exception ex)
       {
         sensorImplementation.Logger.Info("... failed", ex);
-        action1.Done();
+        action.Done();
         // Only the command channel is aborted here, because the event channel has not been started
         // yet.
         sensorImplementation.Connector.AbortConnect(sensorImplementation.CommandChannel);

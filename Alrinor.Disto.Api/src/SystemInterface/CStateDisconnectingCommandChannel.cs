@@ -55,8 +55,8 @@ namespace Alrinor.Disto.Api.SystemInterface
         sensorImplementation.Logger.Error(string.Format("disconnect of {0} failed!", sensorImplementation.CommandChannel), ex);
         action.Done();
         // Returns false when there was nothing to abort, which is logged as skipped.
-        bool flag = sensorImplementation.Connector.AbortDisconnect(sensorImplementation.CommandChannel);
-        sensorImplementation.Logger.Warn(string.Format("abort disconnect of {0} {1}", sensorImplementation.CommandChannel, flag ? "succeeded" : "skipped"));
+        bool aborted = sensorImplementation.Connector.AbortDisconnect(sensorImplementation.CommandChannel);
+        sensorImplementation.Logger.Warn(string.Format("abort disconnect of {0} {1}", sensorImplementation.CommandChannel, aborted ? "succeeded" : "skipped"));
         // A failure is not rethrown, so the event channel is still closed after a failed command
         // channel disconnect.
         p_Context.ChangeState(CStateDisconnectingEventChannel.Instance, p_Context.GetAction((uint)EActionIdentifiers.DisconnectEventChannel));

@@ -55,8 +55,8 @@ namespace Alrinor.Disto.Api.SystemInterface
         sensorImplementation.Logger.Error(string.Format("disconnect of {0} failed!", sensorImplementation.EventChannel), ex);
         action.Done();
         // Returns false when there was nothing to abort, which is logged as skipped.
-        bool flag = sensorImplementation.Connector.AbortDisconnect(sensorImplementation.EventChannel);
-        sensorImplementation.Logger.Warn(string.Format("abort disconnect of {0} {1}", sensorImplementation.EventChannel, flag ? "succeeded" : "skipped"));
+        bool aborted = sensorImplementation.Connector.AbortDisconnect(sensorImplementation.EventChannel);
+        sensorImplementation.Logger.Warn(string.Format("abort disconnect of {0} {1}", sensorImplementation.EventChannel, aborted ? "succeeded" : "skipped"));
         // A failure is not rethrown, so shutdown always reaches Disconnected.
         p_Context.ChangeState(CStateDisconnected.Instance);
       }

@@ -37,8 +37,8 @@ namespace Alrinor.Disto.Api.SystemInterface
     internal override void Do(StateMachineContext machineContext, object[] parameters)
     {
       CSensorImplementation sensorImplementation = (CSensorImplementation) machineContext;
-      CActionGetValue action1 = (CActionGetValue) machineContext.GetAction((uint)EActionIdentifiers.GetValue);
-      SyncObject<Message> serverSyncObj = (SyncObject<Message>) action1.GetServerSyncObj();
+      CActionGetValue action = (CActionGetValue) machineContext.GetAction((uint)EActionIdentifiers.GetValue);
+      SyncObject<Message> serverSyncObj = (SyncObject<Message>) action.GetServerSyncObj();
       try
       {
         switch (machineContext.WaitOnActionDone(serverSyncObj, WaitMask.ReplyOrException, sensorImplementation.TcpTimeout))
@@ -48,31 +48,31 @@ namespace Alrinor.Disto.Api.SystemInterface
             if (!response.IsError)
             {
               // Parses the model string and stores it on the sensor before the branch.
-              EDeviceType edeviceType = sensorImplementation.UpdateDeviceType((string) response.Result);
-              action1.Done();
-              switch (edeviceType)
+              EDeviceType deviceType = sensorImplementation.UpdateDeviceType((string) response.Result);
+              action.Done();
+              switch (deviceType)
               {
                 case EDeviceType.Disto3D:
-                  CActionPin action2 = (CActionPin) machineContext.GetAction((uint)EActionIdentifiers.Pin);
+                  CActionPin pinStatus = (CActionPin) machineContext.GetAction((uint)EActionIdentifiers.Pin);
                   // A pin of -1 with the Status action queries state rather than submitting a
                   // code.
-                  action2.Pin = -1;
-                  action2.PinAction = EPinAction.Status;
-                  machineContext.ChangeState(CStateSecurityGettingPinStatus.Instance, action2);
+                  pinStatus.Pin = -1;
+                  pinStatus.PinAction = EPinAction.Status;
+                  machineContext.ChangeState(CStateSecurityGettingPinStatus.Instance, pinStatus);
                   break;
                 case EDeviceType.DistoLd5Plus:
                   StartSensorInit(sensorImplementation);
                   break;
                 default:
-                  sensorImplementation.Logger.Warn(string.Format("Connecting unsupported device type {0}. Disconnect!", edeviceType));
+                  sensorImplementation.Logger.Warn(string.Format("Connecting unsupported device type {0}. Disconnect!", deviceType));
                   // Any other model ends the session through cleanup-initialize.
                   throw new ExceptionUnsupportedDeviceType();
               }
             }
             else
             {
-              sensorImplementation.Logger.Warn(string.Format("get value {0} failed with error @E{1:0000}", action1.ID, response.ErrorCode));
-              action1.Done();
+              sensorImplementation.Logger.Warn(string.Format("get value {0} failed with error @E{1:0000}", action.ID, response.ErrorCode));
+              action.Done();
               // An error reply is treated as an unsupported model.
               throw new ExceptionUnsupportedDeviceType();
             }
@@ -84,13 +84,13 @@ namespace Alrinor.Disto.Api.SystemInterface
       }
       catch (ExceptionCommandInterface ex)
       {
-        action1.Done();
+        action.Done();
         throw new ExceptionCleanupStop(ex);
       }
       catch (Exception ex)
       {
-        sensorImplementation.Logger.Error(string.Format("get value {0} failed", action1.ID), ex);
-        action1.Done();
+        sensorImplementation.Logger.Error(string.Format("get value {0} failed", action.ID), ex);
+        action.Done();
         sensorImplementation.CommandInterpreter.Abort();
         throw new ExceptionCleanupInitialize(ex);
       }

@@ -68,14 +68,14 @@ namespace Alrinor.Disto.Api.SystemInterface
                         // CommandPositionAccelerate or the cast throws.
                         if (t_IsStartUp)
                         {
-                            CActionSetPositionVelocity t_Action2 = (CActionSetPositionVelocity)t_SensorImplementation.GetAction((uint)EActionIdentifiers.SetPositionVelocity);
+                            CActionSetPositionVelocity t_VelocityAction = (CActionSetPositionVelocity)t_SensorImplementation.GetAction((uint)EActionIdentifiers.SetPositionVelocity);
                             CommandPositionAccelerate t_PositionAccelerateCommand =
                                 (CommandPositionAccelerate)t_SensorImplementation.GetCurrentCommandContext();
-                            t_Action2.Axis = t_PositionAccelerateCommand.Axis;
-                            t_Action2.Velocity = t_PositionAccelerateCommand.Velocity;
+                            t_VelocityAction.Axis = t_PositionAccelerateCommand.Axis;
+                            t_VelocityAction.Velocity = t_PositionAccelerateCommand.Velocity;
                             // The start-up flag is passed on so that the velocity state goes on to
                             // start the move.
-                            p_Context.ChangeState(CStatePCSettingVelocity.Instance, t_Action2, t_IsStartUp);
+                            p_Context.ChangeState(CStatePCSettingVelocity.Instance, t_VelocityAction, t_IsStartUp);
                         }
                         else
                         {

@@ -71,10 +71,10 @@ namespace Alrinor.Disto.Api.SystemInterface
                             !t_SensorImplementation.IsAxisInState(t_Action.Axis, AxisState.Stopping))
                         {
                             t_Action.Done();
-                            CActionPositionGo t_Action2 = (CActionPositionGo)t_SensorImplementation.GetAction((uint)EActionIdentifiers.PositionGo);
+                            CActionPositionGo t_GoAction = (CActionPositionGo)t_SensorImplementation.GetAction((uint)EActionIdentifiers.PositionGo);
                             // The go is sent for the same axis the velocity was set on.
-                            t_Action2.Axis = t_Action.Axis;
-                            p_Context.ChangeState(CStatePCAccelerating.Instance, t_Action2);
+                            t_GoAction.Axis = t_Action.Axis;
+                            p_Context.ChangeState(CStatePCAccelerating.Instance, t_GoAction);
                         }
                         else
                         {
