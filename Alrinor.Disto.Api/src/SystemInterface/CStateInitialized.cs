@@ -65,13 +65,13 @@ namespace Alrinor.Disto.Api.SystemInterface
 
             // Off-level is checked first and wins over initializing or calibrating when several
             // flags are set at once.
-            if (errorCode == 701
+            if (errorCode == SensorError.LevOutOfWorkingRange
                 || sensor.SensorData.IsSet(ESystemWarning.OffLevel))
             {
                 impl.UpdateLevelMode(LevelMode.Enabled);
                 p_Context.ChangeState(CStateOffLevel.Instance);
             }
-            else if (errorCode == 700
+            else if (errorCode == SensorError.LevelSensorInitializing
                      || sensor.SensorData.IsSet(ESystemWarning.LevelSensorInitializing))
             {
                 impl.UpdateLevelMode(LevelMode.Enabled);

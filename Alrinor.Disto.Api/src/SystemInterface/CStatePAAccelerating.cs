@@ -66,7 +66,7 @@ namespace Alrinor.Disto.Api.SystemInterface
                         t_SensorImplementation.UpdateAxisState(PositioningAxis.Both, AxisState.Moving);
                         p_Context.ChangeState(CStateMoving.Instance);
                     }
-                    else if (t_Response.ErrorCode == 3153 && IsHzMoving(t_Command))
+                    else if (t_Response.ErrorCode == SensorError.VOutOfRange && IsHzMoving(t_Command))
                     {
                         t_SensorImplementation.SaveLastError(t_Response.ErrorCode);
                         t_SensorImplementation.UpdateAxisState(PositioningAxis.Horizontal, AxisState.Moving);
