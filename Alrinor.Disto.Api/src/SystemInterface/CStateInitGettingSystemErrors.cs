@@ -50,7 +50,7 @@ namespace Alrinor.Disto.Api.SystemInterface
         internal override void Do(AsyncSubsystem.StateMachineContext p_Context, object[] parameters)
         {
             CSensorImplementation impl = (CSensorImplementation) p_Context;
-            // The same GET_INITIAL_VALUES action is reused across the get-value states; its ID
+            // The same GetValue action is reused across the get-value states; its ID
             // names the value this step waits for.
             CActionGetValue action = (CActionGetValue) p_Context.GetAction((uint)EActionIdentifiers.GetValue);
             var serverSyncObj = (AsyncSubsystem.SyncObject<Message>) action.GetServerSyncObj();

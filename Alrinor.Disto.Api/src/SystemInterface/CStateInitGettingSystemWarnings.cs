@@ -84,7 +84,7 @@ namespace Alrinor.Disto.Api.SystemInterface
                     // value is registered
                     action.Done();
 
-                    // Hands over a different action, GET_BATTERY_STATE, so the shared get-value
+                    // Hands over a different action, GetBatteryState, so the shared get-value
                     // action is not reused by the next step.
                     p_Context.ChangeState(CStateInitGettingBatteryState.Instance, p_Context.GetAction((uint)EActionIdentifiers.GetBatteryState));
                 }
