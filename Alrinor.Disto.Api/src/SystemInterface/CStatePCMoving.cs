@@ -52,7 +52,7 @@ namespace Alrinor.Disto.Api.SystemInterface
             // timer.
             if (t_SensorImplementation.IsAxisInState(AxisState.Stopping))
             {
-                t_SensorImplementation.StartTimer(2000.0);
+                t_SensorImplementation.StartTimer(Definitions.MAX_TIME_STOPPING);
             }
         }
 
