@@ -102,13 +102,13 @@ namespace Alrinor.Disto.Api.CommandInterface
                         break;
 
                     case '#':
-                        string str = String(input);
-                        token = new CToken(ETokenKind.str, str, _index + 1);
+                        string text = String(input);
+                        token = new CToken(ETokenKind.str, text, _index + 1);
                         break;
 
                     case '@':
-                        int i = Error(input);
-                        token = new CToken(ETokenKind.error, i, _index + 2);
+                        int errorCode = Error(input);
+                        token = new CToken(ETokenKind.error, errorCode, _index + 2);
                         break;
 
                     default:
@@ -179,8 +179,7 @@ namespace Alrinor.Disto.Api.CommandInterface
 
         int Integer(string p_Input)
         {
-            int myInt = Int32.Parse(p_Input);
-            return myInt;
+            return Int32.Parse(p_Input);
         }
 
         double Real(string p_Input)
