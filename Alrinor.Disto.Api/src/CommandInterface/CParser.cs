@@ -95,8 +95,7 @@ namespace Alrinor.Disto.Api.CommandInterface
                     break;
 
                 case ETokenKind.str:
-                    string str = token.GetStringValue();
-                    cmd = _CommandFactory.Create(p_CmdToken.GetStringValue(), str);
+                    cmd = _CommandFactory.Create(p_CmdToken.GetStringValue(), token.GetStringValue());
                     break;
 
                 case ETokenKind.integer:
@@ -146,12 +145,12 @@ namespace Alrinor.Disto.Api.CommandInterface
             }
             else if (token.Kind == ETokenKind.integer)
             {
-                EDataIdentifier commandId = (EDataIdentifier)token.GetIntValue();
+                EDataIdentifier id = (EDataIdentifier)token.GetIntValue();
                 // The builder is created before any data is read, so a command without a builder
                 // fails before its data is looked at.
                 IResultBuilder builder = CreateResultBuilder(p_Command);
                 _Lexer.GetToken(p_Input);
-                Data(p_Input, commandId, builder);
+                Data(p_Input, id, builder);
                 result = new Response(p_Command, builder.GetResult());
             }
             else
