@@ -501,9 +501,7 @@ namespace Alrinor.Disto.Api.CommandInterface
 
                 case EDataIdentifier.IState:
                     // The integer is cast without checking that it names a defined state.
-                    Alrinor.Disto.Api.GeoMath.InclinationPlaneState state = 
-                        (Alrinor.Disto.Api.GeoMath.InclinationPlaneState)p_Token.GetIntValue();
-                    _SensorPoint.CompensatorState = state;
+                    _SensorPoint.CompensatorState = (Alrinor.Disto.Api.GeoMath.InclinationPlaneState)p_Token.GetIntValue();
                     break;
 
                 default:
@@ -583,8 +581,7 @@ namespace Alrinor.Disto.Api.CommandInterface
                     break;
 
                 case EDataIdentifier.IState:
-                    int state = p_Token.GetIntValue();
-                    _Incline.CompensatorState = state;
+                    _Incline.CompensatorState = p_Token.GetIntValue();
                     break;
 
                 default:
@@ -661,8 +658,7 @@ namespace Alrinor.Disto.Api.CommandInterface
                     break;
 
                 case EDataIdentifier.IState:
-                    int state = p_Token.GetIntValue();
-                    _Direction.CompensatorState = state;
+                    _Direction.CompensatorState = p_Token.GetIntValue();
                     break;
 
                 default:
