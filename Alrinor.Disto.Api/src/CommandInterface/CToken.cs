@@ -76,9 +76,7 @@ namespace Alrinor.Disto.Api.CommandInterface
 		{
 			ECommand l_value;
 
-			var t = Convert.ToString (_value);
-
-			switch (t)
+			switch (Convert.ToString (_value))
 			{
 				case ("a"):
 					l_value = ECommand.Ping;
