@@ -13,10 +13,10 @@ namespace Alrinor.Disto.Api.CommandInterface
 		}
 
 		/// <summary>
-		/// Length returns the position that was passed to the constructor.
+		/// Position returns the position that was passed to the constructor.
 		/// </summary>
 		private readonly int _position;
-		public int Length {
+		public int Position {
 			get { return _position; }
 		}
 
