@@ -284,9 +284,7 @@ namespace Alrinor.Disto.Api.CommandInterface
 		public Response Translate (SyncObject<Message> p_Response)
 		{
 			var l_Msg = p_Response.Result;
-			var l_Cmd = _Parser.Translate (l_Msg.Payload);
-			var l_Response = (Response)l_Cmd;
-			return l_Response;
+			return (Response)_Parser.Translate (l_Msg.Payload);
 		}
 		public CCmd Translate(Message p_Command)
 		{
