@@ -363,8 +363,8 @@ namespace Alrinor.Disto.Api.CommandInterface
 
 		private Message Marshal (StringBuilder p_sb, int p_Mode)
 		{
-			string l_SubsystemNrString = p_Mode.ToString ();
-			p_sb.Append (l_SubsystemNrString);
+			string l_ModeNrString = p_Mode.ToString ();
+			p_sb.Append (l_ModeNrString);
 			return new Message (p_sb.ToString (), _ConnectionName);
 		}
 
