@@ -600,7 +600,7 @@ namespace Alrinor.Disto.Api.CommandInterface
 
                 case ECommand.MeasureIncline:
                     {
-                        // Fixed incline reply: two id:value pairs, a pair keyed by the literal 72,
+                        // Fixed incline reply: three id:value pairs
                         // and a status pair. The pairs are separated by single spaces, and the
                         // last value has no trailing space.
                         StringBuilder strMi = new StringBuilder("mi: ");
@@ -610,9 +610,7 @@ namespace Alrinor.Disto.Api.CommandInterface
                         strMi.Append(((int)EDataIdentifier.NiV).ToString());
                         strMi.Append(":");
                         strMi.Append("2.98701e-2 ");
-                        // This key is a literal number, not an EDataIdentifier cast, so
-                        // renumbering the enum does not change it.
-                        strMi.Append("72");
+                        strMi.Append(((int)EDataIdentifier.ICross).ToString());
                         strMi.Append(":");
                         strMi.Append("2.00456e1 ");
                         strMi.Append(((int)EDataIdentifier.IState).ToString());
