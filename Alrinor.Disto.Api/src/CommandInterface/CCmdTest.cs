@@ -740,8 +740,8 @@ namespace Alrinor.Disto.Api.CommandInterface
 
                         // The comparison is case-sensitive and exact: only "H", "V" or "B" are
                         // accepted, and "h" falls to the error branch.
-                        string v = ValueParams[0].GetStringValue();
-                        if (v == "H")
+                        string axis = ValueParams[0].GetStringValue();
+                        if (axis == "H")
                         {
                             strGms.Append(((int)EDataIdentifier.HzMotStat).ToString());
                             strGms.Append(":");
@@ -750,14 +750,14 @@ namespace Alrinor.Disto.Api.CommandInterface
                             strGms.Append((byte)0);
                             response = new Message(strGms.ToString(), responseQueue);
                         }
-                        else if (v == "V")
+                        else if (axis == "V")
                         {
                             strGms.Append(((int)EDataIdentifier.VMotStat).ToString());
                             strGms.Append(":");
                             strGms.Append((byte)0);
                             response = new Message(strGms.ToString(), responseQueue);
                         }
-                        else if (v == "B")
+                        else if (axis == "B")
                         {
                             // "B" reports both motors, horizontal first, as two space-separated
                             // id:value pairs.
