@@ -35,19 +35,19 @@ namespace Alrinor.Disto.Api.SystemInterface
 
     public static void Delete()
     {
-      _Instance = (CStateSecurityCheckingPuk) null;
+      _Instance = null;
     }
 
     internal override void Do(StateMachineContext p_Context, object[] parameters)
     {
       CSensorImplementation sensorImplementation = (CSensorImplementation) p_Context;
-      CActionPuk action = (CActionPuk) p_Context.GetAction(24U);
+      CActionPuk action = (CActionPuk) p_Context.GetAction((uint)EActionIdentifiers.Puk);
       SyncObject<Message> serverSyncObj = (SyncObject<Message>) action.GetServerSyncObj();
       try
       {
         // Only ActionsDone and Timeout are handled; any other interrupt reason leaves Do without a
         // state change.
-        switch (p_Context.WaitOnActionDone((SyncObject) serverSyncObj, WaitMask.ReplyOrException, sensorImplementation.TcpTimeout))
+        switch (p_Context.WaitOnActionDone(serverSyncObj, WaitMask.ReplyOrException, sensorImplementation.TcpTimeout))
         {
           case EInterruptReason.ActionsDone:
             Response response = sensorImplementation.CommandInterpreter.Translate(serverSyncObj);
@@ -56,17 +56,16 @@ namespace Alrinor.Disto.Api.SystemInterface
             {
               // A rejected PUK is only logged; the PIN status query that follows reports the
               // resulting lock state.
-              sensorImplementation.Logger.Warn((object) string.Format("\"puk {0} ****\" failed with error @E{1:0000}", (object) (char) (byte) action.PukAction, (object) response.ErrorCode));
+              sensorImplementation.Logger.Warn(string.Format("\"puk {0} ****\" failed with error @E{1:0000}", (char) action.PukAction, response.ErrorCode));
             }
-            CActionPin action1 = (CActionPin) p_Context.GetAction(23U);
+            CActionPin pinAction = (CActionPin) p_Context.GetAction((uint)EActionIdentifiers.Pin);
             // A pin of -1 with the Status action queries state rather than submitting a code.
-            action1.Pin = -1;
-            action1.PinAction = EPinAction.Status;
-            p_Context.ChangeState((State) CStateSecurityGettingPinStatus.Instance, (Alrinor.Disto.Api.AsyncSubsystem.Action) action1);
+            pinAction.Pin = -1;
+            pinAction.PinAction = EPinAction.Status;
+            p_Context.ChangeState(CStateSecurityGettingPinStatus.Instance, pinAction);
             break;
           case EInterruptReason.Timeout:
-            string errorMessage = string.Format("\"puk {0} ****\" timed out after {1}ms", (object) (char) (byte) action.PukAction, (object) sensorImplementation.TcpTimeout);
-            sensorImplementation.Logger.Error((object) errorMessage);
+            sensorImplementation.Logger.Error(string.Format("\"puk {0} ****\" timed out after {1}ms", (char) action.PukAction, sensorImplementation.TcpTimeout));
             // Rethrown as a cleanup-initialize exception by the general catch below.
             throw new ExceptionTimeout();
         }
@@ -75,13 +74,13 @@ namespace Alrinor.Disto.Api.SystemInterface
       {
         // A malformed reply stops the session without aborting the interpreter, unlike the general
         // failure path.
-        sensorImplementation.Logger.Error((object) "puk check failed due to bad reply", (Exception) ex);
+        sensorImplementation.Logger.Error("puk check failed due to bad reply", ex);
         action.Done();
-        throw new ExceptionCleanupStop((Exception) ex);
+        throw new ExceptionCleanupStop(ex);
       }
       catch (Exception ex)
       {
-        sensorImplementation.Logger.Error((object) "puk check failed", ex);
+        sensorImplementation.Logger.Error("puk check failed", ex);
         action.Done();
         sensorImplementation.CommandInterpreter.Abort();
         throw new ExceptionCleanupInitialize(ex);
