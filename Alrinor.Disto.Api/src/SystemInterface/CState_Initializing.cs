@@ -38,8 +38,8 @@ namespace Alrinor.Disto.Api.SystemInterface
             CSensorImplementation instance = (CSensorImplementation)p_Context;
             // The action object is shared per action id, so the sync object fetched here belongs
             // to the request sent before entering this state.
-            CActionSetValue<int> CActionSetValue_int = (CActionSetValue<int>)p_Context.GetAction((uint)EActionIdentifiers.SetIntegerValue);
-            var syncObj = (SyncObject<Message>)CActionSetValue_int.GetServerSyncObj();
+            CActionSetValue<int> action = (CActionSetValue<int>)p_Context.GetAction((uint)EActionIdentifiers.SetIntegerValue);
+            var syncObj = (SyncObject<Message>)action.GetServerSyncObj();
             try
             {
                 // Blocks until the response arrives or TcpTimeout milliseconds pass; any other
@@ -54,31 +54,31 @@ namespace Alrinor.Disto.Api.SystemInterface
                     // query.
                     if (response.IsError)
                     {
-                        instance.Logger.Error(string.Format("set value {0}:{1} failed with error @E{2:0000}", CActionSetValue_int.DataID, CActionSetValue_int.Value, response.ErrorCode));
+                        instance.Logger.Error(string.Format("set value {0}:{1} failed with error @E{2:0000}", action.DataID, action.Value, response.ErrorCode));
                     }
 
                     // Done must run before the next action is reused, on every path including the
                     // catch blocks.
-                    CActionSetValue_int.Done();
+                    action.Done();
                     CActionGetValue actionGet = (CActionGetValue)p_Context.GetAction((uint)EActionIdentifiers.GetValue);
                     actionGet.ID = EDataIdentifier.WlanChannel;
                     p_Context.ChangeState(CStateInitGettingWlanChannelNumber.Instance, actionGet);
                 }
                 else if (interruptReason == EInterruptReason.Timeout)
                 {
-                    instance.Logger.Error(string.Format("set value {0}:{1} timed out after {2}ms", CActionSetValue_int.DataID, CActionSetValue_int.Value, instance.TcpTimeout));
+                    instance.Logger.Error(string.Format("set value {0}:{1} timed out after {2}ms", action.DataID, action.Value, instance.TcpTimeout));
                     throw new ExceptionTimeout();
                 }
             }
             catch (ExceptionCommandInterface e)
             {
-                CActionSetValue_int.Done();
+                action.Done();
                 throw new ExceptionCleanupStop(e);
             }
             catch (Exception e)
             {
-                instance.Logger.Error(string.Format("set value {0}:{1} failed", CActionSetValue_int.DataID, CActionSetValue_int.Value), e);
-                CActionSetValue_int.Done();
+                instance.Logger.Error(string.Format("set value {0}:{1} failed", action.DataID, action.Value), e);
+                action.Done();
                 instance.CommandInterpreter.Abort();
                 throw new ExceptionCleanupInitialize(e);
             }
