@@ -40,7 +40,7 @@ namespace Alrinor.Disto.Api.SystemInterface
 
             SyncObject<Message> syncObj = (SyncObject<Message>)action.GetServerSyncObj();
 
-            // Any result other than Default leaves the state unchanged and the action not marked
+            // Any result other than ActionsDone leaves the state unchanged and the action not marked
             // done.
             try
             {

@@ -43,7 +43,7 @@ namespace Alrinor.Disto.Api.SystemInterface
 
             CCommandSensor command = (CCommandSensor)p_Context.GetCurrentCommandContext();
 
-            // On any interrupt other than Default the state does not change and the action stays
+            // On any interrupt other than ActionsDone the state does not change and the action stays
             // pending.
             try
             {

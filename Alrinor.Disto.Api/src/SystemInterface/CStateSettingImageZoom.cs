@@ -46,7 +46,7 @@ namespace Alrinor.Disto.Api.SystemInterface
 
             try
             {
-                // Returns None only when the reply arrived; a stop interrupt leaves the state
+                // Returns ActionsDone only when the reply arrived; a stop interrupt leaves the state
                 // without restoring history or releasing the action here.
                 EInterruptReason reason = p_Context.WaitOnActionDone(actionSync, WaitMask.ReplyOrException, sensor.TcpTimeout);
 

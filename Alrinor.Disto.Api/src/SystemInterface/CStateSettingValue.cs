@@ -75,7 +75,7 @@ namespace Alrinor.Disto.Api.SystemInterface
             {
                 EInterruptReason reason = p_Context.WaitOnActionDone(actionSync);
 
-                // For any reason other than None the state stays unchanged and no action is released.
+                // For any reason other than ActionsDone the state stays unchanged and no action is released.
                 if (reason == EInterruptReason.ActionsDone)
                 {
                     Response response = sensorImpl.CommandInterpreter.Translate(actionSync);
