@@ -53,7 +53,6 @@ namespace Alrinor.Disto.Api.SystemInterface
         public override bool InclinationLevelChanged(StateMachineContext p_Context, SensorEventInclinationPlaneChanged p_Event)
         {
             CSensorImplementation instance = (CSensorImplementation)p_Context;
-            SensorInterface sif = (SensorInterface)instance.GetInterface();
             instance.UpdateInclinationPlaneState(p_Event);
             // Only the Identical plane state is taken as level again; the level status is then
             // read afresh.

@@ -39,9 +39,6 @@ namespace Alrinor.Disto.Api.SystemInterface
         internal override void Do(StateMachineContext p_Context, object[] parameters)
         {
             CSensorImplementation sensor = (CSensorImplementation)p_Context;
-            SensorInterface sensorInterface = (SensorInterface)sensor.GetInterface();
-            // The sensor interface is cast up front so later branches can use it without a second
-            // lookup.
             CActionSetLevelMode action = (CActionSetLevelMode)p_Context.GetAction((uint)EActionIdentifiers.SetLevelMode);
             SyncObject<Message> actionSync = (SyncObject<Message>)action.GetServerSyncObj();
             CCommandSensor command = (CCommandSensor)sensor.GetCurrentCommandContext();
