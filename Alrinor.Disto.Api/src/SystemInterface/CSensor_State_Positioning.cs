@@ -39,12 +39,12 @@ namespace Alrinor.Disto.Api.SystemInterface
             if (instance.IsAxisInState(AxisState.Moving))
             {
                 // use a longer timer when we have a movement
-                instance.StartTimer(20000d);
+                instance.StartTimer(Definitions.MAX_TIME_MOVING);
             }
             else
             {
                 // use a shorter timer when we don't have a movement
-                instance.StartTimer(2000d);
+                instance.StartTimer(Definitions.MAX_TIME_STOPPING);
             }
         }
         /// <summary>
