@@ -42,9 +42,9 @@ namespace Alrinor.Disto.Api.SystemInterface
 
         public override void GetValue(StateMachineContext p_Context, EDataIdentifier p_Id)
 		{
-			CActionGetValue GetValue = (CActionGetValue)p_Context.GetAction((uint)EActionIdentifiers.GetValue);
-			GetValue.ID = p_Id;
-			p_Context.ChangeState(CStateGettingValue.Instance, GetValue);
+			CActionGetValue GetValueAction = (CActionGetValue)p_Context.GetAction((uint)EActionIdentifiers.GetValue);
+			GetValueAction.ID = p_Id;
+			p_Context.ChangeState(CStateGettingValue.Instance, GetValueAction);
 		}
 		
 		public override bool PositionStop(StateMachineContext p_Context, PositioningAxis p_Axis)
