@@ -64,10 +64,10 @@ namespace Alrinor.Disto.Api.SystemInterface
 
                     // The pin action's fields are overwritten here, so any pin values left from an
                     // earlier request are lost.
-                    CActionPin pinStatus = (CActionPin)p_Context.GetAction((uint)EActionIdentifiers.Pin);
-                    pinStatus.Pin = -1;
-                    pinStatus.PinAction = EPinAction.Status;
-                    p_Context.ChangeState(CStateProcessingPinStatus.Instance, pinStatus);                    
+                    CActionPin pinAction = (CActionPin)p_Context.GetAction((uint)EActionIdentifiers.Pin);
+                    pinAction.Pin = -1;
+                    pinAction.PinAction = EPinAction.Status;
+                    p_Context.ChangeState(CStateProcessingPinStatus.Instance, pinAction);                    
                 }
                 else if (interrupt == EInterruptReason.Timeout)
                 {
