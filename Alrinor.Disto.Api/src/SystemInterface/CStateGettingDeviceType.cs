@@ -53,12 +53,12 @@ namespace Alrinor.Disto.Api.SystemInterface
               switch (deviceType)
               {
                 case EDeviceType.Disto3D:
-                  CActionPin pinStatus = (CActionPin) machineContext.GetAction((uint)EActionIdentifiers.Pin);
+                  CActionPin pinAction = (CActionPin) machineContext.GetAction((uint)EActionIdentifiers.Pin);
                   // A pin of -1 with the Status action queries state rather than submitting a
                   // code.
-                  pinStatus.Pin = -1;
-                  pinStatus.PinAction = EPinAction.Status;
-                  machineContext.ChangeState(CStateSecurityGettingPinStatus.Instance, pinStatus);
+                  pinAction.Pin = -1;
+                  pinAction.PinAction = EPinAction.Status;
+                  machineContext.ChangeState(CStateSecurityGettingPinStatus.Instance, pinAction);
                   break;
                 case EDeviceType.DistoLd5Plus:
                   StartSensorInit(sensorImplementation);
