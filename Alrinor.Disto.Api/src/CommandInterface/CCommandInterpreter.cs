@@ -310,7 +310,7 @@ namespace Alrinor.Disto.Api.CommandInterface
 		private SyncObject<Message> Exec (Message p_Command)
 		{
 			_Forwarder.SendMsg (p_Command.ChannelName, p_Command);
-			return _Receiver.AsncReceiveMsg ();
+			return _Receiver.AsyncReceiveMsg ();
 		}
 
 		private Message Marshal (EPinAction p_Action, int p_Pin)

@@ -263,7 +263,7 @@ namespace Alrinor.Disto.Api.Communication
         /// on success, through MessageReceived. Only one read can be pending, because a second call
         /// replaces _SyncObjPending and _MessagePending.
         /// </summary>
-        public SyncObject<Message> AsncReceiveMsg()
+        public SyncObject<Message> AsyncReceiveMsg()
         {
             SyncObject<Message> syncObject = new SyncObject<Message>(false);
 
@@ -284,8 +284,8 @@ namespace Alrinor.Disto.Api.Communication
                 }
                 catch (SystemException e)
                 {
-                    _Logger.Error("AsncReceiveMsg failed!", e);
-                    _CompleteAsncReceiveMsg(e);
+                    _Logger.Error("AsyncReceiveMsg failed!", e);
+                    _CompleteAsyncReceiveMsg(e);
                 }
             }
             return syncObject;
@@ -303,7 +303,7 @@ namespace Alrinor.Disto.Api.Communication
             {
                 if (_SyncObjPending != null)
                 {
-                    CompleteAsncReceiveMsg(false);
+                    CompleteAsyncReceiveMsg(false);
                     _Logger.Warn("tcp receiver aborted before callback completed");
                 }
                 else
@@ -363,7 +363,7 @@ namespace Alrinor.Disto.Api.Communication
                             {
                                 _Logger.Debug(string.Format("async recv total of {0} bytes (finished)", _MessagePending.Payload.Length));
                                 _Logger.Info(string.Format("async recv[{0}]: {1}", _MessagePending.ChannelName, _MessagePending.Payload));
-                                CompleteAsncReceiveMsg(true);
+                                CompleteAsyncReceiveMsg(true);
                             }
                             else
                             {
@@ -374,13 +374,13 @@ namespace Alrinor.Disto.Api.Communication
                         {
                             // A read of 0 bytes means the peer closed, and the text gathered so
                             // far is delivered as complete.
-                            CompleteAsncReceiveMsg(true);
+                            CompleteAsyncReceiveMsg(true);
                         }
                     }
                     catch (Exception e)
                     {
                         _Logger.Error("error in _cbReceive callback!", e);
-                        _CompleteAsncReceiveMsg(e);
+                        _CompleteAsyncReceiveMsg(e);
                     }
                 }
             }
@@ -435,7 +435,7 @@ namespace Alrinor.Disto.Api.Communication
         /// Callers hold lock(this). The waiting thread is signalled before the event handlers run.
         /// Both fields are cleared last, so a late callback finds nothing pending.
         /// </summary>
-        private void CompleteAsncReceiveMsg(Boolean p_FireEvent)
+        private void CompleteAsyncReceiveMsg(Boolean p_FireEvent)
         {
             _ConnectionManager.ReleaseConnection(_ConnectionName);
 
@@ -459,7 +459,7 @@ namespace Alrinor.Disto.Api.Communication
         /// Failure path: the exception goes to the waiting object, and MessageReceived is not
         /// raised.
         /// </summary>
-        private void _CompleteAsncReceiveMsg(Exception p_Error)
+        private void _CompleteAsyncReceiveMsg(Exception p_Error)
         {
             _ConnectionManager.ReleaseConnection(_ConnectionName);
 

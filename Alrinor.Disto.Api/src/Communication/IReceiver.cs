@@ -29,7 +29,7 @@ namespace Alrinor.Disto.Api.Communication
         void Receive(Socket p_Socket, out System.Collections.Generic.List<byte[]> p_DataFrames);
         Message ReceiveMsg();
         Message[] ReceiveMsgs();
-        SyncObject<Message> AsncReceiveMsg();
+        SyncObject<Message> AsyncReceiveMsg();
         /// <summary>
         /// Only p_Count bytes starting at p_Index in p_Data form the message. Index plus count must
         /// not exceed the buffer length.
